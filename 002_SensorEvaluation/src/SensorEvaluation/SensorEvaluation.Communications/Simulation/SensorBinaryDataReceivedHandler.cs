@@ -1,0 +1,9 @@
+namespace SensorEvaluation.Communications.Simulation
+{
+    /// <summary>
+    /// Represents the method that will handle sensor data received events.
+    /// </summary>
+    /// <param name="sender">Object that calls the event.</param>
+    /// <param name="data">Data received.</param>
+    public delegate void SensorBinaryDataReceivedHandler(object sender, byte[] data);
+}
