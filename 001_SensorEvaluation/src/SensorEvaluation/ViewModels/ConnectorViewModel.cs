@@ -317,6 +317,8 @@ namespace SensorEvaluation.ViewModels
                 {
                     this.Devices.Add(serialPortName);
                 }
+                if (App.offerSimulatedHub)
+                    this.Devices.Add(App.SimulatedHubDevice);
                 StatusBarViewModel.GetInstance.StatusBarMessage = this.Devices.Count != 0 ? "New device found!" : "No device found!";
 
                 if (this.IsConnected)
@@ -646,7 +648,7 @@ namespace SensorEvaluation.ViewModels
         private async Task<bool> ConnectToSerialDeviceAsync()
         {
             var serialAddress = this.SelectedDevice.Split('-').First();
-            var dataLink = new SerialPortDataLink(new SerialPortExtended(serialAddress, 115200));
+            var dataLink = new SerialPortDataLink(serialAddress == App.SimulatedHubDevice ? (ICommunicationPort)new Communications.Simulation.CommPortSimulation() : new SerialPortExtended(serialAddress, 115200));
 
             this._sensorHubManager = new SensorHubManager(serialAddress, dataLink);
             this._sensorHubManager.SensorHubInfoReceived += this.SensorHubInfoReceived;
