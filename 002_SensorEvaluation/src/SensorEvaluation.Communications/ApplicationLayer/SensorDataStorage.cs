@@ -211,7 +211,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
             public void StoreToFile(string filePath, Mutex fmutex)
             {
-                if (0 >= MaxRowInx) return;
+                if (0 > MaxRowInx) return;
 
                 bool locked = fmutex.WaitOne(3000);
                 
@@ -220,11 +220,11 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 BinaryWriter fwriter = null;
                 try
                 {
-                    if (0 < MaxRowInx)
+                    if (0 <= MaxRowInx)
                     {
                         var fs = File.Open(filePath, FileMode.Append, FileAccess.Write);
                         fwriter = new BinaryWriter(fs);
-                        fwriter.Write(Buf, 0, MaxRowInx * RowSize);
+                        fwriter.Write(Buf, 0, (MaxRowInx + 1) * RowSize);
                     }
                 }
                 catch (Exception e)
