@@ -59,13 +59,15 @@ namespace SensorEvaluation.Filters
         }
 
         /// <summary>
-        /// Copies a plug-in DLL into the plug-in folder and returns its first filter, or null when it has none.
+        /// Copies a plug-in DLL into the plug-in folder and returns its first filter, or null when it has none or fails.
         /// </summary>
         public FilterItem ImportPlugin(string path)
         {
             try
             {
                 this.FolderLastImportedPlugin = Path.GetDirectoryName(path);
+                // a file that is no .NET assembly stays out of the folder, or every later scan would fail
+                AssemblyName.GetAssemblyName(path);
                 Directory.CreateDirectory(FilterFolder);
                 var target = Path.Combine(FilterFolder, Path.GetFileName(path));
                 File.Copy(path, target, true);

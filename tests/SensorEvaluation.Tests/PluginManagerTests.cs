@@ -52,4 +52,17 @@ public class PluginManagerTests
         Assert.True(manager.Check());
         Assert.Same(item, manager.AvailableFilters.Single());
     }
+
+    [Fact]
+    public void ImportPlugin_OfAFileThatIsNoAssembly_ReturnsNull_AndLeavesTheFolderScannable()
+    {
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dll");
+        File.WriteAllText(file, "no assembly");
+        var manager = new PluginManager();
+
+        Assert.Null(manager.ImportPlugin(file));
+
+        File.Delete(file);
+        Assert.True(manager.Check());
+    }
 }
