@@ -40,6 +40,7 @@ namespace Xceed.Wpf.AvalonDock
         private const string CloseButtonName = "PART_Close";
         private readonly Grid root = new Grid();
         private readonly ColumnDefinition sideColumn = new ColumnDefinition { Width = new GridLength(0) };
+        private readonly GridSplitter splitter = new GridSplitter { Width = 4, HorizontalAlignment = HorizontalAlignment.Stretch, Visibility = Visibility.Collapsed };
 
         public DockingManager()
         {
@@ -67,14 +68,13 @@ namespace Xceed.Wpf.AvalonDock
             };
             anchorables.SetBinding(ItemsControl.ItemsSourceProperty, this.Bind(AnchorablesSourceProperty));
 
-            var splitter = new GridSplitter { Width = 4, HorizontalAlignment = HorizontalAlignment.Stretch };
             this.root.ColumnDefinitions.Add(new ColumnDefinition());
             this.root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             this.root.ColumnDefinitions.Add(this.sideColumn);
-            Grid.SetColumn(splitter, 1);
+            Grid.SetColumn(this.splitter, 1);
             Grid.SetColumn(anchorables, 2);
             this.root.Children.Add(documents);
-            this.root.Children.Add(splitter);
+            this.root.Children.Add(this.splitter);
             this.root.Children.Add(anchorables);
             this.AddVisualChild(this.root);
         }
@@ -148,8 +148,12 @@ namespace Xceed.Wpf.AvalonDock
             return arrangeBounds;
         }
 
-        private static void OnAnchorablesSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
-            ((DockingManager)d).sideColumn.Width = new GridLength(e.NewValue == null ? 0 : 300);
+        private static void OnAnchorablesSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var manager = (DockingManager)d;
+            manager.sideColumn.Width = new GridLength(e.NewValue == null ? 0 : 300);
+            manager.splitter.Visibility = e.NewValue == null ? Visibility.Collapsed : Visibility.Visible;
+        }
 
         private static DataTemplate ParseTemplate(string xaml) => (DataTemplate)XamlReader.Parse(
             "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'>"
