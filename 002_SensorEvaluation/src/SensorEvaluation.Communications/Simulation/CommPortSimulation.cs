@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json;
 using SensorEvaluation.Communications.ApplicationLayer;
 using SensorEvaluation.Models;
 using SensorEvaluation.Models.SensorHubModels;
@@ -13,16 +15,19 @@ namespace SensorEvaluation.Communications.Simulation
     {
         private readonly object _lockObject = new object();
 
-        private readonly Thread _consumerThread;
+        private Thread _consumerThread;
         private readonly EventWaitHandle _waitHandle;
         private readonly Queue<string> _messages = new Queue<string>();
 
         private readonly List<SensorSimulation> _fakeSensors = new List<SensorSimulation>();
-        private readonly int _numberOfSensors;
+        private readonly List<Setting> _settings = new List<Setting>
+        {
+            new Setting { Name = "Sample Period", Command = "period", Unit = "ms", Min = 1, Max = 1000, Value = 100 }
+        };
+        private readonly Dictionary<string, int> _registerValues = new Dictionary<string, int>();
 
         public CommPortSimulation(int numberOfSensors = 1)
         {
-            _consumerThread = new Thread(ConsumerTarget);
             _waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
 
             var dds = new[]
@@ -34,18 +39,19 @@ namespace SensorEvaluation.Communications.Simulation
 
             for (var i = 1; i < numberOfSensors + 1; i++)
             {
-                this._fakeSensors.Add(new SensorSimulation(i.ToString(), new DataDescriptor("s", "audio", "d", ""), 0, 100,
-                    new BinaryDescriptor(BitDepth.DEPTH_24BIT, 4, 1024, BinaryAlignment.LEFT_ALIGNED)));
                 this._fakeSensors.Add(new SensorSimulation(i.ToString(), dds[0], 905, 906));
+                this._fakeSensors.Add(new SensorSimulation(i.ToString(), dds[1], 20, 25));
+                this._fakeSensors.Add(new SensorSimulation(i.ToString(), dds[2], 900, 910));
             }
+            // The audio board is sensor 5, the first sensor of the second port.
+            this._fakeSensors.Add(new SensorSimulation("5", new DataDescriptor("s", "Sound left", "d", ""), 0, 100,
+                new BinaryDescriptor(BitDepth.DEPTH_24BIT, 4, 1024, BinaryAlignment.LEFT_ALIGNED)));
 
             foreach (var s in this._fakeSensors)
             {
                 s.SensorDataReceived += this.SensorDataReceived;
                 s.SensorBinaryDataReceived += this.SensorBinaryDataReceived;
             }
-
-            this._numberOfSensors = numberOfSensors;
         }
 
         private void SensorBinaryDataReceived(object sender, byte[] data)
@@ -92,18 +98,9 @@ namespace SensorEvaluation.Communications.Simulation
             }
             else if (message.Equals("info"))
             {
-                var ids = "";
-                for (var i = 0; i < this._numberOfSensors; i++)
-                {
-                    ids += "\"" + (i + 1) + "\"";
-                    if (i + 1 < this._numberOfSensors)
-                    {
-                        ids += ",";
-                    }
-                }
                 reply = string.Format(
                     "{{\"name\":\"{0}\",\"manufacturer\":\"{1}\",\"protocol\":\"{2}\",\"fw\":\"{3}\",\"baud\":{4},\"sensors\":[{5}]}}",
-                    "FakeSensorHub", "Pelrebex", "1.1", "1.0.0f", "115200", ids);
+                    "FakeSensorHub", "Pelrebex", "1.1", "1.0.0f", "115200", SensorIds);
             }
             else if (message.StartsWith("sinfo"))
             {
@@ -129,7 +126,7 @@ namespace SensorEvaluation.Communications.Simulation
                     }
                 }
                 reply = string.Format("{{\"id\":\"{0}\",\"manufacturer\":\"{1}\",\"type\":\"{2}\",\"chip_id\":{3},\"port\":{4},\"dds\":[{5}]}}",
-                    sensorId, "Pelrebex", "Pressure", 1234, 0, dds);
+                    sensorId, "Pelrebex", sensorId.Equals("5") ? "Audio Board" : "Pressure", 1234, (int.Parse(sensorId) - 1) / 4, dds);
             }
             else if (message.Equals("modes"))
             {
@@ -137,7 +134,7 @@ namespace SensorEvaluation.Communications.Simulation
             }
             else if (message.StartsWith("mode"))
             {
-                reply = $"{{\"name\":\"{"Data Rate"}\",\"cmd\":\"{"datarate"}\",\"unit\":\"{"Hz"}\",\"val\":[{""}],\"relates\":[{"\"1\""}]}}";
+                reply = $"{{\"name\":\"{"Data Rate"}\",\"cmd\":\"{"datarate"}\",\"unit\":\"{"Hz"}\",\"val\":[{""}],\"relates\":[{SensorIds}]}}";
                 var m = new Mode("Data Rate", "datarate", new List<string> {"1", "2", "3"}, "1");
                 foreach (var s in this._fakeSensors)
                 {
@@ -245,7 +242,69 @@ namespace SensorEvaluation.Communications.Simulation
             {
                 reply = $"{{\"registers\":{0}}}";
             }
+            else if (message.Equals("get_settings"))
+            {
+                reply = JsonConvert.SerializeObject(this._settings);
+            }
+            else if (message.StartsWith("set_setting"))
+            {
+                var fields = Fields(message);
+                var setting = this._settings.Find(s => fields.TryGetValue("setting", out var cmd) && s.Command.Equals(cmd));
+                reply = "nack";
+                if (setting != null && fields.TryGetValue("val", out var val)
+                    && double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+                {
+                    setting.Value = value;
+                    reply = "ack";
+                }
+            }
+            else if (message.StartsWith("get ") || message.StartsWith("set "))
+            {
+                var fields = Fields(message);
+                reply = "nack";
+                if (fields.TryGetValue("sid", out var sid) && this._fakeSensors.Exists(s => s.Id.Equals(sid))
+                    && fields.TryGetValue("addr", out var a) && int.TryParse(a, out var addr))
+                {
+                    var key = sid + ";" + addr;
+                    if (message.StartsWith("get "))
+                    {
+                        this._registerValues.TryGetValue(key, out var regValue);
+                        reply = $"{{\"addr\":{addr},\"val\":{regValue}}}";
+                    }
+                    else if (fields.TryGetValue("value", out var v) && int.TryParse(v, out var regValue))
+                    {
+                        this._registerValues[key] = regValue;
+                        reply = "ack";
+                    }
+                }
+            }
+            else if (message.StartsWith("get_mode"))
+            {
+                var fields = Fields(message);
+                var sensor = this._fakeSensors.Find(s => fields.TryGetValue("sid", out var sid) && s.Id.Equals(sid));
+                var mode = sensor?.Modes.FirstOrDefault(m => fields.TryGetValue("md", out var md) && m.Command.Equals(md));
+                reply = mode == null ? "nack" : $"{{\"sid\":\"{sensor.Id}\",\"md\":\"{mode.Command}\",\"val\":\"{mode.CurrentValue}\"}}";
+            }
+            else if (message.StartsWith("apply_all"))
+            {
+                reply = Fields(message).TryGetValue("sid", out var sid) && this._fakeSensors.Exists(s => s.Id.Equals(sid)) ? "ack" : "nack";
+            }
             return reply;
+        }
+
+        private string SensorIds => string.Join(",", this._fakeSensors.Select(s => "\"" + s.Id + "\"").Distinct());
+
+        private static Dictionary<string, string> Fields(string message)
+        {
+            var fields = new Dictionary<string, string>();
+            var msgWords = message.Split(' ');
+            foreach (var pair in msgWords.Length < 2 ? new string[0] : msgWords[1].Split(';'))
+            {
+                var tmp = pair.Split('=');
+                if (tmp.Length == 2)
+                    fields[tmp[0]] = tmp[1];
+            }
+            return fields;
         }
 
         public event ReceivedEventHandler AsciiDataReceived;
@@ -256,6 +315,7 @@ namespace SensorEvaluation.Communications.Simulation
         public void Close()
         {
             IsOpen = false;
+            this._waitHandle.Set();
         }
 
         public void Flush()
@@ -265,6 +325,7 @@ namespace SensorEvaluation.Communications.Simulation
         public void Open()
         {
             IsOpen = true;
+            this._consumerThread = new Thread(ConsumerTarget);
             this._consumerThread.Start();
         }
 

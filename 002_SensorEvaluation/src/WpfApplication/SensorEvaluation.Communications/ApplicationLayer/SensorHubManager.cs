@@ -116,8 +116,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         // Catch Settings
                         if (_expectedType == typeof(List<Setting>) && CheckMessage(receivedMsg, out _settings))
                         {
-                            _modeSemaphore.Release();
                             SensorHub.Settings = _settings;
+                            _modeSemaphore.Release();
                         }
 
                         // Catch Register Changes
@@ -910,8 +910,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             Transmit(new Packet(message));
             var waitTask = new Task<Register>(() =>
             {
-                _registerSemaphore.WaitOne(ACK_WAIT_TIMEOUT);
-                return null;
+                return !_registerSemaphore.WaitOne(ACK_WAIT_TIMEOUT) ? null : new Register(_curRegister);
             });
             waitTask.Start();
             var ret = await waitTask;
@@ -984,8 +983,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             lock (_writeLock)
             {
                 var message = "get_mode" + " sid=" + sensorId + ";md=" + mode;
-                Transmit(new Packet(message));
                 _expectedType = typeof(ModeValue);
+                Transmit(new Packet(message));
             }
             return await WaitModeValue();
         }
@@ -997,8 +996,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             lock (_writeLock)
             {
-                Transmit(new Packet("get_all_modes"));
                 _expectedType = typeof(List<ModeValue>);
+                Transmit(new Packet("get_all_modes"));
             }
             return await WaitAllModeValues();
         }
@@ -1032,8 +1031,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             lock (_writeLock)
             {
-                Transmit(new Packet("get_settings"));
                 _expectedType = typeof(List<Setting>);
+                Transmit(new Packet("get_settings"));
             }
             return await WaitAllSettings();
         }

@@ -1,0 +1,95 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using SensorEvaluation.Communications.ApplicationLayer;
+using SensorEvaluation.Communications.DataLinkLayer;
+using SensorEvaluation.Communications.Simulation;
+using Xunit;
+
+namespace SensorEvaluation.Tests
+{
+    public class SimulatedHubProtocolTests
+    {
+        private readonly CommPortSimulation _sim = new CommPortSimulation();
+
+        private async Task<SensorHubManager> ConnectAsync()
+        {
+            Directory.CreateDirectory(Path.GetTempPath() + @"brirara_sensorevaluation_data\");
+            var hub = new SensorHubManager("sim", new SerialPortDataLink(this._sim));
+            var info = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            hub.SensorHubInfoReceived += (s, h) => info.TrySetResult(true);
+            Assert.True(await hub.Connect());
+            Assert.Same(info.Task, await Task.WhenAny(info.Task, Task.Delay(5000)));
+            return hub;
+        }
+
+        [Fact]
+        public async Task SettingsAreListedAndKeepTheValueSet()
+        {
+            var hub = await ConnectAsync();
+            var settings = await hub.GetAllSettings();
+            Assert.Same(settings, hub.SensorHub.Settings);
+            var setting = Assert.Single(settings);
+
+            Assert.True(await hub.SetSetting(setting.Command, "42.5"));
+            Assert.Equal(42.5, (await hub.GetAllSettings()).Single().Value);
+            await hub.Disconnect();
+        }
+
+        [Fact]
+        public async Task WrittenRegisterReadsBack()
+        {
+            var hub = await ConnectAsync();
+            Assert.True(await hub.SetRegister("1", 0x20, 77));
+            Assert.Equal(77, await hub.GetRegisterValue("1", 0x20));
+            var register = await hub.GetRegister("1", 0x20);
+            Assert.Equal(0x20, register.Address);
+            Assert.Equal(77, register.Value);
+            await hub.Disconnect();
+        }
+
+        [Fact]
+        public async Task GetModeGivesTheValueSet()
+        {
+            var hub = await ConnectAsync();
+            Assert.True(await hub.SetMode("5", "datarate", "3"));
+            Assert.Equal("3", (await hub.GetMode("5", "datarate")).Value);
+            await hub.Disconnect();
+        }
+
+        [Fact]
+        public async Task MalformedSetIsRefused()
+        {
+            var hub = await ConnectAsync();
+            Assert.False(await hub.SetSetting("period", "fast"));
+            Assert.False(await hub.SetRegister("9", 0x20, 1));
+            Assert.False(await hub.ApplyAll(""));
+            await hub.Disconnect();
+        }
+
+        [Fact]
+        public async Task AudioBoardIsSensorFiveOnTheSecondPort()
+        {
+            var hub = await ConnectAsync();
+            var audio = hub.SensorHub.SensorHubPorts.Single(p => p.PortNumber == 1).Sensors.Single();
+            Assert.Equal("5", audio.Id);
+            Assert.Equal("Audio Board", audio.Type);
+            Assert.StartsWith("Sound", audio.DataDescriptors.Single(d => d.Id == "s").Name);
+            var pressure = hub.SensorHub.GetSensor("1");
+            Assert.Equal(new[] { "p", "t", "a" }, pressure.DataDescriptors.Select(d => d.Id));
+            await hub.Disconnect();
+        }
+
+        [Fact]
+        public async Task DisconnectEndsTheSimulationThread()
+        {
+            var hub = await ConnectAsync();
+            await hub.Disconnect();
+            var thread = (Thread)typeof(CommPortSimulation)
+                .GetField("_consumerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this._sim);
+            Assert.True(thread.Join(2000));
+        }
+    }
+}
