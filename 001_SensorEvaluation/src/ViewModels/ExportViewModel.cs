@@ -14,7 +14,7 @@ namespace SensorEvaluation.ViewModels
     using OfficeOpenXml.Table;
     using Common;
     using SciChart.Data.Model;
-    using SensorEvaluation.Communications.ApplicationLayer.SensorDataStorage;
+    using static SensorEvaluation.Communications.ApplicationLayer.SensorDataStorage;
     using SensorEvaluation.Filters;
     using SensorEvaluation.Localization;
     using SensorEvaluation.ViewModels.SensorRegistersTabViewModels;
@@ -224,15 +224,15 @@ namespace SensorEvaluation.ViewModels
 
                                         IXLCell cell = ws.Cell(rowOfsetLoc, col);
                                         cell.Value = val;
-                                        cell.DataType = XLCellValues.Number;
+                                        cell.DataType = XLDataType.Number;
 
                                         cell = ws.Cell(rowOfsetLoc, col + 1);
                                         cell.Value = tx;
-                                        cell.DataType = XLCellValues.Number;
+                                        cell.DataType = XLDataType.Number;
 
                                         cell = ws.Cell(rowOfsetLoc, col + 2);
                                         cell.Value = ty;
-                                        cell.DataType = XLCellValues.Number;
+                                        cell.DataType = XLDataType.Number;
 
                                         writeRow = false;
                                     }

@@ -280,7 +280,7 @@ namespace SensorEvaluation.ViewModels
             _filterParamList.Clear();
             var filterParams = _selectedFilter?.Filter.Params();
             if ( null == filterParams
-              || 0 == filterParams.Count )
+              || 0 == filterParams.Length )
             {
                 return;
             }
@@ -288,7 +288,7 @@ namespace SensorEvaluation.ViewModels
             var preSelected = _selectedSensor?.FindFilter(_selectedFilter.Filter.GetFilterType());
             if ( null != preSelected )
             {
-                for ( var i = 0; i < filterParams.Count; ++i )
+                for ( var i = 0; i < filterParams.Length; ++i )
                 {
                     var adaptor = new ParamAdaptor( preSelected.DescriptionId2Filter.Count );
                     var t = 0;

@@ -58,10 +58,10 @@ namespace SensorEvaluation.ViewModels
         private void SetMixer(AudioSettingsSliderViewModel slider)
         {
             var micPosition = GetMicPosition(slider.Port, slider.Position);
-            MicChannel micChannel = MicChannel.Left;
+            MicChannel micChannel = MicChannel.ChannelLeft;
             if (slider.ChannelName.EndsWith("Right"))
             {
-                micChannel = MicChannel.Right;
+                micChannel = MicChannel.ChannelRight;
             }
             _sensorHubManager.SetMixer(micChannel, micPosition, slider.RealValue);
         }
@@ -201,17 +201,17 @@ namespace SensorEvaluation.ViewModels
                     switch (pos)
                     {
                         case 1:
-                            return MicPosition.EXT_LEFT;
+                            return MicPosition.Xa1Mic1;
                         default:
-                            return MicPosition.EXT_RIGHT;
+                            return MicPosition.Xa1Mic2;
                     }
                 default:
                     switch (pos)
                     {
                         case 1:
-                            return MicPosition.MGMT_LEFT;
+                            return MicPosition.Xa2Mic1;
                         default:
-                            return MicPosition.MGMT_RIGHT;
+                            return MicPosition.Xa2Mic2;
                     }
             }
         }

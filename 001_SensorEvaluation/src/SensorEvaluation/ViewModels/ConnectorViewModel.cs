@@ -353,7 +353,7 @@ namespace SensorEvaluation.ViewModels
         private bool DriverCheck()
         {
             var installationRequiredCheck = new BriraraDevices("0058", "0058").IsDriverInstallationRequired();
-            if (installationRequiredCheck != BRIRARA_Dev_Install_Enum.need_installation)
+            if (installationRequiredCheck != BRIRARA_Dev_Install_Enum.BRIRARA_INSTALL_REQ)
             {
                 Logger.info("No device found");
 
@@ -432,7 +432,7 @@ namespace SensorEvaluation.ViewModels
         /// <param name="args">The <see cref="Message"/> arguments.</param>
         private void SerialPortMonitorPortsChanged(object sender, Message args)
         {
-            if (UsbEventType.Removed == args.Event)
+            if (UsbEventType.USB_Removal == args.Event)
             {
                 this.IsConnected = false;
                 //clear the Devices list
@@ -676,8 +676,8 @@ namespace SensorEvaluation.ViewModels
 
             Application.Current.Dispatcher.Invoke(() =>
             {
-                EventAggregator.Instance.PublishEvent(new SensorHubInfoEvent(_sensorHubManager));
                 MainViewModel.Instance.SensorHubManager = this._sensorHubManager;
+                EventAggregator.Instance.PublishEvent(new SensorHubInfoEvent(_sensorHubManager));
             });
 
             this._sensorHubManager.Start();

@@ -16,7 +16,6 @@ using SciChart.Data.Model;
 using SensorEvaluation.Business;
 using SensorEvaluation.Commands;
 using SensorEvaluation.Communications.ApplicationLayer;
-using SensorEvaluation.Filters.Mathematical;
 using SensorEvaluation.Themes;
 using System.Text;
 using SensorEvaluation.Common;

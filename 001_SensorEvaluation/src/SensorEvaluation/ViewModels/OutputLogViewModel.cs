@@ -76,7 +76,7 @@ namespace SensorEvaluation.ViewModels
             {
                 for (int eIdx = 0; eIdx < entries.Length && entries[eIdx] != null; ++eIdx)
                 {
-                    SolidColorBrush reqColor = (entries[eIdx].msgType == Logger.Type.error || entries[eIdx].msgType == Logger.Type.fatal) ? _red : _black;
+                    SolidColorBrush reqColor = (entries[eIdx].msgType == Logger.Type.Err) ? _red : _black;
                     SolidColorBrush actColor = (_actualRun != null) ? (_actualRun.Foreground as SolidColorBrush) : _black;
                     if (_actualRun == null || actColor?.Color != reqColor?.Color)
                     {

@@ -98,12 +98,17 @@ namespace SensorEvaluation.Communications.Helper
             }
         }
 
-        public async Task<List<string>> GetAvailableSerialPortsAsync()
+        public async Task<List<string>> GetAvailableSerialPortsAsync(bool listAllComPorts)
         {
             _availableComports.Clear();
             await
                 Task.Factory.StartNew(()=> 
                 {
+                    if (listAllComPorts)
+                    {
+                        _availableComports.AddRange(System.IO.Ports.SerialPort.GetPortNames());
+                        return;
+                    }
 
                     var comport = new BriraraDevices("058B", "0058");
                     comport.Update();

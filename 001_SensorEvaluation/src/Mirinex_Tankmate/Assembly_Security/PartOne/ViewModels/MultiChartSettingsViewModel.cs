@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using EventAggregator;
 using SensorEvaluation.Models.SensorHubModels;
-using SensorEvaluation.Views.MultiChartSettingsControl;
 using SensorEvaluation.Models;
 using SensorEvaluation.Commands;
 using System.Windows.Input;
-using SensorEvaluation.Downloader;
 
 namespace SensorEvaluation.ViewModels
 {

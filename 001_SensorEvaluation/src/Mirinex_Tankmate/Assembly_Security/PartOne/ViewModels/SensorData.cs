@@ -1,11 +1,8 @@
 using EventAggregator;
 using SensorEvaluation.Commands;
-using SensorEvaluation.Enums;
 using SensorEvaluation.Models;
 using SensorEvaluation.Models.SensorHubModels;
-using SensorEvaluation.Models.TimeTrigger;
 using SensorEvaluation.ViewModels.MultiChartSettingsViewModels;
-using SensorEvaluation.Views.Windows.SensorDialogView;
 using System;
 
 namespace SensorEvaluation.ViewModels

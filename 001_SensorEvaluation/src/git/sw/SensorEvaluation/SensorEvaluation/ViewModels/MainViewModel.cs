@@ -23,7 +23,7 @@ using SciChart.Data.Model;
 using SensorEvaluation.Common;
 using SensorEvaluation.Commands;
 using SensorEvaluation.Communications.ApplicationLayer;
-using SensorEvaluation.Communications.ApplicationLayer.SensorDataStorage;
+using static SensorEvaluation.Communications.ApplicationLayer.SensorDataStorage;
 using SensorEvaluation.Config;
 using EventAggregator;
 using SensorEvaluation.Filters;

@@ -1,0 +1,13 @@
+namespace SensorEvaluation
+{
+    /// <summary>
+    /// Settings of the program given by its start switches.
+    /// </summary>
+    public partial class App
+    {
+        /// <summary>
+        /// Lists every COM port as a device, not only the sensor hub's.
+        /// </summary>
+        public static bool listAllCOMDevices;
+    }
+}

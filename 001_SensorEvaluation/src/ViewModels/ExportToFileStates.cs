@@ -1,0 +1,14 @@
+namespace SensorEvaluation.ViewModels
+{
+    /// <summary>
+    /// Results of an export; the values are the ones MainViewModel.ExportData tells apart.
+    /// </summary>
+    public enum ExportToFileStates
+    {
+        Failed = -4,
+        FileFormatError = -3,
+        SaveFileError = -1,
+        NoDataToExport = 1,
+        Completed = 2,
+    }
+}
