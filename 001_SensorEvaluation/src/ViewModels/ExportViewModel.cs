@@ -531,7 +531,7 @@ namespace SensorEvaluation.ViewModels
                     ExcelWorksheet ws = package.Workbook.Worksheets.Add(registers[0].SelectedSensor);
                     try
                     {
-                        ws.Cells["A1"].LoadFromText(fCsv, format, TableStyles.Medium25, firstRowIsHeader: true);
+                        ws.Cells["A1"].LoadFromText(fCsv, format, TableStyles.Medium25, FirstRowIsHeader: true);
                         package.Save();
                         ret = (int)ExportToFileStates.Completed;
                     }
