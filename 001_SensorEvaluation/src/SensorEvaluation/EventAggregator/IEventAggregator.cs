@@ -1,12 +1,10 @@
 namespace SensorEvaluation.EventAggregator
 {
     /// <summary>
-    /// Passes published events to their subscribers.
+    /// Registers subscribers for the events they handle.
     /// </summary>
     public interface IEventAggregator
     {
         void SubscribeEvent(object subscriber);
-
-        void PublishEvent<TEvent>(TEvent eventToPublish);
     }
 }

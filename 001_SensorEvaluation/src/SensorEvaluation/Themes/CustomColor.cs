@@ -19,7 +19,7 @@ namespace SensorEvaluation.Themes
         /// <summary>
         /// The color of the index-th series.
         /// </summary>
-        public Color GetColor(int index) => Palette[Math.Abs(index) % Palette.Length];
+        public Color GetColor(int index) => Palette[index % Palette.Length];
 
         /// <summary>
         /// The sensor's color, lighter for each further data descriptor of the sensor.
@@ -27,7 +27,7 @@ namespace SensorEvaluation.Themes
         public Color GetGradientColor(int sensor, int dataDescriptor)
         {
             var color = this.GetColor(sensor);
-            var lighter = Math.Min(Math.Max(dataDescriptor, 0) * 0.2, 0.8);
+            var lighter = Math.Min(dataDescriptor * 0.2, 0.8);
             return Color.FromRgb(Lighten(color.R, lighter), Lighten(color.G, lighter), Lighten(color.B, lighter));
         }
 
