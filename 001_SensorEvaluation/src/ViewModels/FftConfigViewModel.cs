@@ -153,7 +153,7 @@ namespace SensorEvaluation.ViewModels
                     deEmphisSetValues[i] = new Complex32(
                         (float)(y[i] * _windowFunctionResult[i]), (float)x[i]);
                 }
-                MathNet.Numerics.IntegralTransforms.Fourier.Forward(deEmphisSetValues, FourierOptions.AsymmetricScaling);
+                MathNet.Numerics.IntegralTransforms.Fourier.Radix2Forward(deEmphisSetValues, FourierOptions.AsymmetricScaling);
 
                 x = MathNet.Numerics.IntegralTransforms.Fourier.FrequencyScale(_fftSize, SampleRate).Take(_fftSize / 2).ToArray();
 
