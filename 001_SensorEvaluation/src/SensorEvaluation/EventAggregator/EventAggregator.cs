@@ -14,11 +14,11 @@ namespace SensorEvaluation.EventAggregator
     using System.Linq;
 
     /// <summary>
-    /// The one event aggregator: calls every living subscriber of an event's type, in the publisher's thread.
+    /// The one event aggregator: calls every subscriber of an event's type, in the publisher's thread.
     /// </summary>
     public class EventAggregator : IEventAggregator
     {
-        private readonly Dictionary<Type, List<WeakReference>> _subscribers = new Dictionary<Type, List<WeakReference>>();
+        private readonly Dictionary<Type, List<object>> _subscribers = new Dictionary<Type, List<object>>();
         private readonly object _lock = new object();
 
         public static EventAggregator Instance { get; } = new EventAggregator();
@@ -36,17 +36,17 @@ namespace SensorEvaluation.EventAggregator
                 {
                     if (!this._subscribers.TryGetValue(subscriberType, out var subscribers))
                     {
-                        this._subscribers[subscriberType] = subscribers = new List<WeakReference>();
+                        this._subscribers[subscriberType] = subscribers = new List<object>();
                     }
 
-                    subscribers.Add(new WeakReference(subscriber));
+                    subscribers.Add(subscriber);
                 }
             }
         }
 
         public void PublishEvent<TEvent>(TEvent eventToPublish)
         {
-            List<WeakReference> subscribers;
+            List<object> subscribers;
             lock (this._lock)
             {
                 if (!this._subscribers.TryGetValue(typeof(ISubscriber<TEvent>), out subscribers))
@@ -54,11 +54,10 @@ namespace SensorEvaluation.EventAggregator
                     return;
                 }
 
-                subscribers.RemoveAll(s => !s.IsAlive);
                 subscribers = subscribers.ToList();
             }
 
-            foreach (var subscriber in subscribers.Select(s => s.Target).OfType<ISubscriber<TEvent>>())
+            foreach (var subscriber in subscribers.OfType<ISubscriber<TEvent>>())
             {
                 subscriber.OnEventHandler(eventToPublish);
             }
