@@ -1,9 +1,11 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using SensorEvaluation.Communications.ApplicationLayer;
+using SensorEvaluation.Communications.ApplicationLayer.Audio;
 using SensorEvaluation.Communications.DataLinkLayer;
 using SensorEvaluation.Communications.Simulation;
 using Xunit;
@@ -56,6 +58,19 @@ namespace SensorEvaluation.Tests
             var hub = await ConnectAsync();
             Assert.True(await hub.SetMode("5", "datarate", "3"));
             Assert.Equal("3", (await hub.GetMode("5", "datarate")).Value);
+            await hub.Disconnect();
+        }
+
+        [Fact]
+        public async Task PressureRatesAreNumbersAndMixerValuesFollowTheMixerSet()
+        {
+            var hub = await ConnectAsync();
+            var modes = hub.SensorHub.GetSensor("1").Modes;
+            Assert.All(new[] { "prs_mr", "temp_mr" }, md => double.Parse(modes.Single(m => m.Command == md).CurrentValue, CultureInfo.InvariantCulture));
+            Assert.True(await hub.SetMode("5", "mix", (int)MicChannel.ChannelLeft + "," + (int)MicPosition.Xa2Mic1 + "," + hub.DbToMixerValue(-6)));
+            var mixval = (await hub.GetMode("5", "mixval")).Value.Split(',');
+            Assert.Equal(16, mixval.Length);
+            Assert.Equal(-6, hub.MixerToDbValue(double.Parse(mixval[6])), 1);
             await hub.Disconnect();
         }
 

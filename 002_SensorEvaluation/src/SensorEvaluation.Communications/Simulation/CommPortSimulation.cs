@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using SensorEvaluation.Communications.ApplicationLayer;
@@ -46,6 +47,17 @@ namespace SensorEvaluation.Communications.Simulation
             // The audio board is sensor 5, the first sensor of the second port.
             this._fakeSensors.Add(new SensorSimulation("5", new DataDescriptor("s", "Sound left", "d", ""), 0, 100,
                 new BinaryDescriptor(BitDepth.DEPTH_24BIT, 4, 1024, BinaryAlignment.LEFT_ALIGNED)));
+
+            var pressureIds = Enumerable.Range(1, numberOfSensors).Select(i => i.ToString()).ToArray();
+            this.AddMode("Data Rate", "datarate", "Hz", "1", new[] { "1", "2", "3" }, pressureIds.Concat(new[] { "5" }).ToArray());
+            this.AddMode("Pressure Measurement Rate", "prs_mr", "Hz", "10", new[] { "1", "2", "5", "10", "25", "50" }, pressureIds);
+            this.AddMode("Temperature Measurement Rate", "temp_mr", "Hz", "10", new[] { "1", "2", "5", "10" }, pressureIds);
+            // Audio board: gains are "value,microphone", the mixer "channel,microphone,value"; mixval lists the right
+            // mixer, left mixer, analog and digital gains of the 4 microphones (stereo on the first board).
+            this.AddMode("Digital Gain", "dgain", "", "40,0", new string[0], "5");
+            this.AddMode("Analog Gain", "again", "", "0,0", new string[0], "5");
+            this.AddMode("Mixer", "mix", "", "1,1,1048576", new string[0], "5");
+            this.AddMode("Mixer Values", "mixval", "", "1048576,0,0,0,0,1048576,0,0,0,0,0,0,40,40,40,40", new string[0], "5");
 
             foreach (var s in this._fakeSensors)
             {
@@ -130,16 +142,11 @@ namespace SensorEvaluation.Communications.Simulation
             }
             else if (message.Equals("modes"))
             {
-                reply = $"{{\"modes\":{1}}}";
+                reply = $"{{\"modes\":{this.AllModes.Count}}}";
             }
             else if (message.StartsWith("mode"))
             {
-                reply = $"{{\"name\":\"{"Data Rate"}\",\"cmd\":\"{"datarate"}\",\"unit\":\"{"Hz"}\",\"val\":[{""}],\"relates\":[{SensorIds}]}}";
-                var m = new Mode("Data Rate", "datarate", new List<string> {"1", "2", "3"}, "1");
-                foreach (var s in this._fakeSensors)
-                {
-                    s.AddMode(m);
-                }
+                reply = JsonConvert.SerializeObject(this.AllModes[int.Parse(Fields(message)["id"])]);
             }
             else if (message.Equals("start"))
             {
@@ -230,11 +237,17 @@ namespace SensorEvaluation.Communications.Simulation
                         String.IsNullOrEmpty(modeId) || 
                         String.IsNullOrEmpty(value) ? "nack" : "ack";
 
+                if (reply.Equals("ack") && MixerFormats.TryGetValue(modeId, out var format) && !Regex.IsMatch(value, format))
+                    reply = "nack";
+
                 foreach (var s in this._fakeSensors)
                 {
-                    if (s.Id.Equals(sensorId))
+                    if (s.Id.Equals(sensorId) && reply.Equals("ack"))
                     {
                         s.SetMode(modeId, value);
+                        var mixval = s.Modes.FirstOrDefault(m => m.Command.Equals("mixval"));
+                        if (mixval != null && MixerFormats.ContainsKey(modeId))
+                            mixval.CurrentValue = Mixed(mixval.CurrentValue, modeId, value.Split(','));
                     }
                 }
             }
@@ -291,6 +304,44 @@ namespace SensorEvaluation.Communications.Simulation
             }
             return reply;
         }
+
+        /// <summary>
+        /// The value formats of the audio board's mixer and gain modes.
+        /// </summary>
+        private static readonly Dictionary<string, string> MixerFormats = new Dictionary<string, string>
+        {
+            { "mix", @"^[01],[0-3],\d+$" }, { "again", @"^-?\d+,[0-3]$" }, { "dgain", @"^-?\d+,[0-3]$" }
+        };
+
+        /// <summary>
+        /// The mixer values after a mixer or gain mode set.
+        /// </summary>
+        private static string Mixed(string mixValues, string modeId, string[] fields)
+        {
+            var values = mixValues.Split(',');
+            if (modeId.Equals("mix"))
+                values[int.Parse(fields[0]) * 4 + int.Parse(fields[1])] = fields[2];
+            else
+                values[(modeId.Equals("again") ? 8 : 12) + int.Parse(fields[1])] = fields[0];
+            return string.Join(",", values);
+        }
+
+        /// <summary>
+        /// Gives each of the sensors its own copy of a mode.
+        /// </summary>
+        private void AddMode(string name, string command, string unit, string currentValue, string[] values, params string[] sensorIds)
+        {
+            foreach (var id in sensorIds)
+            {
+                var mode = new Mode(name, command, values.ToList(), currentValue) { Unit = unit, Relates = sensorIds.ToList() };
+                this._fakeSensors.FindAll(s => s.Id.Equals(id)).ForEach(s => s.AddMode(mode));
+            }
+        }
+
+        /// <summary>
+        /// The modes the hub lists, one per command.
+        /// </summary>
+        private List<Mode> AllModes => this._fakeSensors.SelectMany(s => s.Modes).GroupBy(m => m.Command).Select(g => g.First()).ToList();
 
         private string SensorIds => string.Join(",", this._fakeSensors.Select(s => "\"" + s.Id + "\"").Distinct());
 
