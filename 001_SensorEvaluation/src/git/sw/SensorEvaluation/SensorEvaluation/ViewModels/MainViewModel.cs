@@ -816,6 +816,7 @@ namespace SensorEvaluation.ViewModels
                 {
                     _audioSettingsWindow = new AudioSettingsWindow {DataContext = AudioSettingsVm};
                     _audioSettingsWindow.Show();
+                    SensorEvaluation.Communications.ApplicationLayer.Audio.AudioManagerExtension.GetMixerValues(SensorHubManager);
 
                 }, () => IsAudioBoardConnected() && !IsWindowOpen<AudioSettingsWindow>());
             }
