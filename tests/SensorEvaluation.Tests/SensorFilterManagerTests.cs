@@ -1,32 +1,17 @@
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using SensorEvaluation.Communications.ApplicationLayer;
-using SensorEvaluation.Communications.DataLinkLayer;
-using SensorEvaluation.Communications.Simulation;
 using SensorEvaluation.Filters;
 using SensorEvaluation.Models;
 using SensorEvaluation.Models.SensorHubModels;
+using SensorEvaluation.Tests;
 using Xunit;
 
 public class SensorFilterManagerTests
 {
-    /// <summary>The simulated hub joined as ConnectorViewModel joins a serial device, after its info arrived.</summary>
-    private static async Task<SensorHubManager> ConnectedHub()
-    {
-        Directory.CreateDirectory(Path.GetTempPath() + @"brirara_sensorevaluation_data\");
-        var hub = new SensorHubManager("simulation", new SerialPortDataLink(new CommPortSimulation()));
-        var info = new TaskCompletionSource<SensorHub>();
-        hub.SensorHubInfoReceived += (s, h) => info.TrySetResult(h);
-        Assert.True(await hub.Connect());
-        Assert.Same(info.Task, await Task.WhenAny(info.Task, Task.Delay(5000)));
-        return hub;
-    }
-
     [Fact]
     public async Task ListsAndFindsTheHubsSensors_UntilReset()
     {
-        var hub = await ConnectedHub();
+        var hub = await SimulatedHub.CreateConnectedAsync();
         var manager = new SensorFilterManager();
 
         manager.SetSensorHubManager(hub);
@@ -49,7 +34,7 @@ public class SensorFilterManagerTests
     [Fact]
     public async Task AddNewFilter_GivesEachDataDescriptorItsOwnFilterWithTheChosenParameters()
     {
-        var hub = await ConnectedHub();
+        var hub = await SimulatedHub.CreateConnectedAsync();
         var manager = new SensorFilterManager();
         manager.SetSensorHubManager(hub);
         var sensor = hub.SensorHub.GetAllSensors().OrderBy(s => s.DataDescriptors.Count).Last();

@@ -34,6 +34,13 @@ namespace SensorEvaluation.Tests
             return info.Task.Result;
         }
 
+        public static async Task<SensorHubManager> CreateConnectedAsync(ICommunicationPort port = null)
+        {
+            var manager = Create(port);
+            await ConnectAsync(manager);
+            return manager;
+        }
+
         /// <summary>Once values in flight have come, no more arrive.</summary>
         public static async Task AssertNoMoreArrive<T>(ConcurrentQueue<T> received)
         {

@@ -1,12 +1,10 @@
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using SensorEvaluation.Communications.ApplicationLayer;
 using SensorEvaluation.Communications.ApplicationLayer.Audio;
-using SensorEvaluation.Communications.DataLinkLayer;
 using SensorEvaluation.Communications.Simulation;
 using Xunit;
 
@@ -16,21 +14,10 @@ namespace SensorEvaluation.Tests
     {
         private readonly CommPortSimulation _sim = new CommPortSimulation();
 
-        private async Task<SensorHubManager> ConnectAsync()
-        {
-            Directory.CreateDirectory(Path.GetTempPath() + @"brirara_sensorevaluation_data\");
-            var hub = new SensorHubManager("sim", new SerialPortDataLink(this._sim));
-            var info = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            hub.SensorHubInfoReceived += (s, h) => info.TrySetResult(true);
-            Assert.True(await hub.Connect());
-            Assert.Same(info.Task, await Task.WhenAny(info.Task, Task.Delay(5000)));
-            return hub;
-        }
-
         [Fact]
         public async Task SettingsAreListedAndKeepTheValueSet()
         {
-            var hub = await ConnectAsync();
+            var hub = await SimulatedHub.CreateConnectedAsync(this._sim);
             var settings = await hub.GetAllSettings();
             Assert.Same(settings, hub.SensorHub.Settings);
             var setting = Assert.Single(settings);
@@ -43,7 +30,7 @@ namespace SensorEvaluation.Tests
         [Fact]
         public async Task WrittenRegisterReadsBack()
         {
-            var hub = await ConnectAsync();
+            var hub = await SimulatedHub.CreateConnectedAsync(this._sim);
             Assert.True(await hub.SetRegister("1", 0x20, 77));
             Assert.Equal(77, await hub.GetRegisterValue("1", 0x20));
             var register = await hub.GetRegister("1", 0x20);
@@ -55,7 +42,7 @@ namespace SensorEvaluation.Tests
         [Fact]
         public async Task GetModeGivesTheValueSet()
         {
-            var hub = await ConnectAsync();
+            var hub = await SimulatedHub.CreateConnectedAsync(this._sim);
             Assert.True(await hub.SetMode("5", "datarate", "3"));
             Assert.Equal("3", (await hub.GetMode("5", "datarate")).Value);
             await hub.Disconnect();
@@ -64,7 +51,7 @@ namespace SensorEvaluation.Tests
         [Fact]
         public async Task PressureRatesAreNumbersAndMixerValuesFollowTheMixerSet()
         {
-            var hub = await ConnectAsync();
+            var hub = await SimulatedHub.CreateConnectedAsync(this._sim);
             var modes = hub.SensorHub.GetSensor("1").Modes;
             Assert.All(new[] { "prs_mr", "temp_mr" }, md => double.Parse(modes.Single(m => m.Command == md).CurrentValue, CultureInfo.InvariantCulture));
             Assert.True(await hub.SetMode("5", "mix", (int)MicChannel.ChannelLeft + "," + (int)MicPosition.Xa2Mic1 + "," + hub.DbToMixerValue(-6)));
@@ -77,7 +64,7 @@ namespace SensorEvaluation.Tests
         [Fact]
         public async Task MalformedSetIsRefused()
         {
-            var hub = await ConnectAsync();
+            var hub = await SimulatedHub.CreateConnectedAsync(this._sim);
             Assert.False(await hub.SetSetting("period", "fast"));
             Assert.False(await hub.SetRegister("9", 0x20, 1));
             Assert.False(await hub.ApplyAll(""));
@@ -87,7 +74,7 @@ namespace SensorEvaluation.Tests
         [Fact]
         public async Task AudioBoardIsSensorFiveOnTheSecondPort()
         {
-            var hub = await ConnectAsync();
+            var hub = await SimulatedHub.CreateConnectedAsync(this._sim);
             var audio = hub.SensorHub.SensorHubPorts.Single(p => p.PortNumber == 1).Sensors.Single();
             Assert.Equal("5", audio.Id);
             Assert.Equal("Audio Board", audio.Type);
@@ -100,7 +87,7 @@ namespace SensorEvaluation.Tests
         [Fact]
         public async Task DisconnectEndsTheSimulationThread()
         {
-            var hub = await ConnectAsync();
+            var hub = await SimulatedHub.CreateConnectedAsync(this._sim);
             await hub.Disconnect();
             var thread = (Thread)typeof(CommPortSimulation)
                 .GetField("_consumerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this._sim);
