@@ -58,6 +58,7 @@ namespace SciChart.Charting.Visuals.Axes
     public class NumericAxis : IAxis
     {
         private ILabelProvider labelProvider;
+        private AutoRange autoRange;
 
         public string Id { get; set; }
 
@@ -65,7 +66,22 @@ namespace SciChart.Charting.Visuals.Axes
 
         public string AxisTitle { get; set; }
 
-        public AutoRange AutoRange { get; set; }
+        /// <summary>
+        /// Gets or sets when the visible range follows the data; set to Never, the axis keeps the range it last showed.
+        /// </summary>
+        public AutoRange AutoRange
+        {
+            get => this.autoRange;
+            set
+            {
+                if (value == AutoRange.Never)
+                {
+                    this.GetCurrentCoordinateCalculator();
+                }
+
+                this.autoRange = value;
+            }
+        }
 
         public DoubleRange VisibleRange { get; set; } = new DoubleRange();
 

@@ -4,6 +4,7 @@ namespace SciChart.Charting.Model.DataSeries
 {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.Linq;
     using System.Windows;
     using SciChart.Charting.Visuals;
@@ -37,14 +38,26 @@ namespace SciChart.Charting.Model.DataSeries
 
     /// <summary>
     /// X/Y points, kept in the order appended; with FifoCapacity set the oldest points are dropped.
+    /// A new SeriesName is announced, so a legend bound to it follows.
     /// </summary>
-    public class XyDataSeries<TX, TY> : IDataSeries, ISurfaceSeries
+    public class XyDataSeries<TX, TY> : IDataSeries, ISurfaceSeries, INotifyPropertyChanged
     {
         private readonly Queue<Point> points = new Queue<Point>();
         private int? fifoCapacity;
         private double lastX;
+        private string seriesName;
 
-        public string SeriesName { get; set; }
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public string SeriesName
+        {
+            get => this.seriesName;
+            set
+            {
+                this.seriesName = value;
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SeriesName)));
+            }
+        }
 
         /// <summary>
         /// Gets or sets whether X values may go back; when false, appending an earlier X throws.

@@ -8,6 +8,7 @@ namespace SciChart.Charting.Visuals
     using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
+    using System.Windows.Media;
     using SciChart.Charting.Model.ChartSeries;
     using SciChart.Charting.Model.DataSeries;
     using SciChart.Charting.Visuals.Annotations;
@@ -16,7 +17,7 @@ namespace SciChart.Charting.Visuals
 
     /// <summary>
     /// The chart control. The stand-in draws nothing: it holds the series, axes and annotations bound to it
-    /// and makes itself their parent surface.
+    /// and makes itself their parent surface. Its area takes mouse clicks, as the drawn chart's would.
     /// </summary>
     public class SciChartSurface : Control
     {
@@ -78,6 +79,9 @@ namespace SciChart.Charting.Visuals
             get => (AnnotationCollection)this.GetValue(AnnotationsProperty);
             set => this.SetValue(AnnotationsProperty, value);
         }
+
+        protected override void OnRender(DrawingContext drawingContext) =>
+            drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(this.RenderSize));
 
         /// <summary>
         /// The range of the values shown on the axis (X of all series, or Y of the series on that Y axis); null without data.

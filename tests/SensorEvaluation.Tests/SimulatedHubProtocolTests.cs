@@ -79,6 +79,7 @@ namespace SensorEvaluation.Tests
             Assert.Equal("5", audio.Id);
             Assert.Equal("Audio Board", audio.Type);
             Assert.StartsWith("Sound", audio.DataDescriptors.Single(d => d.Id == "s").Name);
+            Assert.DoesNotContain("left", audio.DataDescriptors.Single(d => d.Id == "s").Name); // the spectrum analyser adds the channel
             var pressure = hub.SensorHub.GetSensor("1");
             Assert.Equal(new[] { "p", "t", "a" }, pressure.DataDescriptors.Select(d => d.Id));
             await hub.Disconnect();

@@ -528,6 +528,8 @@ namespace SensorEvaluation.ViewModels
 
         public void OnEventHandler(AddedSensorFilterEvent e)
         {
+            if (null == _sensors) // audio and spectrum charts: no sensor series to filter
+                return;
             AddFilter(e.SensorId, e.PluginFilterAdaptors);
 
             // update the RelativeValue of the chartItems to the last receivedValues

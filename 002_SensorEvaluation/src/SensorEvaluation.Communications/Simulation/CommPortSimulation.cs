@@ -45,7 +45,7 @@ namespace SensorEvaluation.Communications.Simulation
                 this._fakeSensors.Add(new SensorSimulation(i.ToString(), dds[2], 900, 910));
             }
             // The audio board is sensor 5, the first sensor of the second port.
-            this._fakeSensors.Add(new SensorSimulation("5", new DataDescriptor("s", "Sound left", "d", ""), 0, 100,
+            this._fakeSensors.Add(new SensorSimulation("5", new DataDescriptor("s", "Sound", "d", ""), 0, 100,
                 new BinaryDescriptor(BitDepth.DEPTH_24BIT, 4, 1024, BinaryAlignment.LEFT_ALIGNED)));
 
             var pressureIds = Enumerable.Range(1, numberOfSensors).Select(i => i.ToString()).ToArray();
