@@ -875,7 +875,7 @@ namespace SensorEvaluation.ViewModels
         {
             get
             {
-                return new DelegateCommand(OnSpectrumAnalyzer);
+                return new DelegateCommand(OnSpectrumAnalyzer, () => IsAudioBoardConnected() || IsPressureDataPresent());
             }
         }
 
