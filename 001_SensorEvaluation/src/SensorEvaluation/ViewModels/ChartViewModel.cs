@@ -528,6 +528,7 @@ namespace SensorEvaluation.ViewModels
 
         public void OnEventHandler(AddedSensorFilterEvent e)
         {
+            if (null == _sensors) return; // audio and spectrum charts (protected constructor) hold no sensor filters
             AddFilter(e.SensorId, e.PluginFilterAdaptors);
 
             // update the RelativeValue of the chartItems to the last receivedValues

@@ -528,6 +528,7 @@ namespace SensorEvaluation.ViewModels
                         foreach (var chartI in charts)
                         {
                             var xyItem = chartI.SensorItems.FirstOrDefault(si => si.SensorId == s.Id);
+                            if (xyItem == null) continue; // the single exported chart may not show this sensor
                             var chartSeries = xyItem.ChartItem.ChartSeries;
                             rp.ColsSensor.Add(CreateColInfo(null, chartI, chartSeries.DataSeries.SeriesName, xyItem.ChartItem.ChartSeries.RenderSeries.IsVisible, xyItem.ChartItem.ChartSeries.DataSeries.XRange.AsDoubleRange()));
                         }
