@@ -141,7 +141,7 @@ namespace SensorEvaluation.ViewModels
                         break;
                     }
                 }
-                Application.Current.Dispatcher.BeginInvoke(new LogToViewDelegate(LogToView), entries);
+                Application.Current.Dispatcher.BeginInvoke(new LogToViewDelegate(LogToView), (object)entries);
 
                 // Time to finalize the existing file and create a new one
                 if (FileSizeLimitBytes < (_fileSizeOpen + _fileWrittenBytes))
