@@ -436,7 +436,7 @@ namespace SensorEvaluation.ViewModels
         {
             if (UsbEventType.USB_Removal == args.Event)
             {
-                this.IsConnected = false;
+                Application.Current.Dispatcher.Invoke(() => this.IsConnected = false);
                 //clear the Devices list
                 this.Devices.Clear();
 

@@ -111,7 +111,7 @@ namespace SensorEvaluation.ViewModels
 
         public async void OnEventHandler(SensorEnable e)
         {
-            if (e.SensorId == SensorItem.Id)
+            if (e.SensorId == SensorItem.Id && _sensorHubManager.IsConnected)
             {
                 await EnableSensorAsync();
             }
@@ -119,7 +119,7 @@ namespace SensorEvaluation.ViewModels
 
         public async void OnEventHandler(SensorDisable e)
         {
-            if (e.SensorId == SensorItem.Id)
+            if (e.SensorId == SensorItem.Id && _sensorHubManager.IsConnected)
             {
                 await DisableSensorAsync();
             }

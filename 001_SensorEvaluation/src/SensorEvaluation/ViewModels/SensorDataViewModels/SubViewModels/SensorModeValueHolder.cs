@@ -223,7 +223,8 @@ namespace SensorEvaluation.ViewModels.SensorDataViewModels.SubViewModels
 
         private bool IsWithinLimits(string value)
         {
-            if (TextBoxVisibility != Visibility.Visible)
+            // Modes without mask limits (e.g. the audio board's "value,microphone" gains) take any text.
+            if (TextBoxVisibility != Visibility.Visible || MinValue == null && MaxValue == null)
             {
                 return true;
             }
