@@ -59,7 +59,7 @@ namespace SensorEvaluation.ViewModels
                 Registers.Clear();
                 UpdateAllRegisters();
 
-                RegisterOperationsUiVisibility = true;
+                RegisterOperationsUiVisibility = value != null;
             }
         }
 
