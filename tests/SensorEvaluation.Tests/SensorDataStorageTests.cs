@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SensorEvaluation.Communications.ApplicationLayer;
+using SensorEvaluation.Models.SensorHubModels;
 using Xunit;
 
 namespace SensorEvaluation.Tests
@@ -15,6 +16,39 @@ namespace SensorEvaluation.Tests
         [Fact]
         public async Task AfterDisconnect_ReaderReadsBackTheStreamedValues()
         {
+            var (manager, sensor, streamed) = await StreamForAWhile();
+            var expected = streamed.ToList();
+            await manager.Disconnect();
+
+            var buffer = manager.GetSensorDataBuffer(int.Parse(sensor.Id) - 1);
+            for (var i = 0; i < 100 && !File.Exists(buffer.FilePath); i++)
+            {
+                await Task.Delay(50);
+            }
+            var read = ReadBack(buffer, sensor);
+
+            Assert.True(expected.Count > 3, "values streamed: " + expected.Count);
+            var first = read.IndexOf(expected[0]);
+            Assert.True(first >= 0, "first streamed value not read back");
+            Assert.Equal(expected, read.Skip(first).Take(expected.Count));
+        }
+
+        [Fact]
+        public async Task WhileStillInMemory_ReaderReadsTheLastValueToo()
+        {
+            var (manager, sensor, streamed) = await StreamForAWhile();
+            Assert.True(await manager.Stop());
+            await SimulatedHub.AssertNoMoreArrive(streamed);
+
+            var read = ReadBack(manager.GetSensorDataBuffer(int.Parse(sensor.Id) - 1), sensor);
+
+            Assert.Equal(streamed.Last(), read.Last());
+            await manager.Disconnect();
+        }
+
+        /// <summary>The pressure values of the simulated hub's value sensor, streamed for a while.</summary>
+        private static async Task<(SensorHubManager, Sensor, ConcurrentQueue<(long, double)>)> StreamForAWhile()
+        {
             // The storage names its folder by the second and appends to its files: start in a second of our own.
             var second = DateTime.Now.Second;
             while (DateTime.Now.Second == second)
@@ -23,7 +57,6 @@ namespace SensorEvaluation.Tests
             }
             var manager = SimulatedHub.Create();
             var sensor = SimulatedHub.ValueSensor(await SimulatedHub.ConnectAsync(manager));
-            var col = sensor.DataDescriptors.FindIndex(d => d.Id == "p");
             var streamed = new ConcurrentQueue<(long, double)>();
             manager.SensorDataReceived += (s, d) =>
             {
@@ -35,14 +68,13 @@ namespace SensorEvaluation.Tests
 
             Assert.True(await manager.Start());
             await Task.Delay(1500);
-            var expected = streamed.ToList();
-            await manager.Disconnect();
+            return (manager, sensor, streamed);
+        }
 
-            var buffer = manager.GetSensorDataBuffer(int.Parse(sensor.Id) - 1);
-            for (var i = 0; i < 100 && !File.Exists(buffer.FilePath); i++)
-            {
-                await Task.Delay(50);
-            }
+        /// <summary>The (timestamp, value) pairs of the pressure column, read as the export reads them.</summary>
+        private static List<(long, double)> ReadBack(SensorDataStorage.SensorDataBuffer buffer, Sensor sensor)
+        {
+            var col = sensor.DataDescriptors.FindIndex(d => d.Id == "p");
             var reader = new SensorDataStorage.SensorDataReader(buffer);
             Assert.True(reader.StartReading());
             var timeStamps = new long[2 * sensor.DataDescriptors.Count];
@@ -55,11 +87,7 @@ namespace SensorEvaluation.Tests
                     read.Add((timeStamps[2 * col + 1], values[col]));
                 }
             }
-
-            Assert.True(expected.Count > 3, "values streamed: " + expected.Count);
-            var first = read.IndexOf(expected[0]);
-            Assert.True(first >= 0, "first streamed value not read back");
-            Assert.Equal(expected, read.Skip(first).Take(expected.Count));
+            return read;
         }
     }
 }

@@ -460,7 +460,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                     _fpos = fstream.Position;
                 }
 
-                if (total > _rdBuffer.RowSize)
+                if (total >= _rdBuffer.RowSize)
                 {
                     _rdBuffer.MaxRowInx = total / _rdBuffer.RowSize;
                 }
@@ -469,7 +469,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
             public bool IsComplete()
             {
-                return (-1 == _fpos && 0 >= _rdBuffer.MaxRowInx && _rdRowInx >= DataBuf.MaxRowInx);
+                return (-1 == _fpos && 0 >= _rdBuffer.MaxRowInx && _rdRowInx > DataBuf.MaxRowInx);
             }
 
             public bool ReadRow(long[] timeStamps, double[] values)
@@ -511,7 +511,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
             private bool GetRow(long[] timeStamps, double[] values, int rinx, DataBuffer buf)
             {
-                if (rinx >= buf.MaxRowInx) return false;
+                // The read buffer counts its rows, the data buffer holds the index of its last row.
+                if (rinx >= buf.MaxRowInx + (buf == DataBuf ? 1 : 0)) return false;
 
                 for (int col = 0; col < buf.RowInx.Length; col++)
                 {
