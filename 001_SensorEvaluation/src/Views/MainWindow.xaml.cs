@@ -13,8 +13,6 @@ namespace SensorEvaluation.Views
     /// </summary>
     public partial class MainWindow
     {
-        private readonly OutputLogViewModel outputLog;
-
         public MainWindow()
         {
             this.InitializeComponent();
@@ -32,7 +30,8 @@ namespace SensorEvaluation.Views
 
             this.DockManager.AnchorablesSource = panes;
 
-            this.outputLog = new OutputLogViewModel();
+            // the log view model lives on as a subscriber of the event aggregator
+            new OutputLogViewModel();
             EventAggregator.EventAggregator.Instance.PublishEvent(new OutputLogInitEvent { OutputLogObj = this.OutputLog });
         }
 
