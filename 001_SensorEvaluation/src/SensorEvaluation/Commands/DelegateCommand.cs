@@ -4,32 +4,18 @@ namespace SensorEvaluation.Commands
     using System.Windows.Input;
 
     /// <summary>
-    /// A command that runs an action; CanExecute is asked again whenever WPF re-queries commands.
+    /// A command that runs an action, ignoring the command parameter.
     /// </summary>
-    public class DelegateCommand : ICommand
+    public class DelegateCommand : DelegateCommand<object>
     {
-        private readonly Action _execute;
-        private readonly Func<bool> _canExecute;
-
         public DelegateCommand(Action execute, Func<bool> canExecute = null)
+            : base(parameter => execute(), canExecute == null ? (Func<object, bool>)null : parameter => canExecute())
         {
-            this._execute = execute;
-            this._canExecute = canExecute;
         }
-
-        public event EventHandler CanExecuteChanged
-        {
-            add { CommandManager.RequerySuggested += value; }
-            remove { CommandManager.RequerySuggested -= value; }
-        }
-
-        public bool CanExecute(object parameter) => this._canExecute == null || this._canExecute();
-
-        public void Execute(object parameter) => this._execute();
     }
 
     /// <summary>
-    /// A command that runs an action on its command parameter.
+    /// A command that runs an action on its command parameter; CanExecute is asked again whenever WPF re-queries commands.
     /// </summary>
     /// <typeparam name="T">The type of the command parameter.</typeparam>
     public class DelegateCommand<T> : ICommand
