@@ -10,6 +10,11 @@ namespace SensorEvaluation
     public partial class App
     {
         /// <summary>
+        /// Lists every COM port as a device, not only the sensor hub's.
+        /// </summary>
+        public static bool listAllCOMDevices;
+
+        /// <summary>
         /// The device list entry of the simulated sensor hub.
         /// </summary>
         public const string SimulatedHubDevice = "Simulated sensor hub";
