@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Security.Principal;
 
 namespace SensorEvaluation.Drivers
@@ -22,7 +21,7 @@ namespace SensorEvaluation.Drivers
         /// <param name="silent">true: run without asking; false: ask Windows for administrator rights first.</param>
         public DriverInstallationStatus InitiateDriverInstallation(bool silent)
         {
-            var infFiles = Directory.Exists(DriverFolder) ? Directory.GetFiles(DriverFolder, "*.inf") : new string[0];
+            var infFiles = DriverFiles("*.inf");
             if (infFiles.Length == 0)
             {
                 return DriverInstallationStatus.DriverInstallFailed;
@@ -66,8 +65,8 @@ namespace SensorEvaluation.Drivers
         /// </summary>
         public bool ExtractDriverFilesTo(string path)
         {
-            var files = Directory.Exists(DriverFolder) ? Directory.GetFiles(DriverFolder) : new string[0];
-            if (!files.Any())
+            var files = DriverFiles("*");
+            if (files.Length == 0)
             {
                 return false;
             }
@@ -78,6 +77,12 @@ namespace SensorEvaluation.Drivers
             }
             return true;
         }
+
+        /// <summary>
+        /// The files of the driver folder that match the pattern, none without the folder.
+        /// </summary>
+        private static string[] DriverFiles(string pattern) =>
+            Directory.Exists(DriverFolder) ? Directory.GetFiles(DriverFolder, pattern) : new string[0];
 
         public static bool CheckAdminRights()
         {
