@@ -146,7 +146,7 @@ namespace SensorEvaluation.Communications.Simulation
             }
             else if (message.StartsWith("mode"))
             {
-                reply = JsonConvert.SerializeObject(this.AllModes[int.Parse(Fields(message)["id"])]);
+                reply = JsonConvert.SerializeObject(this.AllModes[int.Parse(Field(message, "id"))]);
             }
             else if (message.Equals("start"))
             {
@@ -261,11 +261,10 @@ namespace SensorEvaluation.Communications.Simulation
             }
             else if (message.StartsWith("set_setting"))
             {
-                var fields = Fields(message);
-                var setting = this._settings.Find(s => fields.TryGetValue("setting", out var cmd) && s.Command.Equals(cmd));
+                var command = Field(message, "setting");
+                var setting = this._settings.Find(s => s.Command.Equals(command));
                 reply = "nack";
-                if (setting != null && fields.TryGetValue("val", out var val)
-                    && double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+                if (setting != null && double.TryParse(Field(message, "val"), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                 {
                     setting.Value = value;
                     reply = "ack";
@@ -273,10 +272,9 @@ namespace SensorEvaluation.Communications.Simulation
             }
             else if (message.StartsWith("get ") || message.StartsWith("set "))
             {
-                var fields = Fields(message);
+                var sid = Field(message, "sid");
                 reply = "nack";
-                if (fields.TryGetValue("sid", out var sid) && this._fakeSensors.Exists(s => s.Id.Equals(sid))
-                    && fields.TryGetValue("addr", out var a) && int.TryParse(a, out var addr))
+                if (this._fakeSensors.Exists(s => s.Id.Equals(sid)) && int.TryParse(Field(message, "addr"), out var addr))
                 {
                     var key = sid + ";" + addr;
                     if (message.StartsWith("get "))
@@ -284,7 +282,7 @@ namespace SensorEvaluation.Communications.Simulation
                         this._registerValues.TryGetValue(key, out var regValue);
                         reply = $"{{\"addr\":{addr},\"val\":{regValue}}}";
                     }
-                    else if (fields.TryGetValue("value", out var v) && int.TryParse(v, out var regValue))
+                    else if (int.TryParse(Field(message, "value"), out var regValue))
                     {
                         this._registerValues[key] = regValue;
                         reply = "ack";
@@ -293,14 +291,16 @@ namespace SensorEvaluation.Communications.Simulation
             }
             else if (message.StartsWith("get_mode"))
             {
-                var fields = Fields(message);
-                var sensor = this._fakeSensors.Find(s => fields.TryGetValue("sid", out var sid) && s.Id.Equals(sid));
-                var mode = sensor?.Modes.FirstOrDefault(m => fields.TryGetValue("md", out var md) && m.Command.Equals(md));
+                var sid = Field(message, "sid");
+                var md = Field(message, "md");
+                var sensor = this._fakeSensors.Find(s => s.Id.Equals(sid));
+                var mode = sensor?.Modes.FirstOrDefault(m => m.Command.Equals(md));
                 reply = mode == null ? "nack" : $"{{\"sid\":\"{sensor.Id}\",\"md\":\"{mode.Command}\",\"val\":\"{mode.CurrentValue}\"}}";
             }
             else if (message.StartsWith("apply_all"))
             {
-                reply = Fields(message).TryGetValue("sid", out var sid) && this._fakeSensors.Exists(s => s.Id.Equals(sid)) ? "ack" : "nack";
+                var sid = Field(message, "sid");
+                reply = this._fakeSensors.Exists(s => s.Id.Equals(sid)) ? "ack" : "nack";
             }
             return reply;
         }
@@ -345,17 +345,15 @@ namespace SensorEvaluation.Communications.Simulation
 
         private string SensorIds => string.Join(",", this._fakeSensors.Select(s => "\"" + s.Id + "\"").Distinct());
 
-        private static Dictionary<string, string> Fields(string message)
+        /// <summary>
+        /// The value of the message's field "name=value" (the last one of that name), null when it has none.
+        /// </summary>
+        private static string Field(string message, string name)
         {
-            var fields = new Dictionary<string, string>();
             var msgWords = message.Split(' ');
-            foreach (var pair in msgWords.Length < 2 ? new string[0] : msgWords[1].Split(';'))
-            {
-                var tmp = pair.Split('=');
-                if (tmp.Length == 2)
-                    fields[tmp[0]] = tmp[1];
-            }
-            return fields;
+            return (msgWords.Length < 2 ? new string[0] : msgWords[1].Split(';'))
+                .Select(pair => pair.Split('='))
+                .LastOrDefault(tmp => tmp.Length == 2 && tmp[0].Equals(name))?[1];
         }
 
         public event ReceivedEventHandler AsciiDataReceived;
