@@ -25,13 +25,7 @@ namespace InTheHand.Net
     {
         public BluetoothEndPoint(BluetoothAddress address, Guid service)
         {
-            Address = address;
-            Service = service;
         }
-
-        public BluetoothAddress Address { get; }
-
-        public Guid Service { get; }
     }
 }
 
@@ -54,9 +48,12 @@ namespace InTheHand.Net.Sockets
 
     public class BluetoothClient : IDisposable
     {
-        public Socket Client { get; private set; }
+        /// <summary>
+        /// No socket: no connection is ever made.
+        /// </summary>
+        public Socket Client => null;
 
-        public bool Connected => Client != null && Client.Connected;
+        public bool Connected => false;
 
         public void Connect(BluetoothEndPoint endPoint)
         {
@@ -68,8 +65,6 @@ namespace InTheHand.Net.Sockets
 
         public void Dispose()
         {
-            Client?.Dispose();
-            Client = null;
         }
     }
 }
