@@ -187,6 +187,7 @@ namespace SensorEvaluation.ViewModels
                 s =>
                 {
                     s.ValueKnown = notUpdate;
+                    s.NotUpdate = notUpdate;
                     s.FinalValue = value;
                     Thread.Sleep(5);
                 });
@@ -201,17 +202,17 @@ namespace SensorEvaluation.ViewModels
                     switch (pos)
                     {
                         case 1:
-                            return MicPosition.Xa1Mic1;
-                        default:
                             return MicPosition.Xa1Mic2;
+                        default:
+                            return MicPosition.Xa1Mic1;
                     }
                 default:
                     switch (pos)
                     {
                         case 1:
-                            return MicPosition.Xa2Mic1;
-                        default:
                             return MicPosition.Xa2Mic2;
+                        default:
+                            return MicPosition.Xa2Mic1;
                     }
             }
         }

@@ -56,8 +56,8 @@ namespace SensorEvaluation.Communications.Simulation
             // mixer, left mixer, analog and digital gains of the 4 microphones (stereo on the first board).
             this.AddMode("Digital Gain", "dgain", "", "40,0", new string[0], "5");
             this.AddMode("Analog Gain", "again", "", "0,0", new string[0], "5");
-            this.AddMode("Mixer", "mix", "", "1,1,1048576", new string[0], "5");
-            this.AddMode("Mixer Values", "mixval", "", "1048576,0,0,0,0,1048576,0,0,0,0,0,0,40,40,40,40", new string[0], "5");
+            this.AddMode("Mixer", "mix", "", "1,0,1048576", new string[0], "5");
+            this.AddMode("Mixer Values", "mixval", "", "0,1048576,0,0,1048576,0,0,0,0,0,0,0,40,40,40,40", new string[0], "5");
 
             foreach (var s in this._fakeSensors)
             {
