@@ -374,7 +374,7 @@ namespace SensorEvaluation.Communications.Simulation
         public void Open()
         {
             IsOpen = true;
-            this._consumerThread = new Thread(ConsumerTarget);
+            this._consumerThread = new Thread(ConsumerTarget) { IsBackground = true };
             this._consumerThread.Start();
         }
 
