@@ -46,6 +46,36 @@ namespace SensorEvaluation.Tests
             await manager.Disconnect();
         }
 
+        [Fact]
+        public async Task AcrossBufferSwitches_ReaderReadsBackEveryValue()
+        {
+            var sensor = new Sensor { Id = "1" };
+            sensor.DataDescriptors.AddRange(new[] { "p", "t", "a" }.Select(id => new DataDescriptor(id, id, "float", "")));
+            var port = new SensorHubPort("Port 1", 0);
+            port.Sensors.Add(sensor);
+            var folder = Path.Combine(Path.GetTempPath(), "storage_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar);
+            Directory.CreateDirectory(folder);
+            var storage = new SensorDataStorage(folder);
+            Assert.True(storage.Restart(new List<SensorHubPort> { port }));
+
+            // 853 rows fill a buffer of three columns: 2000 rows switch buffers twice.
+            for (var row = 0; row < 2000; row++)
+            {
+                foreach (var dd in sensor.DataDescriptors)
+                {
+                    storage.AddSensorData(new SensorData<double>("1", dd.Id, row + dd.Id[0] / 1000.0, 10 * row, 0), 10 * row);
+                }
+                if (row % 100 == 0) await Task.Delay(10); // the stored buffer is written in the background
+            }
+
+            await Task.Delay(200);
+            foreach (var dd in sensor.DataDescriptors)
+            {
+                var added = Enumerable.Range(0, 2000).Select(row => (10L * row, row + dd.Id[0] / 1000.0));
+                Assert.Equal(added, ReadBack(storage.GetSensorDataBuffer(0), sensor, dd.Id));
+            }
+        }
+
         /// <summary>The pressure values of the simulated hub's value sensor, streamed for a while.</summary>
         private static async Task<(SensorHubManager, Sensor, ConcurrentQueue<(long, double)>)> StreamForAWhile()
         {
@@ -71,10 +101,10 @@ namespace SensorEvaluation.Tests
             return (manager, sensor, streamed);
         }
 
-        /// <summary>The (timestamp, value) pairs of the pressure column, read as the export reads them.</summary>
-        private static List<(long, double)> ReadBack(SensorDataStorage.SensorDataBuffer buffer, Sensor sensor)
+        /// <summary>The (timestamp, value) pairs of a data type's column (pressure by default), read as the export reads them.</summary>
+        private static List<(long, double)> ReadBack(SensorDataStorage.SensorDataBuffer buffer, Sensor sensor, string dataId = "p")
         {
-            var col = sensor.DataDescriptors.FindIndex(d => d.Id == "p");
+            var col = sensor.DataDescriptors.FindIndex(d => d.Id == dataId);
             var reader = new SensorDataStorage.SensorDataReader(buffer);
             Assert.True(reader.StartReading());
             var timeStamps = new long[2 * sensor.DataDescriptors.Count];

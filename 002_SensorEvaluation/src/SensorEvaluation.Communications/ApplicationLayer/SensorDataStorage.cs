@@ -292,10 +292,9 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
                 if (_activeBuf.IsFull() && !res)
                 {
-                    _activeBufFull++;
-
-                    // Put the data to the other buffer if active buffer is full
+                    // Put the data to the other buffer if active buffer is full; it holds stored rows until its first value
                     DataBuffer tmp = _activeBuf == _buffer0 ? _buffer1 : _buffer0;
+                    if (0 == _activeBufFull++) tmp.Reset();
                     baseInx = tmp.MaxRowInx;
                     res = tmp.AddSensorData(sensorData, utcTimeStamp);
                     _rowCount += tmp.MaxRowInx - baseInx;
@@ -319,8 +318,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 DataBuffer toStore = _activeBuf;
 
                 _activeBuf = _buffer0 == _activeBuf ? _buffer1 : _buffer0;
+                if (0 == _activeBufFull) _activeBuf.Reset();
                 _activeBufFull = 0;
-                _activeBuf.Reset();
 
                 if (null != toStore) Task.Factory.StartNew(() => toStore.StoreToFile(FilePath, Fmutex));
             }
