@@ -34,6 +34,7 @@ namespace SensorEvaluation.ViewModels
             public IFilter       SensorFilter;
             public bool          IsVisible;
             public DoubleRange   TimestampRange;
+            public int           DataColumn; // the column of its data type in a stored row
         }
 
         public class PlotInfo
@@ -195,12 +196,13 @@ namespace SensorEvaluation.ViewModels
                                     tx = "0";
                                     ty = "0";
 
+                                    rawDataInx = subPlot.DataColumn;
                                     bool withinTimeRange = (exportAll || subPlot.IsVisible) && subPlot.TimestampRange.IsValueWithinRange((double)(rawX[rawDataInx * 2 + 1] / 10));
 
                                     if ((eof == false) && (rawX[rawDataInx * 2] != -1) && withinTimeRange)
                                     {
                                         bool passThrough = true;
-                                        double filteredValue = rawY[i];
+                                        double filteredValue = rawY[rawDataInx];
 
                                         if (subPlot.SensorFilter != null)
                                         {
@@ -383,13 +385,14 @@ namespace SensorEvaluation.ViewModels
                             for (int i = 0; i < plot.ColsSensor.Count; i++)
                             {
                                 ColInfo subPlot = plot.ColsSensor[i];
+                                rawDataInx = subPlot.DataColumn;
                                 bool withinTimeRange = (exportAll || subPlot.IsVisible) && subPlot.TimestampRange.IsValueWithinRange((double)(rawX[rawDataInx * 2 + 1] / 10));
 
                                 if ((eof == false) && (rawX[rawDataInx * 2] != -1) && withinTimeRange)
                                 {
                                     bool passThrough = true;
                                     ulong tstamp = (ulong)rawX[2 * rawDataInx];
-                                    double filteredValue = rawY[i];
+                                    double filteredValue = rawY[rawDataInx];
                                     if (subPlot.SensorFilter != null)
                                     {
                                         passThrough = subPlot.SensorFilter.Apply(ref filteredValue, tstamp);

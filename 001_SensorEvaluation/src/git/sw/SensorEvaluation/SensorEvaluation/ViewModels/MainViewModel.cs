@@ -485,7 +485,8 @@ namespace SensorEvaluation.ViewModels
                                                       ChartViewModel chartModel, 
                                                       string seriesName,
                                                       bool isVisible,
-                                                      DoubleRange timestampRange)
+                                                      DoubleRange timestampRange,
+                                                      int dataColumn)
         {
             return new ExportViewModel.ColInfo
             {
@@ -493,7 +494,8 @@ namespace SensorEvaluation.ViewModels
                 YName = chartModel.YAxis.AxisTitle + "-" + seriesName,
                 SensorFilter = sfilter?.createNewInstance(),
                 IsVisible = isVisible,
-                TimestampRange = timestampRange
+                TimestampRange = timestampRange,
+                DataColumn = dataColumn
             };
         }
 
@@ -530,7 +532,8 @@ namespace SensorEvaluation.ViewModels
                             var xyItem = chartI.SensorItems.FirstOrDefault(si => si.SensorId == s.Id);
                             if (xyItem == null) continue; // the single exported chart may not show this sensor
                             var chartSeries = xyItem.ChartItem.ChartSeries;
-                            rp.ColsSensor.Add(CreateColInfo(null, chartI, chartSeries.DataSeries.SeriesName, xyItem.ChartItem.ChartSeries.RenderSeries.IsVisible, xyItem.ChartItem.ChartSeries.DataSeries.XRange.AsDoubleRange()));
+                            rp.ColsSensor.Add(CreateColInfo(null, chartI, chartSeries.DataSeries.SeriesName, xyItem.ChartItem.ChartSeries.RenderSeries.IsVisible, xyItem.ChartItem.ChartSeries.DataSeries.XRange.AsDoubleRange(),
+                                s.DataDescriptors.FindIndex(dd => dd.Name == chartI.Title))); // a chart's title is its data type's name
                         }
 
                         if (rp.ColsSensor.Count > 0)
