@@ -1,4 +1,5 @@
 using SensorEvaluation.Models;
+using SensorEvaluation.Models.SensorHubModels;
 using Xunit;
 
 namespace SensorEvaluation.Tests
@@ -14,6 +15,17 @@ namespace SensorEvaluation.Tests
 
             Assert.Equal(start, group.Start);
             Assert.Equal(lenght, group.Lenght);
+        }
+
+        [Fact]
+        public void Sensor_KeepsTheValuesAddedPerDataId()
+        {
+            var sensor = new Sensor();
+            sensor.AddValue("t", 21.5, 1);
+            sensor.AddValue("t", 19.0, 2);
+
+            Assert.Equal(new[] { 21.5, 19.0 }, sensor.GetValueList("t"));
+            Assert.Equal(19.0, sensor.GetMin("t"));
         }
     }
 }

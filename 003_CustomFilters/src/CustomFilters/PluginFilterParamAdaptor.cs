@@ -32,7 +32,9 @@ namespace SensorEvaluation.Filters
 			MethodInfo[] methodInfo = paramCandidate.GetType().GetMethods();
 			foreach (MethodInfo method in ifMethodInfo)
 			{
-				if (false == adaptor.setMethod(ReflectionUtils.findMethod(method, methodInfo)))
+				// RepresentingScale is optional: without it the scale is 1.0
+				if (false == adaptor.setMethod(ReflectionUtils.findMethod(method, methodInfo)) &&
+					"RepresentingScale" != method.Name)
 				{
 					return null;
 				}

@@ -76,7 +76,7 @@ namespace SensorEvaluation.Filters.reflection
 				return true;
 			}
 			if (false == expected.IsClass && false == expected.IsInterface ||
-				false == candidate.IsClass && false == expected.IsInterface)
+				false == candidate.IsClass && false == candidate.IsInterface)
 			{
 				return false;
 			}

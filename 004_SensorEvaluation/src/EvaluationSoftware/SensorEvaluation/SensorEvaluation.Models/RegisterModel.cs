@@ -5,6 +5,7 @@ namespace SensorEvaluation.Models
 {
     public class Register
     {
+        private static readonly Random RandomValues = new Random();
         public Register()
         {
             Name = "";
@@ -15,7 +16,7 @@ namespace SensorEvaluation.Models
         {
             if (random >= 0)
             {
-                Value = new Random().Next(0, 254);
+                Value = RandomValues.Next(0, 254);
                 Name = "Random" + Value;
                 Address = random;
             }

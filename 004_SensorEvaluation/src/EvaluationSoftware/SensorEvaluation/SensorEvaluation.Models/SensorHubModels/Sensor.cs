@@ -113,6 +113,12 @@ namespace SensorEvaluation.Models.SensorHubModels
         {
             double min;
             double max;
+            List<double> values;
+            if (!sensorValues.TryGetValue(key, out values))
+            {
+                sensorValues.Add(key, values = new List<double>());
+            }
+            values.Add(value);
             if (_mins.TryGetValue(key, out min))
             {
                 if (min > value)
