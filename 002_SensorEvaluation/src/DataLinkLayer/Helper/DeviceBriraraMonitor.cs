@@ -60,12 +60,18 @@ namespace SensorEvaluation.Communications.Helper
                             RegistryKey param = subsubRegistry?.OpenSubKey("Device Parameters");
                             if (param?.GetValue("PortName") != null && subsubRegistry.GetValue("FriendlyName") != null)
                             {
-                                comPortNames.Add(param.GetValue("PortName").ToString(), subsubRegistry.GetValue("FriendlyName").ToString());
+                                // two device instances can record the same port name: one entry per port
+                                comPortNames[param.GetValue("PortName").ToString()] = subsubRegistry.GetValue("FriendlyName").ToString();
                             }
+                            param?.Dispose();
+                            subsubRegistry?.Dispose();
                         }
+                        _subRegistry?.Dispose();
                     }
                 }
+                subRegistry?.Dispose();
             }
+            rootRegistry?.Dispose();
             return comPortNames;
         }
 
@@ -73,8 +79,8 @@ namespace SensorEvaluation.Communications.Helper
         {
             _listOfBriraraDevicePorts?.Clear();
 
-            if ((_listOfBriraraDevicePorts = PolulateComPorts()).Count == 0) return;
             _listOfConnectedDevices.Clear();
+            if ((_listOfBriraraDevicePorts = PolulateComPorts()).Count == 0) return;
 
             var serialComs = SerialPort.GetPortNames();
             foreach (var connectedComport in serialComs)
@@ -98,10 +104,11 @@ namespace SensorEvaluation.Communications.Helper
             if (string.IsNullOrEmpty(_ifxvid)) return BRIRARA_Dev_Install_Enum.BRIRARA_INSTALL_NOT_APPLICABLE;
 
             var mos = new ManagementObjectSearcher(new SelectQuery("SELECT * FROM Win32_PnPEntity WHERE Not ConfigManagerErrorCode = 0"));
+            ManagementObjectCollection moc = null;
 
             try
             {
-                foreach (ManagementObject mo in mos.Get())
+                foreach (ManagementObject mo in moc = mos.Get())
                 {
                     try
                     {
@@ -118,6 +125,11 @@ namespace SensorEvaluation.Communications.Helper
             catch (Exception ex)
             {
                 Common.Logger.info("Error in IsDriverInstallationRequired: " + ex.Message);
+            }
+            finally
+            {
+                moc?.Dispose();
+                mos.Dispose();
             }
             return BRIRARA_Dev_Install_Enum.BRIRARA_INSTALL_DEV_NOT_FOUND;
         }
