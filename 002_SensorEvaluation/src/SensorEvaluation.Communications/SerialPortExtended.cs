@@ -62,51 +62,59 @@ namespace SensorEvaluation.Communications
 
         private void ReaderThread()
         {          
-            while (IsOpen)
+            try
             {
-                while (this._sp.BytesToRead > 1)
+                while (IsOpen)
                 {
-                    int readByte;
-                    lock (this._lockObject)
+                    while (this._sp.BytesToRead > 1)
                     {
-                        readByte = this._sp.ReadByte();
-                    }
+                        int readByte;
+                        lock (this._lockObject)
+                        {
+                            readByte = this._sp.ReadByte();
+                        }
 
-                    if (readByte == BINARY_PACKAGE_START_BYTE)
-                    {
-                        var package = new byte[BINARY_PACKAGE_SIZE];
-                        var bytesRead = 0;
-                        while (bytesRead < BINARY_PACKAGE_SIZE)
+                        if (readByte == BINARY_PACKAGE_START_BYTE)
+                        {
+                            var package = new byte[BINARY_PACKAGE_SIZE];
+                            var bytesRead = 0;
+                            while (bytesRead < BINARY_PACKAGE_SIZE)
+                            {
+                                lock (this._lockObject)
+                                {
+                                    bytesRead += this._sp.Read(package, bytesRead, BINARY_PACKAGE_SIZE - bytesRead);
+                                }
+                                if (bytesRead < BINARY_PACKAGE_SIZE)
+                                {
+                                    Thread.Sleep(1);
+                                }
+                            }
+                            this._binaryQueue.Enqueue(package);
+                        }
+                        else if (readByte == ASCII_PACKAGE_START_BYTE)
                         {
                             lock (this._lockObject)
                             {
-                                bytesRead += this._sp.Read(package, bytesRead, BINARY_PACKAGE_SIZE - bytesRead);
-                            }
-                            if (bytesRead < BINARY_PACKAGE_SIZE)
-                            {
-                                Thread.Sleep(1);
+                                try
+                                {
+                                    var line = this._sp.ReadLine();
+                                    this._asciiQueue.Enqueue(line);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Logger.err("Error in serial port communication: " + ex.Message);
+                                }                       
                             }
                         }
-                        this._binaryQueue.Enqueue(package);
                     }
-                    else if (readByte == ASCII_PACKAGE_START_BYTE)
-                    {
-                        lock (this._lockObject)
-                        {
-                            try
-                            {
-                                var line = this._sp.ReadLine();
-                                this._asciiQueue.Enqueue(line);
-                            }
-                            catch (Exception ex)
-                            {
-                                Logger.err("Error in serial port communication: " + ex.Message);
-                            }                       
-                        }
-                    }
-                }
 
-                Thread.Sleep(5);
+                    Thread.Sleep(5);
+                }
+            }
+            catch (Exception ex) when (!(ex is ThreadAbortException))
+            {
+                // an unplugged port or a read that times out ends the reader, not the program (Close's abort is no error)
+                Logger.err("Error in serial port communication: " + ex.Message);
             }
         }
 
