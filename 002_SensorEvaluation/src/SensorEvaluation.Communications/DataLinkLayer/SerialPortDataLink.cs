@@ -54,6 +54,8 @@ namespace SensorEvaluation.Communications.DataLinkLayer
             catch (Exception ex)
             {
                 Logger.err($"Failed to handle received ascii data via SerialPort. Issue: '{ex.Message}'.");
+                // a line longer than the buffer is dropped; the next line starts at the buffer's start
+                _unsecuredBytePos = 0;
             }
         }
 
