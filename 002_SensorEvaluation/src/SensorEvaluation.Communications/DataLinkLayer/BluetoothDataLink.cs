@@ -78,8 +78,8 @@ namespace SensorEvaluation.Communications.DataLinkLayer
 
         public static async Task<BluetoothDeviceInfo[]> DiscoverAsync()
         {
-            var cli = new BluetoothClient();
-            return await Task.Run(() => cli.DiscoverDevicesInRange());
+            using (var cli = new BluetoothClient())
+                return await Task.Run(() => cli.DiscoverDevicesInRange());
         }
 
         public void Connect()
@@ -157,8 +157,8 @@ namespace SensorEvaluation.Communications.DataLinkLayer
                             if (PacketReceived != null)
                             {
                                 PacketReceived(this, new Packet(_receivedPackets.Count, _receivedPackets.ToArray()));
-                                _receivedPackets.Clear();
                             }
+                            _receivedPackets.Clear();
 
                             continue;
                         }
@@ -192,10 +192,10 @@ namespace SensorEvaluation.Communications.DataLinkLayer
             {
                 try
                 {
-                    // Check for already established connection.
+                    // Check for already established connection, or one the remote side dropped (its reader was started).
                     if (_client == null)
                         return;
-                    if (!IsConnected())
+                    if (!IsConnected() && _readerThread == null)
                         return;
 
                     // Disconnect, but don't kit the device!
@@ -246,6 +246,7 @@ namespace SensorEvaluation.Communications.DataLinkLayer
             catch (NullReferenceException ex)
             {
                 Logger.err($"NULL pointer in Bluetooth transmiting. Issue: '{ex.Message}'.");
+                throw;
             }
         }
 
