@@ -18,10 +18,12 @@ namespace SensorEvaluation.Communications.Helper
 
         public event ComportChangedDelegate PortsChanged;
 
-        private readonly List<string> _availableComports = new List<string>();
+        private List<string> _availableComports = new List<string>();
         private bool _isStarted = false;
-        private static ManagementEventWatcher _arrival;
-        private static ManagementEventWatcher _removal;
+        private ManagementEventWatcher _arrival;
+        private ManagementEventWatcher _removal;
+        private EventArrivedEventHandler _arrHandler;
+        private EventArrivedEventHandler _remHandler;
 
         public SerialPortMonitor()
         {
@@ -45,17 +47,8 @@ namespace SensorEvaluation.Communications.Helper
         {
             if (!_isStarted) return;
 
-            EventArrivedEventHandler arrHandler = (o, args) =>
-            {
-                RaisePortsChangedIfNecessary(UsbEventType.USB_Insertion, args);
-            };
-            EventArrivedEventHandler remHandler = (o, args) =>
-            {
-                RaisePortsChangedIfNecessary(UsbEventType.USB_Removal, args);
-            };
-
-            _arrival.EventArrived -= arrHandler;
-            _removal.EventArrived -= remHandler;
+            _arrival.EventArrived -= _arrHandler;
+            _removal.EventArrived -= _remHandler;
             _arrival.Stop();
             _removal.Stop();
             _isStarted = false;
@@ -77,13 +70,13 @@ namespace SensorEvaluation.Communications.Helper
 
                 _arrival = new ManagementEventWatcher(deviceArrivalQuery);
                 _removal = new ManagementEventWatcher(deviceRemovalQuery);
-                _arrival.EventArrived +=
+                _arrival.EventArrived += _arrHandler =
                 new EventArrivedEventHandler((sender, args) =>
                 {
                     RaisePortsChangedIfNecessary(UsbEventType.USB_Insertion, args);
                 });
 
-                _removal.EventArrived += new EventArrivedEventHandler((sender, args) =>
+                _removal.EventArrived += _remHandler = new EventArrivedEventHandler((sender, args) =>
                 {
                     RaisePortsChangedIfNecessary(UsbEventType.USB_Removal, args);
                 });
@@ -100,13 +93,14 @@ namespace SensorEvaluation.Communications.Helper
 
         public async Task<List<string>> GetAvailableSerialPortsAsync(bool listAllComPorts)
         {
-            _availableComports.Clear();
+            // each call fills its own list: overlapping calls and readers of an earlier list see no partial list
+            var availableComports = new List<string>();
             await
                 Task.Factory.StartNew(()=> 
                 {
                     if (listAllComPorts)
                     {
-                        _availableComports.AddRange(System.IO.Ports.SerialPort.GetPortNames());
+                        availableComports.AddRange(System.IO.Ports.SerialPort.GetPortNames());
                         return;
                     }
 
@@ -114,11 +108,11 @@ namespace SensorEvaluation.Communications.Helper
                     comport.Update();
                     foreach (var port in comport.GetConnectedDevices())
                     {
-                        _availableComports.Add(port);
+                        availableComports.Add(port);
                     }
                 });
 
-            return _availableComports;
+            return _availableComports = availableComports;
         }
 
         static async Task<ManagementObjectCollection> GetAllSerialPortDevices()
