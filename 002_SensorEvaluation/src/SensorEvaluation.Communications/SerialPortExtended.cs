@@ -38,7 +38,12 @@ namespace SensorEvaluation.Communications
                 ReadTimeout = 1
             };
 
-            this._readerThread = new Thread(this.ReaderThread)
+            // an unplugged port or a read that times out ends the reader, not the program (Close's abort is no error)
+            this._readerThread = new Thread(() =>
+            {
+                try { this.ReaderThread(); }
+                catch (Exception ex) when (!(ex is ThreadAbortException)) { Logger.err("Error in serial port communication: " + ex.Message); }
+            })
             {
                 IsBackground = true,
                 Priority = ThreadPriority.Highest
@@ -62,59 +67,51 @@ namespace SensorEvaluation.Communications
 
         private void ReaderThread()
         {          
-            try
+            while (IsOpen)
             {
-                while (IsOpen)
+                while (this._sp.BytesToRead > 1)
                 {
-                    while (this._sp.BytesToRead > 1)
+                    int readByte;
+                    lock (this._lockObject)
                     {
-                        int readByte;
-                        lock (this._lockObject)
-                        {
-                            readByte = this._sp.ReadByte();
-                        }
+                        readByte = this._sp.ReadByte();
+                    }
 
-                        if (readByte == BINARY_PACKAGE_START_BYTE)
-                        {
-                            var package = new byte[BINARY_PACKAGE_SIZE];
-                            var bytesRead = 0;
-                            while (bytesRead < BINARY_PACKAGE_SIZE)
-                            {
-                                lock (this._lockObject)
-                                {
-                                    bytesRead += this._sp.Read(package, bytesRead, BINARY_PACKAGE_SIZE - bytesRead);
-                                }
-                                if (bytesRead < BINARY_PACKAGE_SIZE)
-                                {
-                                    Thread.Sleep(1);
-                                }
-                            }
-                            this._binaryQueue.Enqueue(package);
-                        }
-                        else if (readByte == ASCII_PACKAGE_START_BYTE)
+                    if (readByte == BINARY_PACKAGE_START_BYTE)
+                    {
+                        var package = new byte[BINARY_PACKAGE_SIZE];
+                        var bytesRead = 0;
+                        while (bytesRead < BINARY_PACKAGE_SIZE)
                         {
                             lock (this._lockObject)
                             {
-                                try
-                                {
-                                    var line = this._sp.ReadLine();
-                                    this._asciiQueue.Enqueue(line);
-                                }
-                                catch (Exception ex)
-                                {
-                                    Logger.err("Error in serial port communication: " + ex.Message);
-                                }                       
+                                bytesRead += this._sp.Read(package, bytesRead, BINARY_PACKAGE_SIZE - bytesRead);
+                            }
+                            if (bytesRead < BINARY_PACKAGE_SIZE)
+                            {
+                                Thread.Sleep(1);
                             }
                         }
+                        this._binaryQueue.Enqueue(package);
                     }
-
-                    Thread.Sleep(5);
+                    else if (readByte == ASCII_PACKAGE_START_BYTE)
+                    {
+                        lock (this._lockObject)
+                        {
+                            try
+                            {
+                                var line = this._sp.ReadLine();
+                                this._asciiQueue.Enqueue(line);
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.err("Error in serial port communication: " + ex.Message);
+                            }                       
+                        }
+                    }
                 }
-            }
-            catch (Exception ex) when (!(ex is ThreadAbortException))
-            {
-                // an unplugged port or a read that times out ends the reader, not the program (Close's abort is no error)
-                Logger.err("Error in serial port communication: " + ex.Message);
+
+                Thread.Sleep(5);
             }
         }
 
