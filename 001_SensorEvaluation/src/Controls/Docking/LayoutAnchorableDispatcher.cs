@@ -69,14 +69,15 @@ namespace SensorEvaluation.ViewModels
 
         public void ToggleToShow()
         {
-            bool b = (bool) Application.Current.Dispatcher.Invoke(_isAutoHidden);
+            bool b = (_isAutoHidden != null) && (bool) Application.Current.Dispatcher.Invoke(_isAutoHidden);
 
             if ((_toggleAutoHide != null) && (_isAutoHidden != null) && b)
             {
                 Application.Current.Dispatcher.BeginInvoke(_toggleAutoHide);
             }
 
-            Application.Current.Dispatcher.BeginInvoke(_setActive, _content);
+            if (_setActive != null)
+                Application.Current.Dispatcher.BeginInvoke(_setActive, _content);
         }
     }
         
