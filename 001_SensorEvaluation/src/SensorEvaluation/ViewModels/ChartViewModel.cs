@@ -764,7 +764,7 @@ namespace SensorEvaluation.ViewModels
 
         private static double RoundToSignificantDigitsAfterComma(double d, int digits)
         {
-            if (Convert.ToInt32(d) == 0)
+            if (d == 0)
                 return 0;
             int tmp = ((int)d).ToString().Length;
 
@@ -781,6 +781,8 @@ namespace SensorEvaluation.ViewModels
                 return;
 
             var f = pluginFilterAdaptors.FirstOrDefault(d => d.Key == _dataDescriptor.Id).Value;
+            if (null == f)
+                return; // the filter has no instance for this chart's data descriptor
             FilterItem item = NewFilterItem(si.ChartItem.ChartSeries.RenderSeries.Stroke, f.GetFilterType(), f);
 
             si.FilterItems.Add(item);
@@ -825,7 +827,9 @@ namespace SensorEvaluation.ViewModels
                 {
                     Stroke = si.ChartItem.ChartSeries.RenderSeries.Stroke,
                     IsSelected = si.ChartItem.ChartSeries.RenderSeries.IsSelected,
-                    IsVisible = si.ChartItem.ChartSeries.RenderSeries.IsVisible
+                    IsVisible = si.ChartItem.ChartSeries.RenderSeries.IsVisible,
+                    PointMarker = si.ChartItem.ChartSeries.RenderSeries.PointMarker,
+                    StrokeThickness = _selectedStrokeThickness
                 };
                 si.ChartItem.ChartSeries.RenderSeries = r;
                 _chartSeries.Add(si.ChartItem.ChartSeries);
@@ -837,7 +841,9 @@ namespace SensorEvaluation.ViewModels
                     {
                         IsSelected = f.ChartItem.ChartSeries.RenderSeries.IsSelected,
                         IsVisible = f.ChartItem.ChartSeries.RenderSeries.IsVisible,
-                        Stroke = f.ChartItem.ChartSeries.RenderSeries.Stroke
+                        Stroke = f.ChartItem.ChartSeries.RenderSeries.Stroke,
+                        PointMarker = f.ChartItem.ChartSeries.RenderSeries.PointMarker,
+                        StrokeThickness = _selectedStrokeThickness
                     };
                     f.ChartItem.ChartSeries.RenderSeries = rf;
                     _chartSeries.Add(f.ChartItem.ChartSeries);
@@ -940,7 +946,7 @@ namespace SensorEvaluation.ViewModels
             set
             {
                 _chartAnnotations = value;
-                OnPropertyChanged("ChartAnnotation");
+                OnPropertyChanged("ChartAnnotations");
             }
         }
 
