@@ -72,6 +72,7 @@ namespace SensorEvaluation.ViewModels
                 return;
             }
 
+            _logMutex.WaitOne(); // the timer thread rotates and flushes the same stream and byte count
             try
             {
                 for (int eIdx = 0; eIdx < entries.Length && entries[eIdx] != null; ++eIdx)
@@ -100,7 +101,7 @@ namespace SensorEvaluation.ViewModels
                         byte[] output = Encoding.Default.GetBytes($"{entries[eIdx].msg}\r\n");
                         if (output.Length > 0)
                         {
-                            _fileStream.WriteAsync(output, 0, output.Length);
+                            _fileStream.Write(output, 0, output.Length);
                             _fileWrittenBytes += output.Length;
                         }
                     }
@@ -109,6 +110,10 @@ namespace SensorEvaluation.ViewModels
             catch (Exception e)
             {
                 Logger.debg(e.Message);
+            }
+            finally
+            {
+                _logMutex.ReleaseMutex();
             }
         }
 
@@ -190,6 +195,7 @@ namespace SensorEvaluation.ViewModels
             if (_fileStream == null) { return; }
 
             FileStream toFinalize = _fileStream;
+            string toFinalizeName = _openedFileName;
             try
             {
                 _openedFileName = null;
@@ -202,7 +208,7 @@ namespace SensorEvaluation.ViewModels
             }
             catch(Exception e)
             {
-                Logger.warn($"Failed to finalize log file. Path: '{_openedFileName}'. Issue: '{e.Message}'.");
+                Logger.warn($"Failed to finalize log file. Path: '{toFinalizeName}'. Issue: '{e.Message}'.");
             }
         }
 
@@ -221,7 +227,7 @@ namespace SensorEvaluation.ViewModels
         private void BackupFile(string fpath)
         {
             // We don't delete old files - this information could be useful for debugging purposes.
-            string bckName = fpath + "." + DateTime.Now.ToString("yyyyMMdd") + LogFileBackupExt;
+            string bckName = fpath + "." + DateTime.Now.ToString("yyyyMMdd_HHmmss") + LogFileBackupExt;
             try
             {
                 File.Move(fpath, bckName);
@@ -235,7 +241,9 @@ namespace SensorEvaluation.ViewModels
 
         public void OnEventHandler(EventAggregator.AppClosingEvent e)
         {
+            _logMutex.WaitOne(); // a timer tick may be rotating or flushing the file
             CloseLogFile();
+            _logMutex.ReleaseMutex();
         }
     }
 }
