@@ -214,6 +214,7 @@ namespace SensorEvaluation.ViewModels
             }
 
             bool res = false;
+            bool allToggled = true; // whether every sensor ended in the wanted state, not only the last one toggled
             foreach(var hub in SensorHubs)
             {
                 foreach(var hPort in hub.SensorHubPorts)
@@ -235,11 +236,11 @@ namespace SensorEvaluation.ViewModels
                             }
                             await Task.Delay(200);
                         }
-
+                        allToggled &= svm.IsActive != desiredState;
                     }
                 }
             }
-            return res;
+            return allToggled;
         }
 
         #endregion ICommand
