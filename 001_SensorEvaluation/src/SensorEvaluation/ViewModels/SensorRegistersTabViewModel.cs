@@ -48,6 +48,9 @@ namespace SensorEvaluation.ViewModels
 
         private bool CanReloadRegisters { get; set; } = true;
 
+        // counts register loads; a load that a later one has replaced stops adding registers
+        private int _registersLoad;
+
         public Sensor SelectedSensor
         {
             get => _selectedSensor;
@@ -162,13 +165,14 @@ namespace SensorEvaluation.ViewModels
             get
             {
                 return _setRegisters ?? (_setRegisters =
-                           new DelegateCommand(() =>
+                           new DelegateCommand(async () =>
                            {
-                               SaveAndUpdateRegisters(
+                               var sensor = SelectedSensor;
+                               await SaveAndUpdateRegisters(
                                 Registers.Where(r => r.Changed).ToList());
 
                                EventAggregator.EventAggregator.Instance.PublishEvent(
-                                    new RegistersManipulatedEvent(SelectedSensor));
+                                    new RegistersManipulatedEvent(sensor));
                            }, () => CanSetRegisters));
             }
         }
@@ -312,6 +316,7 @@ namespace SensorEvaluation.ViewModels
 
         private async void UpdateAllRegisters()
         {
+            var load = ++_registersLoad;
             if (SelectedSensor == null || Registers == null)
                 return;
 
@@ -334,10 +339,12 @@ namespace SensorEvaluation.ViewModels
             foreach (var reg in hubRegisters)
             {
                 reg.Value = await GetRegisterValue(_selectedSensor.Id, reg.Address);
+                if (load != _registersLoad)
+                    return;
                 reg.BitGroups.ToList().ForEach(bg => { bg.RegisterLenght = reg.Lenght; });
 
                 var vm = new SensorRegisterViewModel(this, reg);
-                vm.RegisterBeforeReload = registersBeforeReload != null ?
+                vm.RegisterBeforeReload = registersBeforeReload != null && counter < registersBeforeReload.Length ?
                     registersBeforeReload[counter++] :
                     vm.BinaryShownValue;
                 Registers.Add(vm);
@@ -404,7 +411,7 @@ namespace SensorEvaluation.ViewModels
         /// Force async write of register values and update of current values. 
         /// </summary>
         /// <param name="registers">list of registers to be updated</param>
-        private async void SaveAndUpdateRegisters(List<SensorRegisterViewModel> registers)
+        private async Task SaveAndUpdateRegisters(List<SensorRegisterViewModel> registers)
         {
             var tasks = new List<Task<bool>>();
 
@@ -417,7 +424,7 @@ namespace SensorEvaluation.ViewModels
             try
             {
                 var arry = await Task.WhenAll(tasks.ToArray());
-                Logger.info($"Updated {arry.Length} registers with {arry.Where(r => r == true).Count()}" +
+                Logger.info($"Updated {arry.Length} registers with {arry.Where(r => r == false).Count()}" +
                     " errors.");
             }
             catch (Exception e)
