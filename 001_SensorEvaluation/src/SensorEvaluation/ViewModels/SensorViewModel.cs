@@ -144,7 +144,7 @@ namespace SensorEvaluation.ViewModels
                 {
                     if (!currentFilters[i].Equals(_filterModels[i].SensorFilter))
                     {
-                        _filterModels.Insert(i, new SensorFilterViewModel(currentFilters[i], this, _delegateSelectedFilter));
+                        _filterModels.Insert(i, lastParsedFilterViewModel = new SensorFilterViewModel(currentFilters[i], this, _delegateSelectedFilter));
                         addedNewFilters = true;
                     }
 
