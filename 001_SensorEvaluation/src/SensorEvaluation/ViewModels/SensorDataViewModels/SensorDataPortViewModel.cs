@@ -66,7 +66,7 @@ namespace SensorEvaluation.ViewModels.SensorDataViewModels
                         fun.SensorPropertyFrequency = "(" + $"{val:0.0}" + " Hz)";
                     }
                     double dVal = fun.SensorData;
-                    if (dVal != 0)
+                    if (dVal != 0 || fun.LastDataTimeStamp != 0)
                     {
                         fun.SensorPropertyValue = $"{Math.Round(dVal,2):0.00}";
                     }
@@ -357,7 +357,7 @@ namespace SensorEvaluation.ViewModels.SensorDataViewModels
             }
 
             var svm = SensorDataViewModels.FirstOrDefault(md => md.SenId == id);
-            var valueHolder = svm?.SensorDataTypeValueHolderList?.First(h => h.SensorPropertyType == valueType);
+            var valueHolder = svm?.SensorDataTypeValueHolderList?.FirstOrDefault(h => h.SensorPropertyType == valueType);
             if (valueHolder == null)
             {
                 return;
@@ -415,7 +415,7 @@ namespace SensorEvaluation.ViewModels.SensorDataViewModels
         {
             // March 2020 Create special way to deal with masking for CO sensor.
 
-            var chip = SensorHubs.First().GetSensor(sensorId);
+            var chip = SensorHubs.FirstOrDefault()?.GetSensor(sensorId);
             try
             {
                 if (chip != null && MainViewModel.Mask != null)
