@@ -188,7 +188,7 @@ namespace SensorEvaluation.ViewModels
             set
             {
                 this._toolTip = value;
-                this.OnPropertyChanged("ToolTip");
+                this.OnPropertyChanged(nameof(this.ToolTipText));
             }
         }
 
