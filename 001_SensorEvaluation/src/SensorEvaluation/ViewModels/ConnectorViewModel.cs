@@ -617,7 +617,11 @@ namespace SensorEvaluation.ViewModels
         /// <returns>Returns the <see cref="Task"/> object.</returns>
         private async Task<bool> ConnectToBluetoothDeviceAsync()
         {
-            var deviceInfo = this._btDevices.First(bt => $"{bt.DeviceName}_{bt.DeviceAddress}" == this.SelectedDevice);
+            var deviceInfo = this._btDevices?.FirstOrDefault(bt => $"{bt.DeviceName}_{bt.DeviceAddress}" == this.SelectedDevice);
+            if (deviceInfo == null)
+            {
+                return false;
+            }
 
             var serialPortAddress = await SerialPortMonitor.GetSerialPortAddressForDeviceId(deviceInfo.DeviceAddress.ToString());
             if (string.IsNullOrEmpty(serialPortAddress))
