@@ -201,6 +201,7 @@ namespace SensorEvaluation.ViewModels
                     foreach (var sensorItem in _id2SensorItem.Values)
                     {
                         sensorItem.ChartItem.LastRelativeValue = sensorItem.ChartItem.LastReceivedValue;
+                        sensorItem.LastRelativeMinMax?.Reset();
                     }
                 }
                 else
