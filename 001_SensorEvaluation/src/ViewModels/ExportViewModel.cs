@@ -139,8 +139,8 @@ namespace SensorEvaluation.ViewModels
                     exportPercent = 2;
                     ExportPercentStatusBar(exportPercent);
 
-                    // Calculate how many XLWBooks we expect to export
-                    int fileCount = maxRowIdx / exportRowLim + (0 < maxRowIdx % exportRowLim ? 1 : 0);
+                    // Calculate how many XLWBooks we expect to export (a book's rows start below its header)
+                    int fileCount = maxRowIdx / (exportRowLim - xlsRowOffset) + (0 < maxRowIdx % (exportRowLim - xlsRowOffset) ? 1 : 0);
                     int fileInx = 0;
 
                     XLWorkbook wb;
@@ -166,6 +166,10 @@ namespace SensorEvaluation.ViewModels
                         if (rowOffset == exportRowLim)
                         {
                             rowOffset = xlsRowOffset;
+                            foreach (ColInfo colInfo in new List<ColInfo>(colXlsRowDic.Keys))
+                            {
+                                colXlsRowDic[colInfo] = xlsRowOffset;
+                            }
                             SaveXlWBook(ref fileInx, fileCount, fpath, wb);
 
                             CreateXlsBook(port, colHeader.ToArray(), out wb, out ws);
@@ -206,7 +210,7 @@ namespace SensorEvaluation.ViewModels
 
                                         if (subPlot.SensorFilter != null)
                                         {
-                                            passThrough = subPlot.SensorFilter.Apply(ref filteredValue, (ulong)rawX[rawDataInx]);
+                                            passThrough = subPlot.SensorFilter.Apply(ref filteredValue, (ulong)rawX[2 * rawDataInx]);
                                         }
 
                                         if (passThrough)
@@ -296,7 +300,7 @@ namespace SensorEvaluation.ViewModels
                         return (int)ExportToFileStates.Completed ;
                     }
 
-                    StreamWriter sr = new StreamWriter(fpath);
+                    using StreamWriter sr = new StreamWriter(fpath);
                     // Add header in export file...
                     sr.WriteAsync(Constants.PublisherShortName + " " + Constants.AppName + " - " + port + "\n");
 
@@ -332,6 +336,7 @@ namespace SensorEvaluation.ViewModels
                     // Initialize total file size (read from sensor...)
                     foreach (var plot in plots)
                     {
+                        maxRawCount = Math.Max(maxRawCount, plot.FileReader.DataBuf.RowInx.Length); // every plot's rows are read, hidden ones too
                         foreach (var plotEntry in plot.ColsSensor)
                         {
                             if (exportAll || plotEntry.IsVisible)
@@ -525,6 +530,7 @@ namespace SensorEvaluation.ViewModels
                 var format = new ExcelTextFormat();
                 format.Delimiter = ';';
                 format.EOL = Environment.NewLine;
+                format.TextQualifier = '"';
 
                 var fCsv = new FileInfo(csvFpath);
 
@@ -546,6 +552,7 @@ namespace SensorEvaluation.ViewModels
                 }
             }
 
+            File.Delete(csvFpath);
             return ret;
         }
 
@@ -565,9 +572,9 @@ namespace SensorEvaluation.ViewModels
             }
 
             string output = value.ToString();
-            if (output.Contains(",") || output.Contains("\""))
+            if (output.Contains(",") || output.Contains(";") || output.Contains("\""))
             {
-                output = output.Replace("\"", "\"\"");
+                output = "\"" + output.Replace("\"", "\"\"") + "\"";
             }
 
             return output;
