@@ -21,7 +21,7 @@ namespace SensorEvaluation.ViewModels
     /// <summary>
     ///     Represents a FFT graph for a sensor.
     /// </summary>
-    public sealed class FftChartViewModel : ChartViewModel
+    public sealed class FftChartViewModel : ChartViewModel, ISubscriber<RemoveChartInDock>
     {
         #region member variables
 
@@ -135,7 +135,7 @@ namespace SensorEvaluation.ViewModels
                 return;
             }
 
-            if (!FftConfig.SelectedSensor.Id.Equals("5") && !FftConfig.FftValueIdentifer.Equals("s"))
+            if (!FftConfig.SelectedSensor.Id.Equals("5") || !FftConfig.FftValueIdentifer.StartsWith("s")) // the sound source, or its left or right channel
             {
                 return;
             }
@@ -230,6 +230,18 @@ namespace SensorEvaluation.ViewModels
             {
                 FftConfig.UpdateSampleRate();
                 ProcessFft(FftConfig.FftSize);
+            }
+        }
+
+        /// <summary>
+        ///     Stops taking the hub's data once this chart's document is closed.
+        /// </summary>
+        public void OnEventHandler(RemoveChartInDock e)
+        {
+            if (e.ChartViewModel == this)
+            {
+                SensorHubManager.SensorBinaryDataReceived -= SensorBinaryDataReceived;
+                SensorHubManager.SensorDataReceived -= SensorDataReceived;
             }
         }
 

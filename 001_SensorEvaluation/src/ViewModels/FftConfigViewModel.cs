@@ -99,7 +99,7 @@ namespace SensorEvaluation.ViewModels
                     _windowFunctionResult = _windowFunction(_fftSize);
                 }
 
-                OnPropertyChanged("FFTSize");
+                OnPropertyChanged("FftSize");
             }
         }
 
@@ -133,7 +133,7 @@ namespace SensorEvaluation.ViewModels
                     _windowFunctionResult = _windowFunction(_fftSize);
                 }
 
-                OnPropertyChanged("SelectedWindowFuntion");
+                OnPropertyChanged("SelectedWindowFunction");
             }
         }
 
@@ -151,7 +151,7 @@ namespace SensorEvaluation.ViewModels
                 for (int i = 0; i < deEmphisSetValues.Length; i++)
                 {
                     deEmphisSetValues[i] = new Complex32(
-                        (float)(y[i] * _windowFunctionResult[i]), (float)x[i]);
+                        (float)(y[i] * _windowFunctionResult[i]), 0);
                 }
                 MathNet.Numerics.IntegralTransforms.Fourier.Radix2Forward(deEmphisSetValues, FourierOptions.AsymmetricScaling);
 
@@ -166,7 +166,8 @@ namespace SensorEvaluation.ViewModels
 
                 try
                 {
-                    if (Convert.ToInt32(_oldY[0]) != 0)
+                    // a silent frame's history (-infinity dB) is not averaged but replaced
+                    if (!double.IsInfinity(_oldY[0]) && Convert.ToInt32(_oldY[0]) != 0)
                     {
                         for (int i = 0; i < y.Length; i++)
                         {
