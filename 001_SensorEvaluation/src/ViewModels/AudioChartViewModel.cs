@@ -169,9 +169,9 @@ namespace SensorEvaluation.ViewModels {
         try
         {
           /* append data */
-          item1.ChartItem.DataSeries.Append(_timestampsBuffer.Take(_bufferTop - 1), _samplesLeftBuffer.Take(_bufferTop - 1));
+          item1.ChartItem.DataSeries.Append(_timestampsBuffer.Take(_bufferTop), _samplesLeftBuffer.Take(_bufferTop));
           /* append data */
-          item2.ChartItem.DataSeries.Append(_timestampsBuffer.Take(_bufferTop - 1), _samplesRightBuffer.Take(_bufferTop - 1));
+          item2.ChartItem.DataSeries.Append(_timestampsBuffer.Take(_bufferTop), _samplesRightBuffer.Take(_bufferTop));
         }
         catch (Exception e)
         {
