@@ -235,6 +235,7 @@ namespace SensorEvaluation.ViewModels
                     }
                 }
             }
+            RefreshParamList(); // the parameters shown are the new sensor's
             OnPropertyChanged("SelectedSensor");
             OnPropertyChanged("FilterParamList");
             OnPropertyChanged("IsSubmitButtonEnabled");
