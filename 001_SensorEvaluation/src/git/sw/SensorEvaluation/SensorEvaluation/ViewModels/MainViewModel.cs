@@ -427,7 +427,7 @@ namespace SensorEvaluation.ViewModels
                 return;
             }
 
-            if (Documents.Count(d => d.GetType() == typeof(ChartViewModel)) <= 1)
+            if (Documents.Count(d => d.GetType() == typeof(ChartViewModel)) < 1)
             {
                 MessageBox.Show("No data to export", "File Export of sensor Data", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
