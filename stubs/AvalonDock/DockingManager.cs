@@ -11,6 +11,7 @@ namespace Xceed.Wpf.AvalonDock
     using System.Windows.Data;
     using System.Windows.Markup;
     using System.Windows.Media;
+    using Xceed.Wpf.AvalonDock.Layout;
     using Xceed.Wpf.AvalonDock.Themes;
 
     /// <summary>
@@ -181,15 +182,15 @@ namespace Xceed.Wpf.AvalonDock
     }
 
     /// <summary>
-    /// Carries the content object (the item of DocumentsSource) of the document whose close button was pressed.
+    /// Carries the document whose close button was pressed; its Content is the item of DocumentsSource.
     /// </summary>
     public class DocumentClosedEventArgs : EventArgs
     {
         public DocumentClosedEventArgs(object content)
         {
-            this.Content = content;
+            this.Document = new LayoutContent { Content = content };
         }
 
-        public object Content { get; }
+        public LayoutContent Document { get; }
     }
 }

@@ -52,7 +52,7 @@ namespace SensorEvaluation.Views
 
         private void OnDocumentClosed(object sender, DocumentClosedEventArgs e)
         {
-            EventAggregator.EventAggregator.Instance.PublishEvent(new RemoveChartInDock { ChartViewModel = e.Content });
+            EventAggregator.EventAggregator.Instance.PublishEvent(new RemoveChartInDock { ChartViewModel = e.Document.Content });
         }
 
         private void OnClosing(object sender, CancelEventArgs e)
