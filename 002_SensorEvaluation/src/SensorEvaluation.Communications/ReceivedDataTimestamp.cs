@@ -6,7 +6,7 @@ namespace SensorEvaluation.Communications
     {
         private static readonly DateTime UTC_START = new DateTime(1970, 1, 1);
         private long _receivedFw100MicroSeconds;
-        private readonly double _receivedUtcTimestamp = (DateTime.Now - UTC_START).TotalMilliseconds;
+        private readonly double _receivedUtcTimestamp = (DateTime.UtcNow - UTC_START).TotalMilliseconds;
 
         public void SetReceivedFwTimeStamp(long fw100MicroSeconds)
         {
