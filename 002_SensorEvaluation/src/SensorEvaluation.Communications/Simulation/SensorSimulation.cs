@@ -80,11 +80,14 @@ namespace SensorEvaluation.Communications.Simulation
             var package = new byte[this._binDescriptor.PackageSize];
             var entries = this._binDescriptor.PackageSize/this._binDescriptor.ChunkSize;
             var someNumber = new int[entries];
+            // Each value takes the bytes of its bit depth in its own chunk, the chunk's top bytes when left aligned
+            var valueSize = (int)this._binDescriptor.BitDepth / 8;
+            var offset = this._binDescriptor.Alignment == BinaryAlignment.LEFT_ALIGNED ? this._binDescriptor.ChunkSize - valueSize : 0;
             for(var i = 0; i < entries; i++)
             {
                 someNumber[i] = this.GetBinaryValue();
+                Buffer.BlockCopy(someNumber, i * sizeof(int), package, i * this._binDescriptor.ChunkSize + offset, valueSize);
             }
-            Buffer.BlockCopy(someNumber, 0, package, 0, this._binDescriptor.PackageSize);
             return package;
 
         }
