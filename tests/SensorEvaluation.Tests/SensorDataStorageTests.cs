@@ -76,6 +76,77 @@ namespace SensorEvaluation.Tests
             }
         }
 
+        [Fact]
+        public async Task RestartedWithTheSamePorts_StoresInTheNewFolderOnly()
+        {
+            var (storage, sensor) = NewStorage();
+            storage.AddSensorData(new SensorData<double>("1", "p", 1.5, 10, 0), 10);
+            storage.Stop();
+            await Task.Delay(200);
+            var firstPath = storage.GetSensorDataBuffer(0).FilePath;
+
+            // The storage names its folder by the second.
+            var second = DateTime.Now.Second;
+            while (DateTime.Now.Second == second)
+            {
+                Thread.Sleep(20);
+            }
+            Assert.True(storage.Restart(new List<SensorHubPort> { sensor.Port }));
+            storage.AddSensorData(new SensorData<double>("1", "p", 2.5, 20, 0), 20);
+            storage.Stop();
+            await Task.Delay(200);
+
+            Assert.NotEqual(firstPath, storage.GetSensorDataBuffer(0).FilePath);
+            Assert.Equal(new[] { (20L, 2.5) }, ReadBack(storage.GetSensorDataBuffer(0), sensor.Sensor));
+        }
+
+        [Fact]
+        public async Task StopAfterAFullBufferOverflowed_StoresEveryRowInTheFile()
+        {
+            var (storage, sensor) = NewStorage();
+
+            // Pressure alone fills the 853 rows of a buffer of three columns without completing it: 5 rows overflow.
+            for (var row = 0; row < 858; row++)
+            {
+                Assert.True(storage.AddSensorData(new SensorData<double>("1", "p", row, 10 * row, 0), 10 * row));
+            }
+            storage.Stop();
+            await Task.Delay(200);
+
+            Assert.Equal(858 * 3 * SensorDataStorage.DataBuffer.ColSize, new FileInfo(storage.GetSensorDataBuffer(0).FilePath).Length);
+        }
+
+        [Fact]
+        public void SampleOfAnUnconfiguredSensorOrDataType_IsNotAdded()
+        {
+            var (storage, _) = NewStorage();
+
+            Assert.True(storage.AddSensorData(new SensorData<double>("1", "p", 1, 10, 0), 10));
+            Assert.False(storage.AddSensorData(new SensorData<double>("1", "x", 1, 10, 0), 10));
+            Assert.False(storage.AddSensorData(new SensorData<double>("2", "p", 1, 10, 0), 10));
+        }
+
+        [Fact]
+        public void ReceivedTimeStamp_IsUtcMillisecondsSince1970()
+        {
+            var utcNow = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            Assert.InRange(new Communications.ReceivedDataTimestamp().GetUtcTimeStamp(0), utcNow - 1000, utcNow + 1000);
+        }
+
+        /// <summary>A started storage of a sensor "1" with pressure, temperature and altitude on port 0.</summary>
+        private static (SensorDataStorage, (Sensor Sensor, SensorHubPort Port)) NewStorage()
+        {
+            var sensor = new Sensor { Id = "1" };
+            sensor.DataDescriptors.AddRange(new[] { "p", "t", "a" }.Select(id => new DataDescriptor(id, id, "float", "")));
+            var port = new SensorHubPort("Port 1", 0);
+            port.Sensors.Add(sensor);
+            var folder = Path.Combine(Path.GetTempPath(), "storage_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar);
+            Directory.CreateDirectory(folder);
+            var storage = new SensorDataStorage(folder);
+            Assert.True(storage.Restart(new List<SensorHubPort> { port }));
+            return (storage, (sensor, port));
+        }
+
         /// <summary>The pressure values of the simulated hub's value sensor, streamed for a while.</summary>
         private static async Task<(SensorHubManager, Sensor, ConcurrentQueue<(long, double)>)> StreamForAWhile()
         {

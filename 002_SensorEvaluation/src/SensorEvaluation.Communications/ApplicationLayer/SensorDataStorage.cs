@@ -21,6 +21,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             #region Private data members
             private static readonly int BytesInBuf = 60 * 1024;
             private SensorDataBuffer[] _sensors = new SensorDataBuffer[0];
+            private string _workingFolder;
             #endregion
 
 
@@ -41,8 +42,10 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                     // Build one dimentional array with sensor data. Size of the array
                     // is a PortNumber of the last port * 4 (4 sensors on one port)
                     var buflen = (sensorHubPorts.Last().PortNumber + 1) * 4;
-                    if (null == _sensors || buflen != _sensors.Length)
+                    // A new working folder gets new buffers, so that their files are in it
+                    if (null == _sensors || buflen != _sensors.Length || workingFolder != _workingFolder)
                     {                  
+                        _workingFolder = workingFolder;
                         _sensorDataIndexes.Clear();
                         _sensors = new SensorDataBuffer[buflen];
                         foreach (var sensorHubPort in sensorHubPorts)
@@ -77,7 +80,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
             public bool AddSensorData(ISensorData<double> sensorData, long utcTimeStamp)
             {
-                if (!int.TryParse(sensorData.GetId(), out int sind) || sind < 1 || sind > _sensors.Length)
+                if (!int.TryParse(sensorData.GetId(), out int sind) || sind < 1 || sind > _sensors.Length || null == _sensors[sind-1])
                 {
                     return false;
                 }
@@ -90,7 +93,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 {
                     try
                     {
-                        if (null != sensor) sensor.StoreToFileAsync();
+                        // Twice: the second stores the rows that overflowed into the other buffer
+                        if (null != sensor) { sensor.StoreToFileAsync(); sensor.StoreToFileAsync(); }
                     }
                     catch (Exception e)
                     {
@@ -163,6 +167,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             public bool AddSensorData(ISensorData<double> sensorData, long utcTimeStamp)
             {
                 int ind = GetSensorDataIndex(sensorData.GetId(), sensorData.GetDataId());
+                if (0 > ind) return false;
                 if (ind >= RowInx.Length)
                 {
                     // In case one parameter, just force it to be used to first column
@@ -206,7 +211,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             }
             private int GetSensorDataIndex(string sensorId, string dataId)
             {
-                return _sensorDataIndexes[sensorId][dataId];
+                // -1 for a sensor or data id that is not among the configured descriptors
+                return _sensorDataIndexes.TryGetValue(sensorId, out var inds) && inds.TryGetValue(dataId, out var ind) ? ind : -1;
             }
 
             public void StoreToFile(string filePath, Mutex fmutex)
@@ -215,7 +221,11 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
                 bool locked = fmutex.WaitOne(3000);
                 
-                if (!locked) return;
+                if (!locked)
+                {
+                    Logger.err("Failed to write to file because it's locked; " + (MaxRowInx + 1) + " rows are lost. FilePath: '" + filePath + "'.");
+                    return;
+                }
 
                 BinaryWriter fwriter = null;
                 try
@@ -270,6 +280,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             private DataBuffer _activeBuf;
             private int _activeBufFull = 0;
             private int _rowCount;
+            private Task _storing = Task.CompletedTask;
             public readonly Mutex Fmutex = new Mutex();
             public SensorDataBuffer(string fpath, int colCount, int rowCount)
             {
@@ -292,9 +303,10 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
                 if (_activeBuf.IsFull() && !res)
                 {
-                    // Put the data to the other buffer if active buffer is full; it holds stored rows until its first value
+                    // Put the data to the other buffer if active buffer is full; it holds stored rows until its first value,
+                    // and is emptied once they are in the file
                     DataBuffer tmp = _activeBuf == _buffer0 ? _buffer1 : _buffer0;
-                    if (0 == _activeBufFull++) tmp.Reset();
+                    if (0 == _activeBufFull++) { _storing.Wait(); tmp.Reset(); }
                     baseInx = tmp.MaxRowInx;
                     res = tmp.AddSensorData(sensorData, utcTimeStamp);
                     _rowCount += tmp.MaxRowInx - baseInx;
@@ -318,10 +330,10 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 DataBuffer toStore = _activeBuf;
 
                 _activeBuf = _buffer0 == _activeBuf ? _buffer1 : _buffer0;
-                if (0 == _activeBufFull) _activeBuf.Reset();
+                if (0 == _activeBufFull) { _storing.Wait(); _activeBuf.Reset(); }
                 _activeBufFull = 0;
 
-                if (null != toStore) Task.Factory.StartNew(() => toStore.StoreToFile(FilePath, Fmutex));
+                if (null != toStore) _storing = Task.Factory.StartNew(() => toStore.StoreToFile(FilePath, Fmutex));
             }
 
             public DataBuffer CopyTo()
@@ -480,7 +492,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
                 if (-1 != _fpos && _rdRowInx >= _rdBuffer.MaxRowInx)
                 {
-                    FillBufferFromFile();
+                    // The rows in memory follow the rest of the file
+                    if (!FillBufferFromFile()) return false;
                 }
 
                 bool found = false;
