@@ -139,6 +139,19 @@ namespace SensorEvaluation.Tests
             await manager.Disconnect();
         }
 
+        [Fact]
+        public async Task Reconnect_ReportsTheHubWithItsModesAgain()
+        {
+            var manager = SimulatedHub.Create();
+            await SimulatedHub.ConnectAsync(manager);
+            await manager.Disconnect();
+
+            var hub = await SimulatedHub.ConnectAsync(manager);
+
+            Assert.Contains(hub.GetAllSensors().SelectMany(s => s.Modes), m => m.Command == "datarate");
+            await manager.Disconnect();
+        }
+
         [Theory]
         [InlineData("d,w,1,Sensor overflow", "Warning")]
         [InlineData("d,e,1,Sensor overflow", "e")]
@@ -161,7 +174,7 @@ namespace SensorEvaluation.Tests
         }
 
         /// <summary>The simulated hub's port, through which the test also receives a line the hub could send.</summary>
-        private class LinePort : ICommunicationPort
+        internal class LinePort : ICommunicationPort
         {
             private readonly CommPortSimulation _simulation = new CommPortSimulation();
 
@@ -187,7 +200,14 @@ namespace SensorEvaluation.Tests
 
             public void Close() => this._simulation.Close();
 
-            public void Write(byte[] bytes) => this._simulation.Write(bytes);
+            /// <summary>Messages that start with this get no answer, as from a hub that is busy.</summary>
+            public string Unanswered { get; set; }
+
+            public void Write(byte[] bytes)
+            {
+                if (this.Unanswered == null || !System.Text.Encoding.ASCII.GetString(bytes).StartsWith("$" + this.Unanswered))
+                    this._simulation.Write(bytes);
+            }
 
             public void Flush() => this._simulation.Flush();
         }

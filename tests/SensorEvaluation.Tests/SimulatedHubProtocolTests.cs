@@ -62,6 +62,49 @@ namespace SensorEvaluation.Tests
         }
 
         [Fact]
+        public async Task UnansweredOrLateRepliesGiveNoValue()
+        {
+            var port = new SensorHubConnectionTests.LinePort();
+            var hub = await SimulatedHub.CreateConnectedAsync(port);
+            Assert.NotNull(await hub.GetMode("5", "datarate"));
+            Assert.NotNull(await hub.GetAllSettings());
+
+            port.Unanswered = "get_";
+            Assert.Null(await hub.GetMode("5", "datarate"));
+            Assert.Null(await hub.GetAllModes());
+            Assert.Null(await hub.GetAllSettings());
+            await Task.Delay(100);
+            port.Receive("[]"); // the settings come after the wait for them has ended
+            Assert.Null(await hub.GetAllSettings());
+            await hub.Disconnect();
+        }
+
+        [Fact]
+        public async Task LateAckIsNotTheNextCommandsOutcome()
+        {
+            var port = new SensorHubConnectionTests.LinePort();
+            var hub = await SimulatedHub.CreateConnectedAsync(port);
+            port.Unanswered = "set_mode";
+            Assert.False(await hub.SetMode("5", "datarate", "2"));
+            await Task.Delay(100);
+            port.Receive("ack");
+            port.Unanswered = null;
+
+            Assert.False(await hub.SetSetting("period", "fast"));
+            Assert.True(await hub.SetMode("5", "datarate", "2"));
+            await hub.Disconnect();
+        }
+
+        [Fact]
+        public async Task RegistersWrittenTogetherAreEachAcknowledged()
+        {
+            var hub = await SimulatedHub.CreateConnectedAsync(this._sim);
+            var written = await Task.WhenAll(Enumerable.Range(0, 4).Select(i => hub.SetRegister("1", 0x20 + i, i)));
+            Assert.All(written, Assert.True);
+            await hub.Disconnect();
+        }
+
+        [Fact]
         public async Task MalformedSetIsRefused()
         {
             var hub = await SimulatedHub.CreateConnectedAsync(this._sim);

@@ -50,8 +50,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         private int _curModesNumber;
         private bool _isHandshakeFinished;
         private Type _expectedType;
-        private bool _ackReceived;
-        private bool _nackReceived;
+        private int _ackReceived;
+        private int _nackReceived;
         private ModeValue _curModeChange;
         private List<ModeValue> _curModesChange;
         private List<Setting> _settings;
@@ -59,6 +59,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         private bool _isConnected;
         private Register _curRegister;
         private long _lastTimeStamp = -1;
+        private int _lastTransmitTime;
 
         /// <summary>
         /// Initializes a new SensorHubManager instance.
@@ -100,7 +101,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                                 SensorHub.GetSensor(_curModeChange.SensorId).Modes.FirstOrDefault(m => m.Command == _curModeChange.Command);
                             if (changedMode != null)
                                 changedMode.CurrentValue = _curModeChange.Value;
-                            _modeSemaphore.Release();
+                            if (IsReplyAwaited)
+                                _modeSemaphore.Release();
                             var l = new List<ModeValue> { _curModeChange };
                             SensorModeChanged?.Invoke(this, l);
                         }
@@ -108,7 +110,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         // Catch Mode Changes
                         if (_expectedType == typeof(List<ModeValue>) && CheckMessage(receivedMsg, out _curModesChange))
                         {
-                            _modeSemaphore.Release();
+                            if (IsReplyAwaited)
+                                _modeSemaphore.Release();
                             _curModesChange.ForEach(m => SensorHub.GetSensor(m.SensorId).Modes.Find(sm => sm.Command == m.Command).CurrentValue = m.Value);
                             SensorModeChanged?.Invoke(this, _curModesChange);
                         }
@@ -117,13 +120,15 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         if (_expectedType == typeof(List<Setting>) && CheckMessage(receivedMsg, out _settings))
                         {
                             SensorHub.Settings = _settings;
-                            _modeSemaphore.Release();
+                            if (IsReplyAwaited)
+                                _modeSemaphore.Release();
                         }
 
                         // Catch Register Changes
                         if (_expectedType == typeof(Register) && CheckRegisterValueMassage(receivedMsg, out _curRegister))
                         {
-                            _registerSemaphore.Release();
+                            if (IsReplyAwaited)
+                                _registerSemaphore.Release();
                         }
                     }
                     else
@@ -137,12 +142,16 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 }
                 else if (receivedMsg.Equals("ack"))
                 {
-                    _ackReceived = true;
+                    if (!IsReplyAwaited)
+                        return;
+                    Interlocked.Increment(ref _ackReceived);
                     _ackSemaphore.Release();
                 }
                 else if (receivedMsg.Equals("nack"))
                 {
-                    _nackReceived = true;
+                    if (!IsReplyAwaited)
+                        return;
+                    Interlocked.Increment(ref _nackReceived);
                     _ackSemaphore.Release();
                 }
                 else
@@ -163,7 +172,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         {
                             _lastTimeStamp = data.GetTimeStamp();
                         }
-                        else
+                        // The first value has none before it to be out of order with and is taken as the others are.
                         {
                             var difference = data.GetTimeStamp() - _lastTimeStamp;
                             if (difference < 0)
@@ -194,6 +203,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             }
             catch (Exception e)
             {
+                if (!_isHandshakeFinished)
+                    Logger.err($"Handshake failed: " + e.Message + ". ReceivedMsg: " + receivedMsg + "'.", "DataLinkPacketReceived");
                 Logger.debg($"Unexpected exception: " + e.Message + ". ReceivedMsg: " + receivedMsg + "'.", "DataLinkPacketReceived");
             }
         }
@@ -257,6 +268,11 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             _curState = SesProtocolState.HELLO;
             _isHandshakeFinished = false;
+            // A new connection reads the hub's sensors, registers, modes and time stamps from the start.
+            _sinfoState = 0;
+            _curRegisterNumber = 0;
+            _curModesNumber = 0;
+            _lastTimeStamp = -1;
             Transmit(new Packet("hello"));
         }
 
@@ -698,6 +714,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         private void Transmit(IPacket data)
         {
             Logger.info("Host: " + System.Text.Encoding.ASCII.GetString(data.GetBytes().Where(b => b != 0).ToArray()), "Transmit");
+            _lastTransmitTime = Environment.TickCount;
             try { _dataLink.Transmit(data); }
             catch (Exception e)
             {
@@ -705,23 +722,30 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             }
         }
 
+        /// <summary>
+        /// Gets if a reply comes while its request can still wait for it: a reply later than the wait time after
+        /// the last message sent is one whose request has failed, and is not taken as the reply to a next request.
+        /// </summary>
+        private bool IsReplyAwaited { get { return Environment.TickCount - _lastTransmitTime <= ACK_WAIT_TIMEOUT; } }
+
         private async Task<bool> WaitAckAsync()
         {
             return await Task.Factory.StartNew(() =>
              {
                  if (_ackSemaphore.WaitOne(ACK_WAIT_TIMEOUT))
                  {
-                     if (_ackReceived)
+                     // Each wait takes one of the outcomes received, as commands sent together each get one.
+                     if (Interlocked.Decrement(ref _ackReceived) >= 0)
                      {
-                         _ackReceived = false;
                          return true;
                      }
+                     Interlocked.Increment(ref _ackReceived);
 
-                     if (_nackReceived)
+                     if (Interlocked.Decrement(ref _nackReceived) >= 0)
                      {
-                         _nackReceived = false;
                          return false;
                      }
+                     Interlocked.Increment(ref _nackReceived);
                  }
                  return false;
              });
@@ -953,8 +977,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             return await Task.Factory.StartNew(() =>
             {
-                _modeSemaphore.WaitOne(ACK_WAIT_TIMEOUT);
-                if (_curModeChange == null)
+                if (!_modeSemaphore.WaitOne(ACK_WAIT_TIMEOUT) || _curModeChange == null)
                     return null;
 
                 var changedMode = SensorHub.GetSensor(_curModeChange.SensorId)?.Modes.First(m => m.Command == _curModeChange.Command);
@@ -968,8 +991,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             return await Task.Factory.StartNew(() =>
             {
-                _modeSemaphore.WaitOne(ACK_WAIT_TIMEOUT);
-                return _curModesChange;
+                return _modeSemaphore.WaitOne(ACK_WAIT_TIMEOUT) ? _curModesChange : null;
             });
         }
 
@@ -1041,8 +1063,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             return await Task.Factory.StartNew(() =>
             {
-                _modeSemaphore.WaitOne(ACK_WAIT_TIMEOUT);
-                return _settings;
+                return _modeSemaphore.WaitOne(ACK_WAIT_TIMEOUT) ? _settings : null;
             });
         }
 
