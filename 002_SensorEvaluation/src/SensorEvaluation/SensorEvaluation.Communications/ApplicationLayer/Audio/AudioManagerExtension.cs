@@ -1,6 +1,7 @@
 namespace SensorEvaluation.Communications.ApplicationLayer.Audio
 {
     using System;
+    using System.Threading.Tasks;
     using SensorEvaluation.Common;
     using SensorEvaluation.Models.SensorHubModels;
 
@@ -20,7 +21,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer.Audio
         /// <param name="shm">ISensorHubManager.</param>
         /// <param name="microphonePos">microphone position.</param>
         /// <param name="value">value in db.</param>
-        public static async void SetDigitalGain(this ISensorHubManager shm, MicPosition microphonePos, double value)
+        /// <returns>Task that ends once the hub has answered or the wait for its answer has ended.</returns>
+        public static async Task SetDigitalGain(this ISensorHubManager shm, MicPosition microphonePos, double value)
         {
             int modeVal = (int)((value * 2) + 40);
             await shm.SetMode(DefaultAudioBoardId, "dgain", modeVal + "," + (int)microphonePos);
@@ -32,7 +34,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer.Audio
         /// <param name="shm">ISensorHubManager.</param>
         /// <param name="microphonePos">microphone position.</param>
         /// <param name="value">value in db.</param>
-        public static async void SetAnalogGain(this ISensorHubManager shm, MicPosition microphonePos, double value)
+        /// <returns>Task that ends once the hub has answered or the wait for its answer has ended.</returns>
+        public static async Task SetAnalogGain(this ISensorHubManager shm, MicPosition microphonePos, double value)
         {
             sbyte modeVal = (sbyte)(value * 2);
             await shm.SetMode(DefaultAudioBoardId, "again", modeVal + "," + (int)microphonePos);
@@ -45,7 +48,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer.Audio
         /// <param name="channel">MicChannel.</param>
         /// <param name="pos">MicPosition.</param>
         /// <param name="value">value to be set.</param>
-        public static async void SetMixer(this ISensorHubManager shm, MicChannel channel, MicPosition pos, double value)
+        /// <returns>Task that ends once the hub has answered or the wait for its answer has ended.</returns>
+        public static async Task SetMixer(this ISensorHubManager shm, MicChannel channel, MicPosition pos, double value)
         {
             int modeVal = shm.DbToMixerValue(value);
             await shm.SetMode(DefaultAudioBoardId, "mix", (int)channel + "," + (int)pos + "," + modeVal);
@@ -55,7 +59,8 @@ namespace SensorEvaluation.Communications.ApplicationLayer.Audio
         /// Gets mixer values.
         /// </summary>
         /// <param name="shm">ISensorHubManager.</param>
-        public static async void GetMixerValues(this ISensorHubManager shm)
+        /// <returns>Task that ends once the hub has answered or the wait for its answer has ended.</returns>
+        public static async Task GetMixerValues(this ISensorHubManager shm)
         {
             await shm.GetMode(DefaultAudioBoardId, "mixval");
         }
