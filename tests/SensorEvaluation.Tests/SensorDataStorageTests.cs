@@ -49,14 +49,7 @@ namespace SensorEvaluation.Tests
         [Fact]
         public async Task AcrossBufferSwitches_ReaderReadsBackEveryValue()
         {
-            var sensor = new Sensor { Id = "1" };
-            sensor.DataDescriptors.AddRange(new[] { "p", "t", "a" }.Select(id => new DataDescriptor(id, id, "float", "")));
-            var port = new SensorHubPort("Port 1", 0);
-            port.Sensors.Add(sensor);
-            var folder = Path.Combine(Path.GetTempPath(), "storage_" + Guid.NewGuid().ToString("N") + Path.DirectorySeparatorChar);
-            Directory.CreateDirectory(folder);
-            var storage = new SensorDataStorage(folder);
-            Assert.True(storage.Restart(new List<SensorHubPort> { port }));
+            var (storage, (sensor, _)) = NewStorage();
 
             // 853 rows fill a buffer of three columns: 2000 rows switch buffers twice.
             for (var row = 0; row < 2000; row++)
