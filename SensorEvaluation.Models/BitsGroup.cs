@@ -38,13 +38,13 @@ namespace SensorEvaluation.Models
                         _lenght = 1;
                     else
                     {
-                        int l1 = 0;
-                        int l2 = 0;
+                        int highBit = 0;
+                        int lowBit = 0;
                         if (parts.Count == 2
-                            && int.TryParse(Bits.Split(':').First(), out l1)
-                            && int.TryParse(Bits.Split(':').Skip(1).First(), out l2))
+                            && int.TryParse(Bits.Split(':').First(), out highBit)
+                            && int.TryParse(Bits.Split(':').Skip(1).First(), out lowBit))
                         {
-                            _lenght = (l1 - l2) + 1;
+                            _lenght = (highBit - lowBit) + 1;
                         }
                     }
                 }

@@ -12,13 +12,13 @@ namespace SensorEvaluation.Models
             Address = -1;
             Value = 0;
         }
-        public Register(int random)
+        public Register(int address)
         {
-            if (random >= 0)
+            if (address >= 0)
             {
                 Value = RandomValues.Next(0, 254);
                 Name = "Random" + Value;
-                Address = random;
+                Address = address;
             }
         }
         public Register(Register register)

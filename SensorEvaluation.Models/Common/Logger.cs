@@ -46,7 +46,6 @@ namespace SensorEvaluation.Common
         {
 
             DateTime T = DateTime.UtcNow;
-            Double secSinceEpoch = (T - new DateTime(1970, 1, 1)).TotalSeconds;
             string logHeader = T.ToLocalTime().ToString("HH:mm:ss.fff dd.MM.yyyy ");
 
             string entryMsg = logHeader + msg;
