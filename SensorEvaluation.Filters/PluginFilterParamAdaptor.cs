@@ -50,7 +50,7 @@ namespace SensorEvaluation.Filters
 		}
 
 		/// <summary>
-		/// Create New Instance of PluginFilterAdaptor, used only in this class, no initializer.
+		/// Create New Instance of PluginFilterParamAdaptor, used only in this class, no initializer.
 		/// </summary>
 		private PluginFilterParamAdaptor()
 		{
@@ -135,12 +135,12 @@ namespace SensorEvaluation.Filters
 		/// </summary>
 		public double RepresentingScale()
 		{
-			if (null == representingScale)
+			if (null == representingScaleMethod)
 			{
 				return 1.0;
 			}
 
-			return (double)representingScale.Invoke(paramInstance, null);
+			return (double)representingScaleMethod.Invoke(paramInstance, null);
 		}
 
 		#endregion
@@ -179,7 +179,7 @@ namespace SensorEvaluation.Filters
 					maxMethod = candidate;
 					return true;
 				case "RepresentingScale":
-					representingScale = candidate;
+					representingScaleMethod = candidate;
 					return true;
 			}
 			return false;
@@ -228,6 +228,6 @@ namespace SensorEvaluation.Filters
 
 		private MethodInfo paramMethodSet;
 
-		private MethodInfo representingScale;
+		private MethodInfo representingScaleMethod;
 	}
 }
