@@ -1,7 +1,7 @@
 namespace SensorEvaluation.ViewModels
 {
     /// <summary>
-    /// Results of an export; the values are the ones MainViewModel.ExportData tells apart.
+    /// Results of an export; the values are the ones MainViewModel.ExportChartToFile tells apart.
     /// </summary>
     public enum ExportToFileStates
     {

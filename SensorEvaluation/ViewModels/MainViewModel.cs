@@ -566,16 +566,16 @@ namespace SensorEvaluation.ViewModels
             {
                 switch (rslt)
                 {
-                    case 2:
+                    case (int)ExportToFileStates.Completed:
                         StatusBarViewModel.GetInstance.StatusBarMessage = "Complete Export of Sensor Data to File.";
                         MessageBox.Show("Export successfull!", "Export To File", MessageBoxButton.OK, MessageBoxImage.Information);
                         break;
-                    case 1:
+                    case (int)ExportToFileStates.NoDataToExport:
                         StatusBarViewModel.GetInstance.StatusBarMessage = "Cannot Export of Sensor Data to File";
                         MessageBox.Show("File with historical sensor data does not exist!", "Export To File", MessageBoxButton.OK,
                             MessageBoxImage.Error);
                         break;
-                    case -1:
+                    case (int)ExportToFileStates.SaveFileError:
                         StatusBarViewModel.GetInstance.StatusBarMessage = "Cannot Export of Sensor Data to File";
                         MessageBox.Show($"Cannot write to file: '{outputPath}'. Please check write file permissions.", "Export To File", MessageBoxButton.OK, MessageBoxImage.Question);
                         break;
