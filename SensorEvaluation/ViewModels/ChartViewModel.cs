@@ -356,7 +356,7 @@ namespace SensorEvaluation.ViewModels
             {
                 _isMaxPrecision = value;
                 YAxis.LabelProvider = (_isMaxPrecision)
-                    ? (ILabelProvider)new DoubleLabelProvider("0.00000000000000000")
+                    ? new DoubleLabelProvider("0.00000000000000000")
                     : new DoubleLabelProvider("0.000");
                 OnPropertyChanged("IsMaxPrecision");
             }

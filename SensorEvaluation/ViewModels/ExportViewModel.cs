@@ -568,7 +568,7 @@ namespace SensorEvaluation.ViewModels
             {
                 var dt = (DateTime)value;
 
-                return dt.ToString(Convert.ToInt32(((DateTime)value).TimeOfDay.TotalSeconds) == 0 ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss");
+                return dt.ToString(Convert.ToInt32(dt.TimeOfDay.TotalSeconds) == 0 ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss");
             }
 
             string output = value.ToString();
