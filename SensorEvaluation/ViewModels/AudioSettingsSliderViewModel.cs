@@ -135,8 +135,7 @@ namespace SensorEvaluation.ViewModels
                     if(_parent.PresetStereoXa2) _parent.PresetStereoXa2 = false;
                 }
                     
-                var resolve = AudioManagerExtension.ConvertDbToRealdbValue(_sensorHubManager, ChannelName, value);
-                _dragValue = resolve;
+                _dragValue = AudioManagerExtension.ConvertDbToRealdbValue(_sensorHubManager, ChannelName, value);
                 OnPropertyChanged(nameof(DragValue));
                 OnPropertyChanged(nameof(DragValueUnit));
             }

@@ -485,8 +485,7 @@ namespace SensorEvaluation.ViewModels
             var actualBluetoothDevices = this._lastBluetoothDevices;
 
             // async task
-            var devicesList = await BluetoothDataLink.DiscoverAsync();
-            this._btDevices = devicesList;
+            this._btDevices = await BluetoothDataLink.DiscoverAsync();
 
             // another scan is handling the result already
             if (this.IsBluetooth == false || this._lastBluetoothDevices != actualBluetoothDevices)

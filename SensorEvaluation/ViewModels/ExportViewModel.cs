@@ -471,11 +471,10 @@ namespace SensorEvaluation.ViewModels
 
         public static async Task<int> ExportToCsv(string fpath, SensorRegisterViewModel[] registers)
         {
-            SensorRegisterViewModel[] uiRegs = registers;
-            RegisterForExport[] registersForExport = new RegisterForExport[uiRegs.Length];
+            RegisterForExport[] registersForExport = new RegisterForExport[registers.Length];
 
             var c = 0;
-            foreach (SensorRegisterViewModel reg in uiRegs)
+            foreach (SensorRegisterViewModel reg in registers)
             {
                 registersForExport[c++] = new RegisterForExport(reg);
             }

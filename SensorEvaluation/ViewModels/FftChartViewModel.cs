@@ -66,7 +66,7 @@ namespace SensorEvaluation.ViewModels
 
             ControlContent = new FrequencyBaseChartControl();
 
-            LogarithmicNumericAxis axis = new LogarithmicNumericAxis
+            XAxis = new LogarithmicNumericAxis
             {
                 LabelProvider = new FrequencyLabelProvider(),
                 ScientificNotation = ScientificNotation.LogarithmicBase,
@@ -76,9 +76,8 @@ namespace SensorEvaluation.ViewModels
                 AutoRange = AutoRange.Always,
                 DrawMajorBands = true
             };
-            XAxis = axis;
 
-            NumericAxis yAxis = new NumericAxis
+            YAxis = new NumericAxis
             {
                 DrawMajorTicks = false,
                 DrawMinorGridLines = false,
@@ -87,7 +86,6 @@ namespace SensorEvaluation.ViewModels
                 VisibleRange = new DoubleRange(-140, 0),
                 GrowBy = new DoubleRange(0.1, 0.1)
             };
-            YAxis = yAxis;
 
             _sensorItem = new SensorItem()
             {

@@ -538,13 +538,12 @@ namespace SensorEvaluation.ViewModels
         /// <returns></returns>
         private NumericAxis _newYAxis(DataDescriptor dd)
         {
-            var yAxis = new NumericAxis
+            return new NumericAxis
             {
                 Id = dd.Id,
                 AxisTitle = dd.Name + (dd.Unit == "" ? "" : " - " + dd.Unit),
                 AutoRange = YAxesAutoRange,
             };
-            return yAxis;
         }
 
         public static ICommand ZoomInCommand => ChartViewModel.ZoomInCommand;

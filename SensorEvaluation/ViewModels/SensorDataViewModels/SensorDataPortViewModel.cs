@@ -573,8 +573,7 @@ namespace SensorEvaluation.ViewModels.SensorDataViewModels
 
             var value = restrictionItem.Value.FirstOrDefault(p => p.SelectedValue.ToString().Equals(sensorModeItem.CurrentModeValue));
             string minValue = value?.AppliedMin.ToString();
-            var _value = restrictionItem.Value.FirstOrDefault(p => p.SelectedValue.ToString().Equals(sensorModeItem.CurrentModeValue));
-            string maxValue = _value?.AppliedMax.ToString();
+            string maxValue = value?.AppliedMax.ToString();
             sensorMode.TextBoxToolTip = "Min>" + minValue + " Max:" + maxValue + ", Press Tab";
 
             //apply here the restriction values
