@@ -55,7 +55,7 @@ namespace SensorEvaluation.ViewModels
 
         private void OpenLogFile()
         {
-            string fName = SharedResources.AppHomeFolder + @"\sensor.evaluation.log";
+            string fName = SharedResources.AppHomeFolder + @"\" + LogFileName;
             _fileStream = new FileStream(fName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, 1024 * 128);
             _fileSizeOpen = new FileInfo(fName).Length;
             _fileWrittenBytes = 0;
