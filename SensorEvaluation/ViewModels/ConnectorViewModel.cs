@@ -80,9 +80,9 @@ namespace SensorEvaluation.ViewModels
         private long _timeStampHandledDevices;
 
         /// <summary>
-        /// The <see cref="_lastBluetoothDevices"/>.
+        /// The time stamp of the latest bluetooth scan.
         /// </summary>
-        private long _lastBluetoothDevices;
+        private long _timeStampBluetoothScan;
         private ObservableCollection<string> _devices = new ObservableCollection<string>();
         readonly object _devicesLockObject = new object();
 
@@ -481,14 +481,14 @@ namespace SensorEvaluation.ViewModels
             Logger.info("Scanning available bluetooth devices.");
             StatusBarViewModel.GetInstance.StatusBarMessage = "Scanning devices..";
 
-            this._lastBluetoothDevices = DateTime.Now.Ticks;
-            var actualBluetoothDevices = this._lastBluetoothDevices;
+            this._timeStampBluetoothScan = DateTime.Now.Ticks;
+            var scanTimeStamp = this._timeStampBluetoothScan;
 
             // async task
             this._btDevices = await BluetoothDataLink.DiscoverAsync();
 
             // another scan is handling the result already
-            if (this.IsBluetooth == false || this._lastBluetoothDevices != actualBluetoothDevices)
+            if (this.IsBluetooth == false || this._timeStampBluetoothScan != scanTimeStamp)
             {
                 return;
             }
