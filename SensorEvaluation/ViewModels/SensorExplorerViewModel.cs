@@ -179,8 +179,8 @@ namespace SensorEvaluation.ViewModels
         // else, it does nothing.
         private async Task<bool> ToggleAllHubSensorsTo(SensorState state)
         {
-            // the state we want to toggle to.
-            var desiredState = (state == SensorState.Disabled);
+            // the IsActive value of a sensor not yet in the wanted state.
+            var oppositeState = (state == SensorState.Disabled);
 
             // Do not perform anything if the the state of any sensor is not toggled
             // to the desired state.
@@ -191,7 +191,7 @@ namespace SensorEvaluation.ViewModels
                 {
                     foreach (var sensor in hPort.Sensors)
                     {
-                        if(sensor.IsActive != desiredState) 
+                        if(sensor.IsActive != oppositeState) 
                         {
                             continue;
                         }
@@ -222,7 +222,7 @@ namespace SensorEvaluation.ViewModels
                     // toggle all sensors on this port
                     foreach(var svm in hPort.Sensors)
                     {
-                        for (int iRes = 1000; iRes>0 && svm.IsActive == desiredState; iRes-=200)
+                        for (int iRes = 1000; iRes>0 && svm.IsActive == oppositeState; iRes-=200)
                         {
                             switch(state)
                             {
@@ -236,7 +236,7 @@ namespace SensorEvaluation.ViewModels
                             }
                             await Task.Delay(200);
                         }
-                        allToggled &= svm.IsActive != desiredState;
+                        allToggled &= svm.IsActive != oppositeState;
                     }
                 }
             }
