@@ -70,7 +70,7 @@ namespace SensorEvaluation.ViewModels
             get => _finalValue;
             set
             {
-                var up = NotUpdate;
+                var notUpdate = NotUpdate;
                 if (NotUpdate)
                 {
                     NotUpdate = false;
@@ -89,7 +89,7 @@ namespace SensorEvaluation.ViewModels
 
                 _finalValue = value;
                 _dragValue = value;
-                if (!up)
+                if (!notUpdate)
                 {
                     _onValueChanged?.Invoke(this);
                 }

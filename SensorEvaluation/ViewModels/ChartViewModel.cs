@@ -766,9 +766,9 @@ namespace SensorEvaluation.ViewModels
         {
             if (d == 0)
                 return 0;
-            int tmp = ((int)d).ToString().Length;
+            int integerDigits = ((int)d).ToString().Length;
 
-            digits += tmp;
+            digits += integerDigits;
 
             double scale = Math.Pow(10, Math.Floor(Math.Log10(Math.Abs(d))) + 1);
             return scale * Math.Round(d / scale, digits);

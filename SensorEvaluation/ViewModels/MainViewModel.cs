@@ -402,14 +402,14 @@ namespace SensorEvaluation.ViewModels
                 _sensorsSettings.Add(e.SensorId, dict);
             }
             
-            string tmpValue;
-            if (!dict.TryGetValue(e.Command, out tmpValue))
+            string storedValue;
+            if (!dict.TryGetValue(e.Command, out storedValue))
             {
                 dict.Add(e.Command, e.Value);
             }
             else
             {
-                if (e.Value != tmpValue)
+                if (e.Value != storedValue)
                 {
                     dict[e.Command] = e.Value;
                 }

@@ -69,9 +69,9 @@ namespace SensorEvaluation.ViewModels
 
         public void ToggleToShow()
         {
-            bool b = (_isAutoHidden != null) && (bool) Application.Current.Dispatcher.Invoke(_isAutoHidden);
+            bool isAutoHidden = (_isAutoHidden != null) && (bool) Application.Current.Dispatcher.Invoke(_isAutoHidden);
 
-            if ((_toggleAutoHide != null) && (_isAutoHidden != null) && b)
+            if ((_toggleAutoHide != null) && (_isAutoHidden != null) && isAutoHidden)
             {
                 Application.Current.Dispatcher.BeginInvoke(_toggleAutoHide);
             }
