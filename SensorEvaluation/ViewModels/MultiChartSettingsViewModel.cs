@@ -196,9 +196,9 @@ namespace SensorEvaluation.ViewModels
         private void ToggleSensorAllCheckboxes()
         {
             var newState = false;
-            Descriptors.ForEach(sen =>
+            Descriptors.ForEach(des =>
             {
-                if (sen.CheckBoxVm.IsSelected)
+                if (des.CheckBoxVm.IsSelected)
                 {
                     return;
                 }

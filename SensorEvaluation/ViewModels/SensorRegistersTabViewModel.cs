@@ -184,13 +184,13 @@ namespace SensorEvaluation.ViewModels
                 return _exportRegisters ?? (_exportRegisters =
                     new DelegateCommand(() =>
                     {
-                        var saveFileDialog1 = new SaveFileDialog {
+                        var saveFileDialog = new SaveFileDialog {
                             Filter = "CSV file (*.csv)|*.csv|Excel file (*.xlsx)|*.xlsx"
                         };
 
-                        if (saveFileDialog1.ShowDialog() == true)
+                        if (saveFileDialog.ShowDialog() == true)
                         {
-                            ExportRegistersToFile(saveFileDialog1.FileName, Path.GetExtension(saveFileDialog1.FileName));
+                            ExportRegistersToFile(saveFileDialog.FileName, Path.GetExtension(saveFileDialog.FileName));
                         }
                     }, () => _isSensorDataExporting == false));
             }
@@ -354,12 +354,12 @@ namespace SensorEvaluation.ViewModels
         private async void AddHiddenRegister(string sensorid, int address)
         {
             HiddenRegisterErrorMessage = "";
-            var vm = await GetRegister(sensorid, address);
+            var register = await GetRegister(sensorid, address);
 
             if (Registers.FirstOrDefault(r => r.Address == address) == null)
             {
                 HiddenRegisterAddressVisibility = false;
-                Registers.Add(new SensorRegisterViewModel(this, vm));
+                Registers.Add(new SensorRegisterViewModel(this, register));
                 ResetHiddenRegisterInterface();
             }
             else
@@ -423,8 +423,8 @@ namespace SensorEvaluation.ViewModels
 
             try
             {
-                var arry = await Task.WhenAll(tasks.ToArray());
-                Logger.info($"Updated {arry.Length} registers with {arry.Where(r => r == false).Count()}" +
+                var results = await Task.WhenAll(tasks.ToArray());
+                Logger.info($"Updated {results.Length} registers with {results.Where(r => r == false).Count()}" +
                     " errors.");
             }
             catch (Exception e)

@@ -58,17 +58,17 @@ namespace SensorEvaluation.ViewModels.SensorDataViewModels
         {
             foreach (var sensorVM in SensorDataViewModels)
             {
-                foreach (var fun in sensorVM.SensorDataTypeValueHolderList)
+                foreach (var holder in sensorVM.SensorDataTypeValueHolderList)
                 {
-                    var val = fun.SensorDataFrequency;
+                    var val = holder.SensorDataFrequency;
                     if (val != 0)
                     {
-                        fun.SensorPropertyFrequency = "(" + $"{val:0.0}" + " Hz)";
+                        holder.SensorPropertyFrequency = "(" + $"{val:0.0}" + " Hz)";
                     }
-                    double dVal = fun.SensorData;
-                    if (dVal != 0 || fun.LastDataTimeStamp != 0)
+                    double dVal = holder.SensorData;
+                    if (dVal != 0 || holder.LastDataTimeStamp != 0)
                     {
-                        fun.SensorPropertyValue = $"{Math.Round(dVal,2):0.00}";
+                        holder.SensorPropertyValue = $"{Math.Round(dVal,2):0.00}";
                     }
                 }
             }
@@ -340,9 +340,9 @@ namespace SensorEvaluation.ViewModels.SensorDataViewModels
 
         private void SensorHubManager_SensorErrorMessageReceived(object sender, SensorErrorMessage message)
         {
-            SensorDataViewModel msvmh = SensorDataViewModels.FirstOrDefault(p => p.SenId == message.SensorId);
-            if (msvmh != null && !msvmh.WarningMessage.Contains(message.Message))
-                msvmh.WarningMessage = msvmh.WarningMessage + message.MessageClass + ": " + message.Message;
+            SensorDataViewModel sdvm = SensorDataViewModels.FirstOrDefault(p => p.SenId == message.SensorId);
+            if (sdvm != null && !sdvm.WarningMessage.Contains(message.Message))
+                sdvm.WarningMessage = sdvm.WarningMessage + message.MessageClass + ": " + message.Message;
         }
 
         private void SensorDataReceived(object sender, ISensorData<double> data)
@@ -518,10 +518,10 @@ namespace SensorEvaluation.ViewModels.SensorDataViewModels
 
                                                 foreach (var item in restrictionItem.Value)
                                                 {
-                                                    short a = short.Parse(item.SelectedMin.ToString());
-                                                    short b = short.Parse(item.SelectedMax.ToString());
+                                                    short selectedMin = short.Parse(item.SelectedMin.ToString());
+                                                    short selectedMax = short.Parse(item.SelectedMax.ToString());
 
-                                                    if (currentModeValue > a && currentModeValue <= b)
+                                                    if (currentModeValue > selectedMin && currentModeValue <= selectedMax)
                                                     {
                                                         var optionArray = item.Value.Split(',');
                                                         sensorMode.ModeOptions = new ObservableCollection<String>(optionArray);
