@@ -34,7 +34,7 @@ namespace SensorEvaluation.ViewModels
         private double[] _maxValues;
         private bool _doSnapShot;
 
-        private List<double> _xIm = new List<double>();
+        private List<double> _fftInput = new List<double>();
 
         #endregion member variables
 
@@ -142,15 +142,15 @@ namespace SensorEvaluation.ViewModels
 
             if (FftConfig.SelectedValueType.Contains("left"))
             {
-                _xIm.AddRange(samples.SamplesLeft);
+                _fftInput.AddRange(samples.SamplesLeft);
             }
 
             if (FftConfig.SelectedValueType.Contains("right"))
             {
-                _xIm.AddRange(samples.SamplesRight);
+                _fftInput.AddRange(samples.SamplesRight);
             }
 
-            if (_xIm.Count >= FftConfig.FftSize)
+            if (_fftInput.Count >= FftConfig.FftSize)
             {
                 ProcessFft(FftConfig.FftSize);
             }
@@ -159,7 +159,7 @@ namespace SensorEvaluation.ViewModels
         private void ProcessFft(int fftSize)
         {
             double[] x = new double[fftSize];
-            double[] y = _xIm.ToArray();
+            double[] y = _fftInput.ToArray();
             Array.Resize(ref y, fftSize);
 
             FftConfig.Fft(ref x, ref y);
@@ -201,7 +201,7 @@ namespace SensorEvaluation.ViewModels
                 _maxItem.ChartItem.DataSeries.Append(x, _maxValues);
             }
 
-            _xIm = new List<double>();
+            _fftInput = new List<double>();
 
         }
 
@@ -222,9 +222,9 @@ namespace SensorEvaluation.ViewModels
                 return;
             }
 
-            _xIm.Add(sensorData.GetData());
+            _fftInput.Add(sensorData.GetData());
 
-            if (_xIm.Count >= FftConfig.FftSize)
+            if (_fftInput.Count >= FftConfig.FftSize)
             {
                 FftConfig.UpdateSampleRate();
                 ProcessFft(FftConfig.FftSize);

@@ -146,14 +146,14 @@ namespace SensorEvaluation.ViewModels
         {
             lock (this)
             {
-                var deEmphisSetValues = new Complex32[x.Length];
+                var fftValues = new Complex32[x.Length];
 
-                for (int i = 0; i < deEmphisSetValues.Length; i++)
+                for (int i = 0; i < fftValues.Length; i++)
                 {
-                    deEmphisSetValues[i] = new Complex32(
+                    fftValues[i] = new Complex32(
                         (float)(y[i] * _windowFunctionResult[i]), 0);
                 }
-                MathNet.Numerics.IntegralTransforms.Fourier.Radix2Forward(deEmphisSetValues, FourierOptions.AsymmetricScaling);
+                MathNet.Numerics.IntegralTransforms.Fourier.Radix2Forward(fftValues, FourierOptions.AsymmetricScaling);
 
                 x = MathNet.Numerics.IntegralTransforms.Fourier.FrequencyScale(_fftSize, SampleRate).Take(_fftSize / 2).ToArray();
 
@@ -162,7 +162,7 @@ namespace SensorEvaluation.ViewModels
                     _oldY = new double[y.Length / 2];
                 }
 
-                y = deEmphisSetValues.Select((e, i) => 20 * Math.Log10(((double)e.Magnitude / _fftSize))).Take(y.Length / 2).ToArray();
+                y = fftValues.Select((e, i) => 20 * Math.Log10(((double)e.Magnitude / _fftSize))).Take(y.Length / 2).ToArray();
 
                 try
                 {
