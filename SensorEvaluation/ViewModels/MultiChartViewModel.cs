@@ -45,7 +45,7 @@ namespace SensorEvaluation.ViewModels
         private string _chartTheme = "BrightSpark";
         private bool _isRelative;
         private readonly AudioDecoder _audioDecoder = new AudioDecoder(AudioBitDepth.DEPTH_24_BIT, 4, false);
-        private readonly SortedDictionary<string, int> _sinx2Colorx = new SortedDictionary<string, int>();
+        private readonly SortedDictionary<string, int> _sensorId2ColorInx = new SortedDictionary<string, int>();
         private bool _showLegend;
 
         // Constructor
@@ -434,7 +434,7 @@ namespace SensorEvaluation.ViewModels
         }
 
         /// <summary>
-        /// A method overload that accepts the <see cref="ToggleSensorPresenceInMultiChart"/> event raised by <see cref="SensorTreeViewModel"/>.
+        /// A method overload that accepts the <see cref="ToggleSensorPresenceInMultiChart"/> event raised by <see cref="MultiChartSettingsViewModels.MultiChartSettingsCheckboxViewModel"/>.
         /// </summary>
         /// <param name="e">An event containing the information about the <see cref="Sensor"/> which has been checked or unchecked.</param>
         public void OnEventHandler(ToggleSensorPresenceInMultiChart e)
@@ -473,19 +473,19 @@ namespace SensorEvaluation.ViewModels
 
                 // Configure renderseries
                 var renderSeries = new FastLineRenderableSeries();
-                if (!_sinx2Colorx.ContainsKey(e.Sensor.Id))
+                if (!_sensorId2ColorInx.ContainsKey(e.Sensor.Id))
                 {
                     int freeInx = 0;
-                    foreach (KeyValuePair<string, int> el in _sinx2Colorx.OrderBy(el => el.Value))
+                    foreach (KeyValuePair<string, int> el in _sensorId2ColorInx.OrderBy(el => el.Value))
                     {
                         if (el.Value > freeInx)
                             break;
                         freeInx++;
                     }
-                    _sinx2Colorx.Add(e.Sensor.Id, freeInx);
+                    _sensorId2ColorInx.Add(e.Sensor.Id, freeInx);
                 }
                 renderSeries.Stroke = CustomColor.GetInstance.GetGradientColor(
-                    _sinx2Colorx[e.Sensor.Id],
+                    _sensorId2ColorInx[e.Sensor.Id],
                     _dataDescriptors.FindIndex(d => d == yAxis.Id));
 
                 // Configure chartseries
@@ -516,7 +516,7 @@ namespace SensorEvaluation.ViewModels
                 _id2SensorItem.Remove(Tuple.Create(e.Sensor.Id, e.DataDescriptor.Id));
                 if (_id2SensorItem.Keys.FirstOrDefault(tup => tup.Item1 == e.Sensor.Id) == null)
                 {
-                    _sinx2Colorx.Remove(e.Sensor.Id);
+                    _sensorId2ColorInx.Remove(e.Sensor.Id);
                 }
 
                 // If no other sensor uses this dataDescriptor
