@@ -70,7 +70,7 @@ namespace SensorEvaluation.ViewModels
             get => _finalValue;
             set
             {
-                var up = NotUpdate;
+                var notUpdate = NotUpdate;
                 if (NotUpdate)
                 {
                     NotUpdate = false;
@@ -89,7 +89,7 @@ namespace SensorEvaluation.ViewModels
 
                 _finalValue = value;
                 _dragValue = value;
-                if (!up)
+                if (!notUpdate)
                 {
                     _onValueChanged?.Invoke(this);
                 }
@@ -135,8 +135,7 @@ namespace SensorEvaluation.ViewModels
                     if(_parent.PresetStereoXa2) _parent.PresetStereoXa2 = false;
                 }
                     
-                var resolve = AudioManagerExtension.ConvertDbToRealdbValue(_sensorHubManager, ChannelName, value);
-                _dragValue = resolve;
+                _dragValue = AudioManagerExtension.ConvertDbToRealdbValue(_sensorHubManager, ChannelName, value);
                 OnPropertyChanged(nameof(DragValue));
                 OnPropertyChanged(nameof(DragValueUnit));
             }

@@ -471,11 +471,10 @@ namespace SensorEvaluation.ViewModels
 
         public static async Task<int> ExportToCsv(string fpath, SensorRegisterViewModel[] registers)
         {
-            SensorRegisterViewModel[] uiRegs = registers;
-            RegisterForExport[] registersForExport = new RegisterForExport[uiRegs.Length];
+            RegisterForExport[] registersForExport = new RegisterForExport[registers.Length];
 
             var c = 0;
-            foreach (SensorRegisterViewModel reg in uiRegs)
+            foreach (SensorRegisterViewModel reg in registers)
             {
                 registersForExport[c++] = new RegisterForExport(reg);
             }
@@ -568,7 +567,7 @@ namespace SensorEvaluation.ViewModels
             {
                 var dt = (DateTime)value;
 
-                return dt.ToString(Convert.ToInt32(((DateTime)value).TimeOfDay.TotalSeconds) == 0 ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss");
+                return dt.ToString(Convert.ToInt32(dt.TimeOfDay.TotalSeconds) == 0 ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss");
             }
 
             string output = value.ToString();

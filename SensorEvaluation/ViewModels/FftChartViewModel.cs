@@ -34,7 +34,7 @@ namespace SensorEvaluation.ViewModels
         private double[] _maxValues;
         private bool _doSnapShot;
 
-        private List<double> _xIm = new List<double>();
+        private List<double> _fftInput = new List<double>();
 
         #endregion member variables
 
@@ -66,7 +66,7 @@ namespace SensorEvaluation.ViewModels
 
             ControlContent = new FrequencyBaseChartControl();
 
-            LogarithmicNumericAxis axis = new LogarithmicNumericAxis
+            XAxis = new LogarithmicNumericAxis
             {
                 LabelProvider = new FrequencyLabelProvider(),
                 ScientificNotation = ScientificNotation.LogarithmicBase,
@@ -76,9 +76,8 @@ namespace SensorEvaluation.ViewModels
                 AutoRange = AutoRange.Always,
                 DrawMajorBands = true
             };
-            XAxis = axis;
 
-            NumericAxis yAxis = new NumericAxis
+            YAxis = new NumericAxis
             {
                 DrawMajorTicks = false,
                 DrawMinorGridLines = false,
@@ -87,7 +86,6 @@ namespace SensorEvaluation.ViewModels
                 VisibleRange = new DoubleRange(-140, 0),
                 GrowBy = new DoubleRange(0.1, 0.1)
             };
-            YAxis = yAxis;
 
             _sensorItem = new SensorItem()
             {
@@ -144,15 +142,15 @@ namespace SensorEvaluation.ViewModels
 
             if (FftConfig.SelectedValueType.Contains("left"))
             {
-                _xIm.AddRange(samples.SamplesLeft);
+                _fftInput.AddRange(samples.SamplesLeft);
             }
 
             if (FftConfig.SelectedValueType.Contains("right"))
             {
-                _xIm.AddRange(samples.SamplesRight);
+                _fftInput.AddRange(samples.SamplesRight);
             }
 
-            if (_xIm.Count >= FftConfig.FftSize)
+            if (_fftInput.Count >= FftConfig.FftSize)
             {
                 ProcessFft(FftConfig.FftSize);
             }
@@ -161,7 +159,7 @@ namespace SensorEvaluation.ViewModels
         private void ProcessFft(int fftSize)
         {
             double[] x = new double[fftSize];
-            double[] y = _xIm.ToArray();
+            double[] y = _fftInput.ToArray();
             Array.Resize(ref y, fftSize);
 
             FftConfig.Fft(ref x, ref y);
@@ -203,7 +201,7 @@ namespace SensorEvaluation.ViewModels
                 _maxItem.ChartItem.DataSeries.Append(x, _maxValues);
             }
 
-            _xIm = new List<double>();
+            _fftInput = new List<double>();
 
         }
 
@@ -224,9 +222,9 @@ namespace SensorEvaluation.ViewModels
                 return;
             }
 
-            _xIm.Add(sensorData.GetData());
+            _fftInput.Add(sensorData.GetData());
 
-            if (_xIm.Count >= FftConfig.FftSize)
+            if (_fftInput.Count >= FftConfig.FftSize)
             {
                 FftConfig.UpdateSampleRate();
                 ProcessFft(FftConfig.FftSize);
