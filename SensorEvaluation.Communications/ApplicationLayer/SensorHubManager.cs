@@ -211,14 +211,14 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private void ParseDebugMessage(string message)
         {
-            var paths = message.Split(',');
+            var parts = message.Split(',');
             Logger.info(message, "ParseDebugMessage");
-            if (paths.Length < 4)
+            if (parts.Length < 4)
                 return;
 
-            var typeOfError = paths[1];
-            var id = paths[2];
-            var debugMessage = paths[3];
+            var typeOfError = parts[1];
+            var id = parts[2];
+            var debugMessage = parts[3];
 
             if (SensorErrorMessageReceived != null)
             {
@@ -233,30 +233,30 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private static ISensorData<double> ParseMeasurement(string message, ReceivedDataTimestamp receivedTimeStamp)
         {
-            var paths = message.Split(',');
+            var parts = message.Split(',');
 
-            if (paths.Length < 4)
+            if (parts.Length < 4)
             {
                 Logger.debg($"ACII package lost. Parsing failed: less than 3 commas found", "ParseMeasurement");
                 return null;
             }
 
-            var sType = paths[0];
-            var sId = paths[1];
+            var sensorId = parts[0];
+            var dataId = parts[1];
             double value;
-            if (!double.TryParse(paths[2], NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+            if (!double.TryParse(parts[2], NumberStyles.Any, CultureInfo.InvariantCulture, out value))
             {
                 Logger.debg($"ACII package lost. Parsing failed: value is not of double type", "ParseMeasurement");
                 return null;
             }
             long timestamp;
-            if (!long.TryParse(paths[3], out timestamp))
+            if (!long.TryParse(parts[3], out timestamp))
             {
                 Logger.debg($"ACII package lost. Parsing failed: timestamp is not of long type", "ParseMeasurement");
                 return null;
             }
 
-            return new SensorData<double>(sType, sId, value, timestamp,(long)receivedTimeStamp.GetUtcTimeStamp(timestamp));
+            return new SensorData<double>(sensorId, dataId, value, timestamp,(long)receivedTimeStamp.GetUtcTimeStamp(timestamp));
         }
 
         public SensorDataStorage.SensorDataBuffer GetSensorDataBuffer(int sensorInx)
