@@ -42,7 +42,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         private SesProtocolState _curState;
         private readonly bool _isAckActive;
 
-        private int _sinfoState;
+        private int _curSinfoNumber;
         private Hello _hello;
         private Registers _registers;
         private Modes _modes;
@@ -269,7 +269,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             _curState = SesProtocolState.HELLO;
             _isHandshakeFinished = false;
             // A new connection reads the hub's sensors, registers, modes and time stamps from the start.
-            _sinfoState = 0;
+            _curSinfoNumber = 0;
             _curRegisterNumber = 0;
             _curModesNumber = 0;
             _lastTimeStamp = -1;
@@ -321,7 +321,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         else
                         {
                             // Send sensor info
-                            Transmit(new Packet(String.Format(SINFO_MSG, SensorHub.SensorIds.ElementAt(_sinfoState))));
+                            Transmit(new Packet(String.Format(SINFO_MSG, SensorHub.SensorIds.ElementAt(_curSinfoNumber))));
                             _curState = SesProtocolState.SINFO;
                         }
                     }
@@ -334,18 +334,18 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                     // Wait for sinfo
                     if (CheckSinfoMessage(message))
                     {
-                        _sinfoState++;
-                        if (_sinfoState < SensorHub.SensorIds.Count)
+                        _curSinfoNumber++;
+                        if (_curSinfoNumber < SensorHub.SensorIds.Count)
                         {
                             // Send more sinfo
-                            Transmit(new Packet(String.Format(SINFO_MSG, SensorHub.SensorIds.ElementAt(_sinfoState))));
+                            Transmit(new Packet(String.Format(SINFO_MSG, SensorHub.SensorIds.ElementAt(_curSinfoNumber))));
                         }
                         else
                         {
                             // Send "registers"
                             Transmit(new Packet("registers"));
                             _curState = SesProtocolState.Registers;
-                            _sinfoState = 0;
+                            _curSinfoNumber = 0;
                         }
                     }
                     else
