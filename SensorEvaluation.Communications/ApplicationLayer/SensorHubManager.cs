@@ -963,14 +963,14 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             }
 
             var ack = await WaitAckAsync();
-            var modeSetBefore = false;
+            var modeSet = false;
 
             if (ack)
             {
-                modeSetBefore = SensorHub.ChangeSensorModeValue(sensorId, mode, value);
+                modeSet = SensorHub.ChangeSensorModeValue(sensorId, mode, value);
             }
 
-            return ack && modeSetBefore;
+            return ack && modeSet;
         }
 
         private async Task<ModeValue> WaitModeValue()
