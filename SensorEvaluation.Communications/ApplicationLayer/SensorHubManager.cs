@@ -103,8 +103,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                                 changedMode.CurrentValue = _curModeChange.Value;
                             if (IsReplyAwaited)
                                 _modeSemaphore.Release();
-                            var l = new List<ModeValue> { _curModeChange };
-                            SensorModeChanged?.Invoke(this, l);
+                            SensorModeChanged?.Invoke(this, new List<ModeValue> { _curModeChange });
                         }
 
                         // Catch Mode Changes
@@ -493,7 +492,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckRegistersMessage(string message)
         {
-            _registers = JsonConvert.DeserializeObject<Registers>(message) as Registers;
+            _registers = JsonConvert.DeserializeObject<Registers>(message);
             if (_registers == null)
                 return false;
             return true;
@@ -501,7 +500,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckModesMessage(string message)
         {
-            _modes = JsonConvert.DeserializeObject<Modes>(message) as Modes;
+            _modes = JsonConvert.DeserializeObject<Modes>(message);
             if (_modes == null)
                 return false;
             return true;
@@ -518,18 +517,17 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 return false;
             }
 
-            var reg = new Register
+            register = new Register
             {
                 Address = json.addr,
                 Value = (int)json.val
             };
-            register = reg;
             return true;
         }
 
         private bool CheckRegisterMessage(string message, out Register register)
         {
-            register = JsonConvert.DeserializeObject<Register>(message) as Register;
+            register = JsonConvert.DeserializeObject<Register>(message);
             IList<string> relates = (from t in JObject.Parse(message)["relates"] select (string)t).ToList();
 
             if (register?.Name == null || register.Address == -1)
@@ -551,16 +549,14 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckRegisterMessage(string message)
         {
-            Register dummy;
-            return CheckRegisterMessage(message, out dummy);
+            return CheckRegisterMessage(message, out _);
         }
 
         private bool CheckMessage<T>(string message, out T obj) where T : class
         {
             try
             {
-                var mode = JsonConvert.DeserializeObject<T>(message);
-                obj = mode;
+                obj = JsonConvert.DeserializeObject<T>(message);
             }
             catch (JsonReaderException e)
             {
@@ -604,7 +600,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckModeMessage(string message)
         {
-            var mode = JsonConvert.DeserializeObject<Mode>(message) as Mode;
+            var mode = JsonConvert.DeserializeObject<Mode>(message);
             if (mode.Name.Length == 0 || mode.Command.Length == 0 || mode.PossibleValues == null)
                 return false;
 
@@ -669,7 +665,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckHelloMessage(string message)
         {
-            _hello = JsonConvert.DeserializeObject<Hello>(message) as Hello;
+            _hello = JsonConvert.DeserializeObject<Hello>(message);
 
             return _hello != null && _hello.ProtocolType.Length != 0 && _hello.ProtocolType.ToLower().Equals(SesProtocolUniqueIdentifier.ToLower());
         }
@@ -917,8 +913,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             Transmit(new Packet(message));
             var waitTask = new Task<int>(() => !_registerSemaphore.WaitOne(ACK_WAIT_TIMEOUT) ? -1 : new Register(_curRegister).Value);
             waitTask.Start();
-            var ret = await waitTask;
-            return ret;
+            return await waitTask;
         }
 
         /// <summary>
@@ -937,8 +932,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 return !_registerSemaphore.WaitOne(ACK_WAIT_TIMEOUT) ? null : new Register(_curRegister);
             });
             waitTask.Start();
-            var ret = await waitTask;
-            return ret;
+            return await waitTask;
         }
 
         private async Task Handshake()
@@ -1039,9 +1033,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 _expectedType = typeof(Mode);
             }
 
-            var ack = await WaitAckAsync();
-            
-            return ack;
+            return await WaitAckAsync();
         }
 
 
