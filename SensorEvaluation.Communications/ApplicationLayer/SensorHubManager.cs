@@ -139,14 +139,14 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 {
                     ParseDebugMessage(receivedMsg);
                 }
-                else if (receivedMsg.Equals("ack"))
+                else if (receivedMsg.Equals(SesProtocolKeywords.ACK))
                 {
                     if (!IsReplyAwaited)
                         return;
                     Interlocked.Increment(ref _ackReceived);
                     _ackSemaphore.Release();
                 }
-                else if (receivedMsg.Equals("nack"))
+                else if (receivedMsg.Equals(SesProtocolKeywords.NACK))
                 {
                     if (!IsReplyAwaited)
                         return;
@@ -272,19 +272,19 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             _curRegisterNumber = 0;
             _curModesNumber = 0;
             _lastTimeStamp = -1;
-            Transmit(new Packet("hello"));
+            Transmit(new Packet(SesProtocolKeywords.HELLO));
         }
 
         private void SendAck()
         {
             if (_isAckActive)
-                Transmit(new Packet("ack"));
+                Transmit(new Packet(SesProtocolKeywords.ACK));
         }
 
         private void SendNack()
         {
             if (_isAckActive)
-                Transmit(new Packet("nack"));
+                Transmit(new Packet(SesProtocolKeywords.NACK));
         }
 
         private void InterpretMessage(string message)
@@ -297,7 +297,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                     {
                         SendAck();
                         // Send info
-                        Transmit(new Packet("info"));
+                        Transmit(new Packet(SesProtocolKeywords.INFO));
                         _curState = SesProtocolState.INFO;
                     }
                     else
@@ -342,7 +342,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         else
                         {
                             // Send "registers"
-                            Transmit(new Packet("registers"));
+                            Transmit(new Packet(SesProtocolKeywords.REGISTERS));
                             _curState = SesProtocolState.Registers;
                             _curSinfoNumber = 0;
                         }
@@ -365,7 +365,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         else
                         {
                             // Send mode
-                            Transmit(new Packet("modes"));
+                            Transmit(new Packet(SesProtocolKeywords.MODES));
                             _curState = SesProtocolState.MODES;
                         }
                     }
@@ -388,7 +388,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         {
                             _curState = SesProtocolState.MODES;
                             // Send modes
-                            Transmit(new Packet("modes"));
+                            Transmit(new Packet(SesProtocolKeywords.MODES));
                         }
                     }
                     break;
@@ -427,7 +427,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         }
                         else
                         {
-                            Transmit(new Packet("get_all_modes"));
+                            Transmit(new Packet(SesProtocolKeywords.GET_ALL_MODES));
                             _curState = SesProtocolState.MODE_VALUES;
                         }
                     }
@@ -753,7 +753,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         /// <returns>True if command was successful.</returns>
         public async Task<bool> Start()
         {
-            Transmit(new Packet("start"));
+            Transmit(new Packet(SesProtocolKeywords.START));
             return await WaitAckAsync();
         }
 
@@ -763,7 +763,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         /// <returns>True if command was successful.</returns>
         public async Task<bool> Stop()
         {
-            Transmit(new Packet("stop"));
+            Transmit(new Packet(SesProtocolKeywords.STOP));
             return await WaitAckAsync();
         }
 
@@ -951,7 +951,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             lock (_writeLock)
             {
-                var message = "set_mode" + " sid=" + sensorId + ";md=" + mode + ";val=" + value;
+                var message = SesProtocolKeywords.SET_MODE + " sid=" + sensorId + ";md=" + mode + ";val=" + value;
                 Transmit(new Packet(message));
                 _expectedType = typeof(Mode);
             }
@@ -1013,7 +1013,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             lock (_writeLock)
             {
                 _expectedType = typeof(List<ModeValue>);
-                Transmit(new Packet("get_all_modes"));
+                Transmit(new Packet(SesProtocolKeywords.GET_ALL_MODES));
             }
             return await WaitAllModeValues();
         }
@@ -1067,7 +1067,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             lock (_writeLock)
             {
-                Transmit(new Packet("apply_all" + " sid=" + sensorId));
+                Transmit(new Packet(SesProtocolKeywords.APPLY_ALL + " sid=" + sensorId));
             }
 
             return await WaitAckAsync();
