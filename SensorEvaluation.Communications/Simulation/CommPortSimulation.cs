@@ -104,17 +104,17 @@ namespace SensorEvaluation.Communications.Simulation
         private string Interpret(string message)
         {
             var reply = "";
-            if (message.Equals("hello"))
+            if (message.Equals(SesProtocolKeywords.HELLO))
             {
-                reply = "{\"pt\":\"urn:{557C199C-D246-43D5-8079-A68986BBAEB1}\",\"uuid\":\"\",\"username\":\"\"}";
+                reply = SesProtocolMessages.HELLO_MSG;
             }
-            else if (message.Equals("info"))
+            else if (message.Equals(SesProtocolKeywords.INFO))
             {
                 reply = string.Format(
                     "{{\"name\":\"{0}\",\"manufacturer\":\"{1}\",\"protocol\":\"{2}\",\"fw\":\"{3}\",\"baud\":{4},\"sensors\":[{5}]}}",
                     "FakeSensorHub", "Pelrebex", "1.1", "1.0.0f", "115200", SensorIds);
             }
-            else if (message.StartsWith("sinfo"))
+            else if (message.StartsWith(SesProtocolKeywords.SensorInfo))
             {
                 var msgWords = message.Split(' ');
                 if(msgWords.Length < 2)
@@ -132,31 +132,31 @@ namespace SensorEvaluation.Communications.Simulation
                         {
                             dds += ",";
                         }
-                        dds += string.Format("{{\"name\":\"{0}\", \"id\":\"{1}\", \"type\":\"{2}\",\"unit\":\"{3}\"}}",
+                        dds += string.Format(SesProtocolMessages.DATA_DESCRIPTOR,
                             s.DataDescriptor.Name, s.DataDescriptor.Id, s.DataDescriptor.Type,
                             s.DataDescriptor.Unit);
                     }
                 }
-                reply = string.Format("{{\"id\":\"{0}\",\"manufacturer\":\"{1}\",\"type\":\"{2}\",\"chip_id\":{3},\"port\":{4},\"dds\":[{5}]}}",
+                reply = string.Format(SesProtocolMessages.SINFO_MSG,
                     sensorId, "Pelrebex", sensorId.Equals("5") ? "Audio Board" : "Pressure", 1234, (int.Parse(sensorId) - 1) / 4, dds);
             }
-            else if (message.Equals("modes"))
+            else if (message.Equals(SesProtocolKeywords.MODES))
             {
                 reply = $"{{\"modes\":{this.AllModes.Count}}}";
             }
-            else if (message.StartsWith("mode"))
+            else if (message.StartsWith(SesProtocolKeywords.MODE))
             {
                 reply = JsonConvert.SerializeObject(this.AllModes[int.Parse(Field(message, "id"))]);
             }
-            else if (message.Equals("start"))
+            else if (message.Equals(SesProtocolKeywords.START))
             {
                 foreach (var s in this._fakeSensors)
                 {
                     s.Start();
                 }
-                reply = "ack";
+                reply = SesProtocolKeywords.ACK;
             }
-            else if (message.StartsWith("start_sensor"))
+            else if (message.StartsWith(SesProtocolKeywords.START_SENSOR))
             {
                 var msgWords = message.Split(' ');
                 if(msgWords.Length < 2)
@@ -171,17 +171,17 @@ namespace SensorEvaluation.Communications.Simulation
                         s.Start();
                     }
                 }
-                reply = "ack";
+                reply = SesProtocolKeywords.ACK;
             }
-            else if (message.Equals("stop"))
+            else if (message.Equals(SesProtocolKeywords.STOP))
             {
                 foreach (var s in this._fakeSensors)
                 {
                     s.Stop();
                 }
-                reply = "ack";
+                reply = SesProtocolKeywords.ACK;
             }
-            else if (message.StartsWith("stop_sensor"))
+            else if (message.StartsWith(SesProtocolKeywords.STOP_SENSOR))
             {
                 var msgWords = message.Split(' ');
                 if(msgWords.Length < 2)
@@ -196,9 +196,9 @@ namespace SensorEvaluation.Communications.Simulation
                         s.Stop();
                     }
                 }
-                reply = "ack";
+                reply = SesProtocolKeywords.ACK;
             }
-            else if (message.Equals("get_all_modes"))
+            else if (message.Equals(SesProtocolKeywords.GET_ALL_MODES))
             {
                 var modesString = "";
                 foreach (var s in this._fakeSensors)
@@ -215,7 +215,7 @@ namespace SensorEvaluation.Communications.Simulation
                 }
                 reply = $"[{modesString}]";
             }
-            else if (message.StartsWith("set_mode"))
+            else if (message.StartsWith(SesProtocolKeywords.SET_MODE))
             {
                 var content = message.Split(' ')[1];
                 var pairs = content.Split(';');
@@ -235,14 +235,14 @@ namespace SensorEvaluation.Communications.Simulation
                 }
                 reply = String.IsNullOrEmpty(sensorId) || 
                         String.IsNullOrEmpty(modeId) || 
-                        String.IsNullOrEmpty(value) ? "nack" : "ack";
+                        String.IsNullOrEmpty(value) ? SesProtocolKeywords.NACK : SesProtocolKeywords.ACK;
 
-                if (reply.Equals("ack") && MixerFormats.TryGetValue(modeId, out var format) && !Regex.IsMatch(value, format))
-                    reply = "nack";
+                if (reply.Equals(SesProtocolKeywords.ACK) && MixerFormats.TryGetValue(modeId, out var format) && !Regex.IsMatch(value, format))
+                    reply = SesProtocolKeywords.NACK;
 
                 foreach (var s in this._fakeSensors)
                 {
-                    if (s.Id.Equals(sensorId) && reply.Equals("ack"))
+                    if (s.Id.Equals(sensorId) && reply.Equals(SesProtocolKeywords.ACK))
                     {
                         s.SetMode(modeId, value);
                         var mixval = s.Modes.FirstOrDefault(m => m.Command.Equals("mixval"));
@@ -251,7 +251,7 @@ namespace SensorEvaluation.Communications.Simulation
                     }
                 }
             }
-            else if (message.Equals("registers"))
+            else if (message.Equals(SesProtocolKeywords.REGISTERS))
             {
                 reply = $"{{\"registers\":{0}}}";
             }
@@ -263,17 +263,17 @@ namespace SensorEvaluation.Communications.Simulation
             {
                 var command = Field(message, "setting");
                 var setting = this._settings.Find(s => s.Command.Equals(command));
-                reply = "nack";
+                reply = SesProtocolKeywords.NACK;
                 if (setting != null && double.TryParse(Field(message, "val"), NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                 {
                     setting.Value = value;
-                    reply = "ack";
+                    reply = SesProtocolKeywords.ACK;
                 }
             }
             else if (message.StartsWith("get ") || message.StartsWith("set "))
             {
                 var sid = Field(message, "sid");
-                reply = "nack";
+                reply = SesProtocolKeywords.NACK;
                 if (this._fakeSensors.Exists(s => s.Id.Equals(sid)) && int.TryParse(Field(message, "addr"), out var addr))
                 {
                     var key = sid + ";" + addr;
@@ -285,7 +285,7 @@ namespace SensorEvaluation.Communications.Simulation
                     else if (int.TryParse(Field(message, "value"), out var regValue))
                     {
                         this._registerValues[key] = regValue;
-                        reply = "ack";
+                        reply = SesProtocolKeywords.ACK;
                     }
                 }
             }
@@ -295,12 +295,12 @@ namespace SensorEvaluation.Communications.Simulation
                 var md = Field(message, "md");
                 var sensor = this._fakeSensors.Find(s => s.Id.Equals(sid));
                 var mode = sensor?.Modes.FirstOrDefault(m => m.Command.Equals(md));
-                reply = mode == null ? "nack" : $"{{\"sid\":\"{sensor.Id}\",\"md\":\"{mode.Command}\",\"val\":\"{mode.CurrentValue}\"}}";
+                reply = mode == null ? SesProtocolKeywords.NACK : $"{{\"sid\":\"{sensor.Id}\",\"md\":\"{mode.Command}\",\"val\":\"{mode.CurrentValue}\"}}";
             }
-            else if (message.StartsWith("apply_all"))
+            else if (message.StartsWith(SesProtocolKeywords.APPLY_ALL))
             {
                 var sid = Field(message, "sid");
-                reply = this._fakeSensors.Exists(s => s.Id.Equals(sid)) ? "ack" : "nack";
+                reply = this._fakeSensors.Exists(s => s.Id.Equals(sid)) ? SesProtocolKeywords.ACK : SesProtocolKeywords.NACK;
             }
             return reply;
         }
