@@ -79,14 +79,14 @@ namespace SensorEvaluation.Communications.Simulation
             }
             var package = new byte[this._binDescriptor.PackageSize];
             var entries = this._binDescriptor.PackageSize/this._binDescriptor.ChunkSize;
-            var someNumber = new int[entries];
+            var values = new int[entries];
             // Each value takes the bytes of its bit depth in its own chunk, the chunk's top bytes when left aligned
             var valueSize = (int)this._binDescriptor.BitDepth / 8;
             var offset = this._binDescriptor.Alignment == BinaryAlignment.LEFT_ALIGNED ? this._binDescriptor.ChunkSize - valueSize : 0;
             for(var i = 0; i < entries; i++)
             {
-                someNumber[i] = this.GetBinaryValue();
-                Buffer.BlockCopy(someNumber, i * sizeof(int), package, i * this._binDescriptor.ChunkSize + offset, valueSize);
+                values[i] = this.GetBinaryValue();
+                Buffer.BlockCopy(values, i * sizeof(int), package, i * this._binDescriptor.ChunkSize + offset, valueSize);
             }
             return package;
 
