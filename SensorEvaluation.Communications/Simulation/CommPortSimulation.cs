@@ -224,13 +224,13 @@ namespace SensorEvaluation.Communications.Simulation
                 string value = null;
                 foreach (var pair in pairs)
                 {
-                    var tmp = pair.Split('=');
-                    if(tmp[0].Equals("sid")) 
-                        sensorId = tmp[1];
-                    else if(tmp[0].Equals("md")) 
-                        modeId = tmp[1];
-                    else if(tmp[0].Equals("val")) 
-                        value = tmp[1];
+                    var keyAndValue = pair.Split('=');
+                    if(keyAndValue[0].Equals("sid")) 
+                        sensorId = keyAndValue[1];
+                    else if(keyAndValue[0].Equals("md")) 
+                        modeId = keyAndValue[1];
+                    else if(keyAndValue[0].Equals("val")) 
+                        value = keyAndValue[1];
 
                 }
                 reply = String.IsNullOrEmpty(sensorId) || 
@@ -353,7 +353,7 @@ namespace SensorEvaluation.Communications.Simulation
             var msgWords = message.Split(' ');
             return (msgWords.Length < 2 ? new string[0] : msgWords[1].Split(';'))
                 .Select(pair => pair.Split('='))
-                .LastOrDefault(tmp => tmp.Length == 2 && tmp[0].Equals(name))?[1];
+                .LastOrDefault(keyAndValue => keyAndValue.Length == 2 && keyAndValue[0].Equals(name))?[1];
         }
 
         public event ReceivedEventHandler AsciiDataReceived;
