@@ -305,11 +305,11 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 {
                     // Put the data to the other buffer if active buffer is full; it holds stored rows until its first value,
                     // and is emptied once they are in the file
-                    DataBuffer tmp = _activeBuf == _buffer0 ? _buffer1 : _buffer0;
-                    if (0 == _activeBufFull++) { _storing.Wait(); tmp.Reset(); }
-                    baseInx = tmp.MaxRowInx;
-                    res = tmp.AddSensorData(sensorData, utcTimeStamp);
-                    _rowCount += tmp.MaxRowInx - baseInx;
+                    DataBuffer otherBuf = _activeBuf == _buffer0 ? _buffer1 : _buffer0;
+                    if (0 == _activeBufFull++) { _storing.Wait(); otherBuf.Reset(); }
+                    baseInx = otherBuf.MaxRowInx;
+                    res = otherBuf.AddSensorData(sensorData, utcTimeStamp);
+                    _rowCount += otherBuf.MaxRowInx - baseInx;
                     
                     // Schedule StoreToFileAsync when both buffers are full
                     if (_activeBuf.IsComplete() || 10 < _activeBufFull)
