@@ -31,10 +31,10 @@ namespace SensorEvaluation.Communications.Helper
             {
                 _availableComports = new List<string>();
                 MonitorDeviceChanges();
-                Task<ManagementObjectCollection> fetation = GetAllSerialPortDevices();
-                fetation.GetAwaiter().OnCompleted(() =>
+                Task<ManagementObjectCollection> serialPortDevicesTask = GetAllSerialPortDevices();
+                serialPortDevicesTask.GetAwaiter().OnCompleted(() =>
                         {
-                            _managementObjectCollection = fetation.Result;
+                            _managementObjectCollection = serialPortDevicesTask.Result;
                         }
                 );
             }
@@ -120,8 +120,8 @@ namespace SensorEvaluation.Communications.Helper
             return await
                 Task.Factory.StartNew(() =>
                 {
-                    ManagementObjectSearcher objOSDetails = new ManagementObjectSearcher(new SelectQuery("Win32_SerialPort"));
-                    return objOSDetails.Get();
+                    ManagementObjectSearcher serialPortSearcher = new ManagementObjectSearcher(new SelectQuery("Win32_SerialPort"));
+                    return serialPortSearcher.Get();
                 });
         }
 
