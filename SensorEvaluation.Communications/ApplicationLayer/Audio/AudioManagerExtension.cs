@@ -122,11 +122,11 @@ namespace SensorEvaluation.Communications.ApplicationLayer.Audio
         /// converts negative mixer value to db value.
         /// </summary>
         /// <param name="shm">ISensorHubManager.</param>
-        /// <param name="mixerVal">returned mixer value.</param>
+        /// <param name="gainVal">returned analog gain value.</param>
         /// <returns>db value.</returns>
-        public static double AnalogGainToDbValue(this ISensorHubManager shm, sbyte mixerVal)
+        public static double AnalogGainToDbValue(this ISensorHubManager shm, sbyte gainVal)
         {
-            return mixerVal / 2.0;
+            return gainVal / 2.0;
         }
 
         /// <summary>
@@ -144,11 +144,11 @@ namespace SensorEvaluation.Communications.ApplicationLayer.Audio
         /// converts a negative mixervalue to db value by equation ((modeval-40)/2).
         /// </summary>
         /// <param name="shm">ISensorHubManager.</param>
-        /// <param name="mixerVal">returned mixer value.</param>
+        /// <param name="gainVal">returned digital gain value.</param>
         /// <returns>value in db.</returns>
-        public static double DigitalGainToDbValue(this ISensorHubManager shm, int mixerVal)
+        public static double DigitalGainToDbValue(this ISensorHubManager shm, int gainVal)
         {
-            return (mixerVal - 40) / 2.0;
+            return (gainVal - 40) / 2.0;
         }
 
         /// <summary>
