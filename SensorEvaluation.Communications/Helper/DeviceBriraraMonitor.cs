@@ -37,7 +37,6 @@ namespace SensorEvaluation.Communications.Helper
 
         private Dictionary<string, string> PolulateComPorts()
         {
-            var portNames = SerialPort.GetPortNames();
             var pattern = $@"^VID_{_ifxvid}.PID_{_ifxpid}";
             Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
             var comPortNames = new Dictionary<string, string>();
