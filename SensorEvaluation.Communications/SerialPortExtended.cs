@@ -11,7 +11,7 @@ using SensorEvaluation.Common;
 
 namespace SensorEvaluation.Communications
 {
-    [DebuggerDisplay("Debug Dataevfgfhghgjghjhkhkui {" + nameof(Tag) + "}")]
+    [DebuggerDisplay("Debug Data {" + nameof(Tag) + "}")]
     public class SerialPortExtended : ICommunicationPort, IDisposable
     {
         private static readonly string Tag = typeof(SerialPortExtended).Name;
