@@ -118,7 +118,7 @@ namespace SensorEvaluation.Communications.DataLinkLayer
         {
             try
             {
-                Queue<byte> _receivedPackets = new Queue<byte>();
+                Queue<byte> receivedBytes = new Queue<byte>();
 
                 while (true)
                 {
@@ -138,17 +138,17 @@ namespace SensorEvaluation.Communications.DataLinkLayer
                     }
 
                     // Read it.
-                    var temp = new byte[128];
+                    var readBuffer = new byte[128];
                     int ln;
                     lock (_locker)
                     {
-                        ln = _client.Client.Receive(temp);
+                        ln = _client.Client.Receive(readBuffer);
                     }
 
                     // Check it.
                     for (var i = 0; i < ln; i++)
                     {
-                        var c = temp[i];
+                        var c = readBuffer[i];
 
                         // Check for message end.
                         if ((char)c == '\n')
@@ -156,9 +156,9 @@ namespace SensorEvaluation.Communications.DataLinkLayer
                             // Process received rebuffered packet and clear data buffer.
                             if (PacketReceived != null)
                             {
-                                PacketReceived(this, new Packet(_receivedPackets.Count, _receivedPackets.ToArray()));
+                                PacketReceived(this, new Packet(receivedBytes.Count, receivedBytes.ToArray()));
                             }
-                            _receivedPackets.Clear();
+                            receivedBytes.Clear();
 
                             continue;
                         }
@@ -171,7 +171,7 @@ namespace SensorEvaluation.Communications.DataLinkLayer
                         else
                         // Rebuffer received byte.
                         {
-                            _receivedPackets.Enqueue(c);
+                            receivedBytes.Enqueue(c);
                         }
                     }
                 }
@@ -225,12 +225,12 @@ namespace SensorEvaluation.Communications.DataLinkLayer
             try
             {
                 // Add frame start and end byte, because we are ASCII. 
-                var temp = data.GetBytesOfPayload();
-                var buffer = new byte[temp.Length + 2];
+                var payload = data.GetBytesOfPayload();
+                var buffer = new byte[payload.Length + 2];
                 buffer[0] = (byte)'$';
                 buffer[buffer.Length - 1] = (byte)'\n';
 
-                temp.CopyTo(buffer, 1);
+                payload.CopyTo(buffer, 1);
 
                 // Send it.
                 lock (_locker)
