@@ -42,7 +42,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         private SesProtocolState _curState;
         private readonly bool _isAckActive;
 
-        private int _sinfoState;
+        private int _curSinfoNumber;
         private Hello _hello;
         private Registers _registers;
         private Modes _modes;
@@ -103,8 +103,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                                 changedMode.CurrentValue = _curModeChange.Value;
                             if (IsReplyAwaited)
                                 _modeSemaphore.Release();
-                            var l = new List<ModeValue> { _curModeChange };
-                            SensorModeChanged?.Invoke(this, l);
+                            SensorModeChanged?.Invoke(this, new List<ModeValue> { _curModeChange });
                         }
 
                         // Catch Mode Changes
@@ -140,14 +139,14 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 {
                     ParseDebugMessage(receivedMsg);
                 }
-                else if (receivedMsg.Equals("ack"))
+                else if (receivedMsg.Equals(SesProtocolKeywords.ACK))
                 {
                     if (!IsReplyAwaited)
                         return;
                     Interlocked.Increment(ref _ackReceived);
                     _ackSemaphore.Release();
                 }
-                else if (receivedMsg.Equals("nack"))
+                else if (receivedMsg.Equals(SesProtocolKeywords.NACK))
                 {
                     if (!IsReplyAwaited)
                         return;
@@ -211,14 +210,14 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private void ParseDebugMessage(string message)
         {
-            var paths = message.Split(',');
+            var parts = message.Split(',');
             Logger.info(message, "ParseDebugMessage");
-            if (paths.Length < 4)
+            if (parts.Length < 4)
                 return;
 
-            var typeOfError = paths[1];
-            var id = paths[2];
-            var debugMessage = paths[3];
+            var typeOfError = parts[1];
+            var id = parts[2];
+            var debugMessage = parts[3];
 
             if (SensorErrorMessageReceived != null)
             {
@@ -233,30 +232,30 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private static ISensorData<double> ParseMeasurement(string message, ReceivedDataTimestamp receivedTimeStamp)
         {
-            var paths = message.Split(',');
+            var parts = message.Split(',');
 
-            if (paths.Length < 4)
+            if (parts.Length < 4)
             {
                 Logger.debg($"ACII package lost. Parsing failed: less than 3 commas found", "ParseMeasurement");
                 return null;
             }
 
-            var sType = paths[0];
-            var sId = paths[1];
+            var sensorId = parts[0];
+            var dataId = parts[1];
             double value;
-            if (!double.TryParse(paths[2], NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+            if (!double.TryParse(parts[2], NumberStyles.Any, CultureInfo.InvariantCulture, out value))
             {
                 Logger.debg($"ACII package lost. Parsing failed: value is not of double type", "ParseMeasurement");
                 return null;
             }
             long timestamp;
-            if (!long.TryParse(paths[3], out timestamp))
+            if (!long.TryParse(parts[3], out timestamp))
             {
                 Logger.debg($"ACII package lost. Parsing failed: timestamp is not of long type", "ParseMeasurement");
                 return null;
             }
 
-            return new SensorData<double>(sType, sId, value, timestamp,(long)receivedTimeStamp.GetUtcTimeStamp(timestamp));
+            return new SensorData<double>(sensorId, dataId, value, timestamp,(long)receivedTimeStamp.GetUtcTimeStamp(timestamp));
         }
 
         public SensorDataStorage.SensorDataBuffer GetSensorDataBuffer(int sensorInx)
@@ -269,23 +268,23 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             _curState = SesProtocolState.HELLO;
             _isHandshakeFinished = false;
             // A new connection reads the hub's sensors, registers, modes and time stamps from the start.
-            _sinfoState = 0;
+            _curSinfoNumber = 0;
             _curRegisterNumber = 0;
             _curModesNumber = 0;
             _lastTimeStamp = -1;
-            Transmit(new Packet("hello"));
+            Transmit(new Packet(SesProtocolKeywords.HELLO));
         }
 
         private void SendAck()
         {
             if (_isAckActive)
-                Transmit(new Packet("ack"));
+                Transmit(new Packet(SesProtocolKeywords.ACK));
         }
 
         private void SendNack()
         {
             if (_isAckActive)
-                Transmit(new Packet("nack"));
+                Transmit(new Packet(SesProtocolKeywords.NACK));
         }
 
         private void InterpretMessage(string message)
@@ -298,7 +297,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                     {
                         SendAck();
                         // Send info
-                        Transmit(new Packet("info"));
+                        Transmit(new Packet(SesProtocolKeywords.INFO));
                         _curState = SesProtocolState.INFO;
                     }
                     else
@@ -321,7 +320,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         else
                         {
                             // Send sensor info
-                            Transmit(new Packet(String.Format(SINFO_MSG, SensorHub.SensorIds.ElementAt(_sinfoState))));
+                            Transmit(new Packet(String.Format(SINFO_MSG, SensorHub.SensorIds.ElementAt(_curSinfoNumber))));
                             _curState = SesProtocolState.SINFO;
                         }
                     }
@@ -334,18 +333,18 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                     // Wait for sinfo
                     if (CheckSinfoMessage(message))
                     {
-                        _sinfoState++;
-                        if (_sinfoState < SensorHub.SensorIds.Count)
+                        _curSinfoNumber++;
+                        if (_curSinfoNumber < SensorHub.SensorIds.Count)
                         {
                             // Send more sinfo
-                            Transmit(new Packet(String.Format(SINFO_MSG, SensorHub.SensorIds.ElementAt(_sinfoState))));
+                            Transmit(new Packet(String.Format(SINFO_MSG, SensorHub.SensorIds.ElementAt(_curSinfoNumber))));
                         }
                         else
                         {
                             // Send "registers"
-                            Transmit(new Packet("registers"));
+                            Transmit(new Packet(SesProtocolKeywords.REGISTERS));
                             _curState = SesProtocolState.Registers;
-                            _sinfoState = 0;
+                            _curSinfoNumber = 0;
                         }
                     }
                     else
@@ -366,7 +365,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         else
                         {
                             // Send mode
-                            Transmit(new Packet("modes"));
+                            Transmit(new Packet(SesProtocolKeywords.MODES));
                             _curState = SesProtocolState.MODES;
                         }
                     }
@@ -389,7 +388,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         {
                             _curState = SesProtocolState.MODES;
                             // Send modes
-                            Transmit(new Packet("modes"));
+                            Transmit(new Packet(SesProtocolKeywords.MODES));
                         }
                     }
                     break;
@@ -428,7 +427,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                         }
                         else
                         {
-                            Transmit(new Packet("get_all_modes"));
+                            Transmit(new Packet(SesProtocolKeywords.GET_ALL_MODES));
                             _curState = SesProtocolState.MODE_VALUES;
                         }
                     }
@@ -493,7 +492,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckRegistersMessage(string message)
         {
-            _registers = JsonConvert.DeserializeObject<Registers>(message) as Registers;
+            _registers = JsonConvert.DeserializeObject<Registers>(message);
             if (_registers == null)
                 return false;
             return true;
@@ -501,7 +500,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckModesMessage(string message)
         {
-            _modes = JsonConvert.DeserializeObject<Modes>(message) as Modes;
+            _modes = JsonConvert.DeserializeObject<Modes>(message);
             if (_modes == null)
                 return false;
             return true;
@@ -518,18 +517,17 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 return false;
             }
 
-            var reg = new Register
+            register = new Register
             {
                 Address = json.addr,
                 Value = (int)json.val
             };
-            register = reg;
             return true;
         }
 
         private bool CheckRegisterMessage(string message, out Register register)
         {
-            register = JsonConvert.DeserializeObject<Register>(message) as Register;
+            register = JsonConvert.DeserializeObject<Register>(message);
             IList<string> relates = (from t in JObject.Parse(message)["relates"] select (string)t).ToList();
 
             if (register?.Name == null || register.Address == -1)
@@ -551,16 +549,14 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckRegisterMessage(string message)
         {
-            Register dummy;
-            return CheckRegisterMessage(message, out dummy);
+            return CheckRegisterMessage(message, out _);
         }
 
         private bool CheckMessage<T>(string message, out T obj) where T : class
         {
             try
             {
-                var mode = JsonConvert.DeserializeObject<T>(message);
-                obj = mode;
+                obj = JsonConvert.DeserializeObject<T>(message);
             }
             catch (JsonReaderException e)
             {
@@ -604,7 +600,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckModeMessage(string message)
         {
-            var mode = JsonConvert.DeserializeObject<Mode>(message) as Mode;
+            var mode = JsonConvert.DeserializeObject<Mode>(message);
             if (mode.Name.Length == 0 || mode.Command.Length == 0 || mode.PossibleValues == null)
                 return false;
 
@@ -669,7 +665,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
 
         private bool CheckHelloMessage(string message)
         {
-            _hello = JsonConvert.DeserializeObject<Hello>(message) as Hello;
+            _hello = JsonConvert.DeserializeObject<Hello>(message);
 
             return _hello != null && _hello.ProtocolType.Length != 0 && _hello.ProtocolType.ToLower().Equals(SesProtocolUniqueIdentifier.ToLower());
         }
@@ -757,7 +753,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         /// <returns>True if command was successful.</returns>
         public async Task<bool> Start()
         {
-            Transmit(new Packet("start"));
+            Transmit(new Packet(SesProtocolKeywords.START));
             return await WaitAckAsync();
         }
 
@@ -767,7 +763,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         /// <returns>True if command was successful.</returns>
         public async Task<bool> Stop()
         {
-            Transmit(new Packet("stop"));
+            Transmit(new Packet(SesProtocolKeywords.STOP));
             return await WaitAckAsync();
         }
 
@@ -917,8 +913,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             Transmit(new Packet(message));
             var waitTask = new Task<int>(() => !_registerSemaphore.WaitOne(ACK_WAIT_TIMEOUT) ? -1 : new Register(_curRegister).Value);
             waitTask.Start();
-            var ret = await waitTask;
-            return ret;
+            return await waitTask;
         }
 
         /// <summary>
@@ -937,8 +932,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 return !_registerSemaphore.WaitOne(ACK_WAIT_TIMEOUT) ? null : new Register(_curRegister);
             });
             waitTask.Start();
-            var ret = await waitTask;
-            return ret;
+            return await waitTask;
         }
 
         private async Task Handshake()
@@ -957,20 +951,20 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             lock (_writeLock)
             {
-                var message = "set_mode" + " sid=" + sensorId + ";md=" + mode + ";val=" + value;
+                var message = SesProtocolKeywords.SET_MODE + " sid=" + sensorId + ";md=" + mode + ";val=" + value;
                 Transmit(new Packet(message));
                 _expectedType = typeof(Mode);
             }
 
             var ack = await WaitAckAsync();
-            var modeSetBefore = false;
+            var modeSet = false;
 
             if (ack)
             {
-                modeSetBefore = SensorHub.ChangeSensorModeValue(sensorId, mode, value);
+                modeSet = SensorHub.ChangeSensorModeValue(sensorId, mode, value);
             }
 
-            return ack && modeSetBefore;
+            return ack && modeSet;
         }
 
         private async Task<ModeValue> WaitModeValue()
@@ -1019,7 +1013,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
             lock (_writeLock)
             {
                 _expectedType = typeof(List<ModeValue>);
-                Transmit(new Packet("get_all_modes"));
+                Transmit(new Packet(SesProtocolKeywords.GET_ALL_MODES));
             }
             return await WaitAllModeValues();
         }
@@ -1039,9 +1033,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
                 _expectedType = typeof(Mode);
             }
 
-            var ack = await WaitAckAsync();
-            
-            return ack;
+            return await WaitAckAsync();
         }
 
 
@@ -1075,7 +1067,7 @@ namespace SensorEvaluation.Communications.ApplicationLayer
         {
             lock (_writeLock)
             {
-                Transmit(new Packet("apply_all" + " sid=" + sensorId));
+                Transmit(new Packet(SesProtocolKeywords.APPLY_ALL + " sid=" + sensorId));
             }
 
             return await WaitAckAsync();
