@@ -45,8 +45,8 @@ namespace SensorEvaluation.Common
             [CallerFilePath] string src = "", [CallerLineNumber] int line = -1)
         {
 
-            DateTime T = DateTime.UtcNow;
-            string logHeader = T.ToLocalTime().ToString("HH:mm:ss.fff dd.MM.yyyy ");
+            DateTime now = DateTime.UtcNow;
+            string logHeader = now.ToLocalTime().ToString("HH:mm:ss.fff dd.MM.yyyy ");
 
             string entryMsg = logHeader + msg;
 
